@@ -1,0 +1,13 @@
+namespace ConnectCommon.BLE
+{
+    /// <summary>
+    /// Holds no state.
+    /// </summary>
+    public class CharacteristicProperties
+    {
+        public CharacteristicProperties()
+        {
+             
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ConnectCommon.BLE.Interface.Characteristic;
+using ValviTra.Event;
+
+namespace ConnectCommon.BLE.Interface
+{
+    /// <summary>
+    /// Starts and stops watching a set of characteristics.
+    /// </summary>
+    public interface ICharacteristicWatcherController
+    {
+        string Name { set; }
+        Task StopWatching();
+        Task<AccessResult> Watch(IEnumerable<ICharacteristicData> characteristics);
+
+    }
+
+    /// <summary>
+    /// Read side of a watcher; values arrive as a batch.
+    /// </summary>
+    public interface ICharacteristicWatcherInfo
+    {
+        string Name { get; }
+        bool IsWatching { get; }
+
+        event EventHandler<EventArgsWrapper<IEnumerable<ICharacteristicData>>> OnValuesRead;
+    }
+}

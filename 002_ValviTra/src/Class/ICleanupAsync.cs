@@ -1,0 +1,12 @@
+using System.Threading.Tasks;
+
+namespace ValviTra.Class
+{
+    /// <summary>
+    /// Contract for releasing resources asynchronously.
+    /// </summary>
+    public interface ICleanupAsync
+    {
+        Task CleanupAsync();
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Threading.Tasks;
+
+namespace ValviTra.Event
+{
+	/// <summary>
+	/// A simple wrapper around an <see cref="Action">, primarily for the purposes of unsubscribing from an Event handler, which will not supporting unsubscribing.<br/>
+	/// Useful for managing lifetimes of <see cref="IDisposable"/> objects since <see cref="IUnsubscribableAsync"/> derives from <see cref="IDisposable">.
+	/// </summary>
+	public class ActionBasedUnsubscribableAsync : IUnsubscribableAsync
+	{
+		private Func<Task> p;
+
+		public ActionBasedUnsubscribableAsync(Func<Task> p)
+		{
+			this.p = p;
+		}
+		public ActionBasedUnsubscribableAsync(Action a)
+		{
+			this.p = async () => await Task.Run(a);
+		}
+
+		public async Task UnsubscribeAsync()
+		{
+			await p();
+		}
+	}
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Net;
+using System.Net.Mail;
+
+namespace ValviTra.Utility
+{
+    public static class SendErrorReport
+    {
+        /// <summary>
+        /// Sends only the exception message, without stack trace, over SMTP on port 587 with TLS.
+        /// </summary>
+        public static void Send(Exception e)
+        {
+            var usr = "error-reports@mail.example";
+            var subject = string.Format("Error Report {0}", DateTime.Now);
+            var message = "Your server encountered the following error: \n\r " + e.Message;
+
+            var mm = new MailMessage(usr, "error-reports@mail.example", subject, message);
+
+            var smtpClient = new SmtpClient("smtp.gmail.com", 587);
+            smtpClient.EnableSsl = true;
+            smtpClient.UseDefaultCredentials = false;
+            smtpClient.Credentials = new NetworkCredential(usr, "<smtp-password>");
+
+            try
+            {
+                // Sending is synchronous and blocks the caller; failures are written to the
+                // console and never rethrown.
+                smtpClient.Send(mm);
+            }
+            catch (Exception ex)
+            {
+                Console.Write(ex.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RockyCommon.Configuration
+{
+    public class UserSettingsLoader
+    {
+    }
+}

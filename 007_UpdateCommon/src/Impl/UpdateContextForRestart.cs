@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using ConnectCommon.Dto;
+using ConnectCommon.HostCommunication.Factory;
+using log4net;
+using ValviTra.Communication.Enumerated;
+using ValviTra.Event;
+using ValviTra.Utility;
+using ValmeTix;
+using UpdateCommon.Interface;
+
+namespace UpdateCommon.Impl
+{
+    using System.Diagnostics;
+    using System.IO;
+    using System.Reflection;
+    using System.Security.Cryptography;
+    using ValviTra.Enumerated;
+
+    public class UpdateContextForRestart : IUpdateContext, IScheduleInstaller
+    {
+        public UpdateContextForRestart(UpdateContextConfiguration updateContextConfiguration)
+        {
+            this.UpdateAppliers = new List<IApplyUpdate>();
+            this._updateContextConfiguration = updateContextConfiguration;
+        }
+
+        private UpdateContextConfiguration _updateContextConfiguration;
+        private byte[] _installerCode;
+        private string _tempFolder;
+        public List<IApplyUpdate> UpdateAppliers { get; set; }
+        public float Progress { get; private set; }
+        
+        public event UpdateContextDelegates.UpdateProgressDelegate OnProgressUpdated;
+        private static ILog log = LogManager.GetLogger(typeof(UpdateContextForRestart));
+        
+        public async Task<AccessResult> Update(CancellationToken token)
+        {
+            try
+            {
+                _installerCode = null;
+                _tempFolder = null;
+                
+                foreach (IApplyUpdate updateApplier in UpdateAppliers)
+                {
+                    await updateApplier.ApplyUpdate(token);
+                }
+
+                var tempInstallerPath = default(string);
+
+                if (_installerCode != null)
+                {
+                    if (!Directory.Exists(_tempFolder))
+                    {
+                        Directory.CreateDirectory(_tempFolder);
+                    }
+
+                    tempInstallerPath = Path.Combine(_tempFolder, "update.exe");
+                }
+
+                var processId = Process.GetCurrentProcess().Id;
+
+                using (var installerSha = SHA256.Create())
+                {
+                    var sha = BitConverter.ToString(installerSha.ComputeHash(_installerCode));
+                    File.WriteAllBytes(tempInstallerPath, _installerCode);
+
+                    var currentExe = Process.GetCurrentProcess().Id;
+                    var updateContext = Assembly.GetExecutingAssembly().Location;
+                    var assembly =
+                        Assembly.Load(new AssemblyName {Name = "RestartSync"});
+                    var sample = new ProcessStartInfo();
+                    sample.FileName = $"{assembly.Location}";
+                    sample.Arguments = $"-p {currentExe} -a {updateContext} -i {tempInstallerPath} -c {sha}";
+                    Process.Start(sample);
+                    await OnUpdateFinished(this).ConfigureAwait(false);
+                    return AccessResult<object>.Success(null);
+                }
+            }
+            catch (Exception e)
+            {
+                log.Error(e);
+                return AccessResult<object>.Failure(exception: e);
+            }
+        }
+
+        public void ScheduleInstall(byte[] installerCode, string tempFolder)
+        {
+            _installerCode = installerCode;
+            _tempFolder = tempFolder;
+        }
+
+        public event IUpdateContextDelegate.OnUpdateFinishedHandler OnUpdateFinished;
+
+        public float Load { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading;
+using System.Threading.Tasks;
+using ValviTra.Event;
+
+namespace UpdateCommon.Interface
+{
+    public interface IApplyUpdateController
+    {
+        Task<AccessResult> ApplyUpdate(CancellationToken token);
+    }
+}

@@ -1,0 +1,7 @@
+namespace UpdateCommon.Interface
+{
+    public interface IScheduleInstaller
+    {
+        void ScheduleInstall(byte[] installerCode, string tempFolder);
+    }
+}

@@ -1,0 +1,9 @@
+using ValmeTix;
+
+namespace UpdateCommon.Interface
+{
+    public interface IUpdateCheckerInfo
+    {
+        VersionInfo CurrentVersion { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+using ValviTra.Event;
+using ValmeTix;
+
+namespace UpdateCommon.Interface
+{
+    public interface IUpdateDownloader
+    {
+        Task<AccessResult<byte[]>> Download(VersionInfo versionInfo);
+    }
+}
