@@ -43,15 +43,15 @@ namespace ValviTra.Control
             }
             catch (TaskCanceledException tcex)
             {
-                return new AccessResult(AccessStatus.Timeout, exception: tcex);
+                return new AccessResult(AccessStatus.Timeout, err: tcex);
             }
             catch (OperationCanceledException ocex)
             {
-                return new AccessResult(AccessStatus.Cancelled, exception: ocex);
+                return new AccessResult(AccessStatus.Cancelled, err: ocex);
             }
             catch (Exception ex)
             {
-                return new AccessResult(AccessStatus.Failure, exception: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
     }

@@ -55,7 +55,7 @@ namespace ValviTra.Control
             }
             catch (Exception ex)
             {
-                return new AccessResult(AccessStatus.Failure, exception: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
         public static async Task<AccessResult<T>> WithTimeout<T>(this Task<T> task, int milliseconds, CancellationToken cancellationToken)
@@ -82,7 +82,7 @@ namespace ValviTra.Control
             }
             catch (Exception ex)
             {
-                return new AccessResult<T>(default, AccessStatus.Failure, exception: ex);
+                return new AccessResult<T>(default, AccessStatus.Failure, err: ex);
             }
         }
 

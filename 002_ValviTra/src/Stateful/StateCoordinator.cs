@@ -52,7 +52,7 @@ namespace ValviTra.Stateful.Interface
         IEnumerable<IStateInfo> MonitoredStates { get; }
     }
 
-    public interface IStateContext : IStateTracker
+    public interface IStateContext : IStateTracker, IStateController
     {
         event EventHandler<Tuple<IStateInfo, IStatusChangeInfo>> OnStateChanged;
     }
@@ -96,8 +96,6 @@ namespace ValviTra.Stateful.Interface
 
         StateStatus Current { get; }
     }
-
-    public delegate void StatusChangeHandler(IStateInfo sender, EventArgsWrapper<IStatusChangeInfo> args);
 }
 
 namespace ValviTra.Stateful.Impl

@@ -33,7 +33,7 @@ namespace ValviTra.Utility
             }
             catch (Exception e)
             {
-                return AccessResult<IBuffer>.Failure(innerException: e);
+                return AccessResult<IBuffer>.Failure(err: e);
             }
         }
     }

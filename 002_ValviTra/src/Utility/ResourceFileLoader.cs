@@ -45,7 +45,7 @@ namespace ValviTra.Utility
             }
             catch (Exception e)
             {
-                return AccessResult<IBuffer>.Failure(innerException: e);
+                return AccessResult<IBuffer>.Failure(err: e);
             }
         }
     }

@@ -327,11 +327,11 @@ namespace SyveRio.ViewModel
 
                 var outputConnection = "";
                 foreach (var stat in dictConnection)
-                    if (stat.Value == StateStatus.Has)
+                    if (stat.Value == StateStatus.Entered)
                         outputConnection += $"{stat.Key.Name}, ";
                     
                 foreach (var stat in dictClient)
-                    if (stat.Value == StateStatus.Has)
+                    if (stat.Value == StateStatus.Entered)
                         outputConnection += $"{stat.Key.Name}, ";
                 log.Debug($"HandleConnectionStatusChanged -- {outputConnection}");
 
@@ -389,7 +389,7 @@ namespace SyveRio.ViewModel
         /// </summary>
         private static bool Entered(Dictionary<IStateInfo, StateStatus> dict, IStateInfo state)
         {
-            return dict[state].Equals(StateStatus.Has);
+            return dict[state].Equals(StateStatus.Entered);
         }
 
         public string WindowTitle

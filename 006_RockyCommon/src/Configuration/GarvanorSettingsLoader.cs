@@ -29,7 +29,7 @@ namespace RockyCommon.Configuration
             }
             catch (Exception ex)
             {
-                return AccessResult<T>.Failure(ex: ex);
+                return AccessResult<T>.Failure(err: ex);
             }
         }
     }

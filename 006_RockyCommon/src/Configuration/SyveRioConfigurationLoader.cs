@@ -50,7 +50,7 @@ namespace RockyCommon.Configuration
                 // Exceptions are logged and returned as Failure, so callers check Status instead
                 // of catching.
                 log.Error(ex);
-                return AccessResult<SyveRioContextConfiguration>.Failure(ex: ex);
+                return AccessResult<SyveRioContextConfiguration>.Failure(err: ex);
             }
         }
 

@@ -56,7 +56,7 @@ namespace RockyCommon.Control
             catch (Exception ex)
             {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.FAILED, ex: ex);
+                return new AccessResult(AccessStatus.FAILED, err: ex);
             }
         }
 
@@ -76,7 +76,7 @@ namespace RockyCommon.Control
             catch (Exception ex)
             {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.FAILED, ex: ex);
+                return new AccessResult(AccessStatus.FAILED, err: ex);
             }
         }
 

@@ -82,7 +82,7 @@ namespace UpdateCommon.Impl
             catch (Exception e)
             {
                 log.Error(e);
-                return AccessResult<object>.Failure(exception: e);
+                return AccessResult<object>.Failure(err: e);
             }
         }
 

@@ -52,7 +52,7 @@ namespace UpdateCommon.Impl
             catch (Exception e)
             {
                 log.Error(e);
-                return AccessResult<byte[]>.Failure(exception: e);
+                return AccessResult<byte[]>.Failure(err: e);
             }
         }
     }

@@ -13,7 +13,12 @@ namespace ValviTra.Stateful.Condition
 
         Task<bool> IsSatisfiedAsync();
 
+        /// <summary>
+        /// Attaches the tracker only when none is present, leaving an existing one in place.
+        /// </summary>
         ICondition WithStateTrackerIfNotSet(IStateTracker StateTracker);
+
+        bool AlreadyHasStateTracker { get; }
     }
 
     /// <summary>

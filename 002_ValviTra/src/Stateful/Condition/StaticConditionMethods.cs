@@ -62,7 +62,7 @@ namespace ValviTra.Stateful.Condition
 			}
 			else if (next is CompositeCondition)
 			{
-				Prepend(cur, next);
+				return Prepend(cur, next);
 			}
 			return new OrCondition(cur, next);
 		}

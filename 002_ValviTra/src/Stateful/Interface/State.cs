@@ -11,15 +11,3 @@ namespace ValviTra.Stateful.Interface
     /// </summary>
     public delegate void StatusChangeHandler(State sender, EventArgsWrapper<IStatusChangeInfo> args);
 }
-
-namespace ValviTra.Stateful
-{
-    /// <summary>
-    /// A state is either entered or not; there is no intermediate value.
-    /// </summary>
-    public enum StateStatus
-    {
-        NotEntered,
-        Entered,
-    }
-}

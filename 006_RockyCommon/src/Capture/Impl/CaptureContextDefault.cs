@@ -252,11 +252,11 @@ namespace RockyCommon.Capture.Impl
             catch (TaskCanceledException ex)
             {
                 // Cancellation is reported as TIMEOUT rather than FAILED.
-                return new AccessResult(AccessStatus.TIMEOUT, ex: ex);
+                return new AccessResult(AccessStatus.TIMEOUT, err: ex);
             }
             catch (Exception ex)
             {
-                return new AccessResult(AccessStatus.FAILED, ex: ex);
+                return new AccessResult(AccessStatus.FAILED, err: ex);
             }
         }
 

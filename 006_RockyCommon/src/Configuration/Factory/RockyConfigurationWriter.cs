@@ -68,7 +68,7 @@ namespace RockyCommon.Configuration.Factory
             catch (Exception ex)
             {
                 log.Error(ex);
-                return AccessResult<SyveRioUserSettings>.Failure(ex: ex);
+                return AccessResult<SyveRioUserSettings>.Failure(err: ex);
             }
         }
 
@@ -100,7 +100,7 @@ namespace RockyCommon.Configuration.Factory
             catch (Exception ex)
             {
                 log.Error(ex);
-                return AccessResult<SyveRioUserSettings>.Failure(ex: ex);
+                return AccessResult<SyveRioUserSettings>.Failure(err: ex);
             }
         }
     }

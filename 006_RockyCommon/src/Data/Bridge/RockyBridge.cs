@@ -196,7 +196,7 @@ namespace RockyCommon.Data.Bridge
             }
             catch (Exception e)
             {
-                return new AccessResult(AccessStatus.FAILED, exception: e);
+                return new AccessResult(AccessStatus.FAILED, err: e);
             }
         }
 

@@ -141,7 +141,7 @@ namespace RockyCommon.Data.Publish
             catch (Exception e)
             {
                 log.Error(e);
-                return new AccessResult(AccessStatus.FAILED, exception: e);
+                return new AccessResult(AccessStatus.FAILED, err: e);
             }
         }
 
@@ -168,7 +168,7 @@ namespace RockyCommon.Data.Publish
             catch (Exception e)
             {
                 log.Error(e);
-                return new AccessResult(AccessStatus.FAILED, exception: e);
+                return new AccessResult(AccessStatus.FAILED, err: e);
             }
         }
 
