@@ -236,7 +236,7 @@ namespace RockyCommon {
                 return new AccessResult(AccessStatus.Success);
             }
             catch (Exception ex) {
-                return new AccessResult(AccessStatus.Error, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -250,7 +250,7 @@ namespace RockyCommon {
                 return new AccessResult(AccessStatus.Success);
             }
             catch (Exception ex) {
-                return new AccessResult(AccessStatus.Error, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -277,7 +277,7 @@ namespace RockyCommon {
                 // Refuses once the context has been cleaned up. The check runs under the lock, so
                 // it cannot race with CleanupAsync.
                 if (await _stateContext.HasAsync(CleanedUp)) {
-                    return new AccessResult(AccessStatus.Error, "Rocky Context is has already been cleaned up.");
+                    return new AccessResult(AccessStatus.Failure, "Rocky Context is has already been cleaned up.");
                 }
                 return await _controlContext.SetClientReadinessAsync(readiness).ConfigureAwait(false);
             }
@@ -362,7 +362,7 @@ namespace RockyCommon {
                 return new AccessResult(AccessStatus.Cancelled, err: ex);
             }
             catch (Exception ex) {
-                return new AccessResult(AccessStatus.Error, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
             finally {
                 await bleDeviceDetector.CleanupAsync().ConfigureAwait(false);
@@ -384,7 +384,7 @@ namespace RockyCommon {
                 return new AccessResult(AccessStatus.Success);
             }
             catch (Exception ex) {
-                return new AccessResult(AccessStatus.Error, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -605,7 +605,7 @@ namespace RockyCommon {
         /// result instead of propagating.
         /// </summary>
         private async Task<AccessResult> SetupInternalAsync(BLEDeviceInfo deviceInfo, int requestTimeout, CancellationToken cancellationToken) {
-            AccessResult retVal = new AccessResult(AccessStatus.Error);
+            AccessResult retVal = new AccessResult(AccessStatus.Failure);
             try {
                 // Holds _setupLocker for the whole chain, so Reset, Cleanup or another setup
                 // cannot interleave with a half-finished setup. The lock is taken inside
@@ -646,7 +646,7 @@ namespace RockyCommon {
                 }
             }
             catch (Exception ex) {
-                retVal = new AccessResult(AccessStatus.Error, err: ex);
+                retVal = new AccessResult(AccessStatus.Failure, err: ex);
                 log.Error(ex);
             }
 
@@ -706,7 +706,7 @@ namespace RockyCommon {
             }
             catch (Exception ex) {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.Error, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -751,7 +751,7 @@ namespace RockyCommon {
                 return accessResult;
             }
             LogUtility.LogDebug(log, "Setup not successful.  Trying again...", "Validate");
-            if (accessResult.Status == AccessStatus.Error) {
+            if (accessResult.Status == AccessStatus.Failure) {
                 await _stateContext.EnterAsync(_setupIsFaulted).ConfigureAwait(false);
                 SetError(accessResult);
             }
@@ -774,7 +774,7 @@ namespace RockyCommon {
             }
             catch (Exception ex) {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.Error, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 

@@ -35,3 +35,15 @@ namespace System
         public static Task<TResult> AsTask<TResult>(this IAsyncOperation<TResult> source) => source.Task;
     }
 }
+
+namespace Windows.Foundation
+{
+    public class Deferral
+    {
+        private readonly Action _completed;
+
+        internal Deferral(Action completed) { _completed = completed; }
+
+        public void Complete() => _completed();
+    }
+}

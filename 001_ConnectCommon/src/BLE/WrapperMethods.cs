@@ -12,7 +12,7 @@ namespace ConnectCommon.BLE
         /// Copies each result into a new CharacteristicData so that subscribers do not hold the
         /// watcher's own objects.
         /// </summary>
-        public static EventArgsWrapper<IEnumerable<ICharacteristicData>> WrapReadResults(IEnumerable<ICharacteristicData> characteristics)
+        public static EventArgsWrapper<IEnumerable<ICharacteristicData>> WrapReadResults(this IEnumerable<ICharacteristicData> characteristics)
         {
 
             // Select is lazy: the copies are made each time the wrapped sequence is enumerated,

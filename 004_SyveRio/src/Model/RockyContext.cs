@@ -191,7 +191,7 @@ namespace SyveRio.Model
             }
             catch (Exception ex)
             {
-                return new AccessResult(AccessStatus.Problem, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -209,7 +209,7 @@ namespace SyveRio.Model
             }
             catch (Exception ex)
             {
-                return new AccessResult(AccessStatus.Problem, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -246,7 +246,7 @@ namespace SyveRio.Model
                 // passed to the control context.
                 if (await _stateContext
                     .HasAsync(CleanedUp))
-                    return new AccessResult(AccessStatus.Problem, "Rocky Context is has already been cleaned up.");
+                    return new AccessResult(AccessStatus.Failure, "Rocky Context is has already been cleaned up.");
                 return await _controlContext
                     .SetClientReadinessAsync(readiness)
                     .ConfigureAwait(false);
@@ -346,15 +346,15 @@ namespace SyveRio.Model
             }
             catch (TaskCanceledException e)
             {
-                return new AccessResult(AccessStatus.Canceled, err: e);
+                return new AccessResult(AccessStatus.Cancelled, err: e);
             }
             catch (OperationCanceledException e)
             {
-                return new AccessResult(AccessStatus.Canceled, err: e);
+                return new AccessResult(AccessStatus.Cancelled, err: e);
             }
             catch (Exception e)
             {
-                return new AccessResult(AccessStatus.Problem, err: e);
+                return new AccessResult(AccessStatus.Failure, err: e);
             }
             finally
             {
@@ -380,7 +380,7 @@ namespace SyveRio.Model
             }
             catch (Exception e)
             {
-                return new AccessResult(AccessStatus.Problem, err: e);
+                return new AccessResult(AccessStatus.Failure, err: e);
             }
         }
 
@@ -585,7 +585,7 @@ namespace SyveRio.Model
             int requestTimeout,
             CancellationToken cancellationToken)
         {
-            var overallResult = new AccessResult(AccessStatus.Problem);
+            var overallResult = new AccessResult(AccessStatus.Failure);
             try
             {
                 // Every setup stage runs under _setupLocker, so it cannot interleave with
@@ -622,7 +622,7 @@ namespace SyveRio.Model
             }
             catch (Exception e)
             {
-                overallResult = new AccessResult(AccessStatus.Problem, err: e);
+                overallResult = new AccessResult(AccessStatus.Failure, err: e);
                 log.Error(e);
             }
             // An exception anywhere in the chain, including one from taking the lock, is turned
@@ -650,7 +650,7 @@ namespace SyveRio.Model
             }
             else
             {
-                return new AccessResult(status:AccessStatus.Problem, reason:$"There is no {RockyHandleType.BatteryInformation.GetName()} found in device characteristics");
+                return new AccessResult(status:AccessStatus.Failure, reason:$"There is no {RockyHandleType.BatteryInformation.GetName()} found in device characteristics");
             }
         }
 
@@ -700,7 +700,7 @@ namespace SyveRio.Model
             catch (Exception e)
             {
                 log.Error(e);
-                return new AccessResult(AccessStatus.Problem, err: e);
+                return new AccessResult(AccessStatus.Failure, err: e);
             }
         }
 
@@ -734,7 +734,7 @@ namespace SyveRio.Model
             // Cancellation is not treated as a failure. It clears the faulted and timed-out flags
             // and records _setupCancelled rather than retrying, so a canceled token is the way out
             // of the retry loop.
-            if (accessResult.Status == AccessStatus.Success || accessResult.Status == AccessStatus.Canceled)
+            if (accessResult.Status == AccessStatus.Success || accessResult.Status == AccessStatus.Cancelled)
             {
                 await _stateContext.LeaveAsync(_setupIsFaulted).ConfigureAwait(false);
                 await _stateContext.LeaveAsync(_setupTimedOut).ConfigureAwait(false);
@@ -751,7 +751,7 @@ namespace SyveRio.Model
             // Only a Problem result records FailureMessage and LastError. Any other non-success,
             // non-canceled status is taken as a timeout, which sets _setupTimedOut and keeps the
             // previous error values.
-            if (accessResult.Status == AccessStatus.Problem)
+            if (accessResult.Status == AccessStatus.Failure)
             {
                 await _stateContext.EnterAsync(_setupIsFaulted).ConfigureAwait(false);
                 SetError(accessResult);
@@ -780,7 +780,7 @@ namespace SyveRio.Model
             catch (Exception ex)
             {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.Problem, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 

@@ -18,7 +18,7 @@ namespace RockyCommon.Configuration
             try
             {
                 var accessResult = fileLoader.Load();
-                if (accessResult.Status != AccessStatus.SUCCESS)
+                if (accessResult.Status != AccessStatus.Success)
                 {
                     return AccessResult<T>.Failure(accessResult);
                 }

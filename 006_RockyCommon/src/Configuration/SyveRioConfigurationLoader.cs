@@ -23,14 +23,14 @@ namespace RockyCommon.Configuration
             try
             {
                 var deviceSettings = GarvanorSettingsLoader<SyveRioDeviceSettings>.Load(deviceSettingsFileLoader);
-                if (deviceSettings.Status != AccessStatus.SUCCESS)
+                if (deviceSettings.Status != AccessStatus.Success)
                 {
                     return AccessResult<SyveRioContextConfiguration>.Failure(deviceSettings);
                 }
                 var devSettings = deviceSettings.Result;
 
                 var userSettings = GarvanorSettingsLoader<SyveRioUserSettings>.Load(userSettingsFileLoader);
-                if (userSettings.Status != AccessStatus.SUCCESS)
+                if (userSettings.Status != AccessStatus.Success)
                 {
                     return AccessResult<SyveRioContextConfiguration>.Failure(userSettings);
                 }

@@ -43,7 +43,7 @@ namespace RockyCommon.Control
             // FAILED instead of throwing.
             if (_measurementControlPointCharacteristic == null)
             {
-                return new AccessResult(AccessStatus.FAILED);
+                return new AccessResult(AccessStatus.Failure);
             }
 
             try
@@ -56,7 +56,7 @@ namespace RockyCommon.Control
             catch (Exception ex)
             {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.FAILED, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -76,7 +76,7 @@ namespace RockyCommon.Control
             catch (Exception ex)
             {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.FAILED, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 
@@ -88,7 +88,7 @@ namespace RockyCommon.Control
                 _measurementControlPointHandleContext.Handle];
             
 
-            return await Task.FromResult(new AccessResult(AccessStatus.SUCCESS)).ConfigureAwait(false);
+            return await Task.FromResult(new AccessResult(AccessStatus.Success)).ConfigureAwait(false);
         }
     }
 }

@@ -68,7 +68,7 @@ namespace RockyCommon.Service
             }
             catch (Exception err)
             {
-                return new AccessResult(AccessStatus.Fail, null, err);
+                return new AccessResult(AccessStatus.Failure, null, err);
             }
         }
 

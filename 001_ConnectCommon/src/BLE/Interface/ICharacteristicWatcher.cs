@@ -2,10 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ConnectCommon.BLE.Interface.Characteristic;
+using ValviTra.Class;
 using ValviTra.Event;
 
 namespace ConnectCommon.BLE.Interface
 {
+    public interface ICharacteristicWatcher : ICharacteristicWatcherController, ICharacteristicWatcherInfo, ICleanupAsync
+    {
+        new string Name { get; set; }
+    }
+
     /// <summary>
     /// Starts and stops watching a set of characteristics.
     /// </summary>

@@ -80,7 +80,7 @@ namespace RockyCommon.Capture.Impl
             if (!_characteristicRepo.Characteristics.ContainsKey(notifyHandle.Handle))
             {
                 return new AccessResult<IUnsubscribableAsync>(null,
-                    AccessStatus.FAILED,
+                    AccessStatus.Failure,
                     $"Handle {notifyHandle.Handle} not found.",
                     null);
             }
@@ -124,7 +124,7 @@ namespace RockyCommon.Capture.Impl
             {
                 var addResult = await watcher.Watch(charsToWatch);
 
-                if (addResult.Status != AccessStatus.SUCCESS)
+                if (addResult.Status != AccessStatus.Success)
                 {
                     return new AccessResult<IUnsubscribableAsync>(null, addResult.Status, addResult.Reason, addResult.Err);
                 }
@@ -244,7 +244,7 @@ namespace RockyCommon.Capture.Impl
                             c.OnCharacteristicRead += C_OnCharacteristicRead;
                         }
 
-                        return new AccessResult(AccessStatus.SUCCESS);
+                        return new AccessResult(AccessStatus.Success);
                     }).ConfigureAwait(false));
 
                 return await chain.ExecuteAsync().ConfigureAwait(false);
@@ -252,11 +252,11 @@ namespace RockyCommon.Capture.Impl
             catch (TaskCanceledException ex)
             {
                 // Cancellation is reported as TIMEOUT rather than FAILED.
-                return new AccessResult(AccessStatus.TIMEOUT, err: ex);
+                return new AccessResult(AccessStatus.Timeout, err: ex);
             }
             catch (Exception ex)
             {
-                return new AccessResult(AccessStatus.FAILED, err: ex);
+                return new AccessResult(AccessStatus.Failure, err: ex);
             }
         }
 

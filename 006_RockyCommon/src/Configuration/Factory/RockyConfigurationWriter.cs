@@ -42,7 +42,7 @@ namespace RockyCommon.Configuration.Factory
                 }
 
                 var loadResult = GarvanorSettingsLoader<SyveRioUserSettings>.Load(_userSettingsLoader);
-                if (loadResult.Status != AccessStatus.SUCCESS)
+                if (loadResult.Status != AccessStatus.Success)
                 {
                     return loadResult;
                 }
@@ -88,7 +88,7 @@ namespace RockyCommon.Configuration.Factory
                 }
 
                 var refreshResult = GarvanorSettingsLoader<SyveRioUserSettings>.Load(_userSettingsLoader);
-                if (refreshResult.Status != AccessStatus.SUCCESS)
+                if (refreshResult.Status != AccessStatus.Success)
                 {
                     return refreshResult;
                 }

@@ -174,7 +174,7 @@ namespace RockyCommon.Data.Bridge
                     .Chain(async () =>
                     {
                         var result = await SetupFinalMeasurementCapture().ConfigureAwait(false);
-                        if (result.Status == AccessStatus.SUCCEEDED)
+                        if (result.Status == AccessStatus.Success)
                         {
                             _stopWatchingFinal = result.Result;
                         }
@@ -184,7 +184,7 @@ namespace RockyCommon.Data.Bridge
                     .Chain(async () =>
                     {
                         var result = await SetupMeasurementCapture().ConfigureAwait(false);
-                        if (result.Status == AccessStatus.SUCCEEDED)
+                        if (result.Status == AccessStatus.Success)
                         {
                             _stopWatchingIndividual = result.Result;
                         }
@@ -196,7 +196,7 @@ namespace RockyCommon.Data.Bridge
             }
             catch (Exception e)
             {
-                return new AccessResult(AccessStatus.FAILED, err: e);
+                return new AccessResult(AccessStatus.Failure, err: e);
             }
         }
 
@@ -232,7 +232,7 @@ namespace RockyCommon.Data.Bridge
                     ).ConfigureAwait(false);
             }
 
-            if (result.Status == AccessStatus.SUCCEEDED)
+            if (result.Status == AccessStatus.Success)
             {
                 _stopWatchingIndividual = result.Result;
             }
@@ -337,7 +337,7 @@ namespace RockyCommon.Data.Bridge
                 , _outputTypeToHandleContexts[RockyHandleType.FinalResult.GetName()]
                 ).ConfigureAwait(false);
 
-            if (result.Status == AccessStatus.SUCCEEDED)
+            if (result.Status == AccessStatus.Success)
             {
                 _stopWatchingFinal = result.Result;
             }

@@ -109,7 +109,7 @@ namespace RockyCommon.Data.Publish
                     }
 
                     log.Error(err);
-                    return new AccessResult(AccessStatus.Fail, null, err);
+                    return new AccessResult(AccessStatus.Failure, null, err);
                 }
             }).ConfigureAwait(false);
         }

@@ -50,12 +50,12 @@ namespace RockyCommon.Data.Publish
                     }
 
                     // Any object other than a Sequence is refused without throwing.
-                    return new AccessResult(AccessStatus.Fail, "Invalid data type", null);
+                    return new AccessResult(AccessStatus.Failure, "Invalid data type", null);
                 }
                 catch (Exception err)
                 {
                     log.Error(err);
-                    return new AccessResult(AccessStatus.Fail, null, err);
+                    return new AccessResult(AccessStatus.Failure, null, err);
                 }
             }).ConfigureAwait(false);
         }

@@ -112,12 +112,12 @@ namespace RockyCommon.Data.Publish
                     _finalMeasurementResults.Clear();
                 }
 
-                return new AccessResult(AccessStatus.SUCCEEDED);
+                return new AccessResult(AccessStatus.Success);
             }
             catch (Exception e)
             {
                 log.Error(e);
-                return new AccessResult(AccessStatus.FAILED);
+                return new AccessResult(AccessStatus.Failure);
             }
         }
 
@@ -135,13 +135,13 @@ namespace RockyCommon.Data.Publish
                         // back into this context will wait on the lock until this call returns.
                         await OnFinalMeasurementResultsRecorded(CopyFinalMeasurementResults()).ConfigureAwait(false);
                     }
-                    return new AccessResult(AccessStatus.SUCCEEDED);
+                    return new AccessResult(AccessStatus.Success);
                 }
             }
             catch (Exception e)
             {
                 log.Error(e);
-                return new AccessResult(AccessStatus.FAILED, err: e);
+                return new AccessResult(AccessStatus.Failure, err: e);
             }
         }
 
@@ -162,13 +162,13 @@ namespace RockyCommon.Data.Publish
                         await OnMeasurementResultsRecorded(CopyMeasurementResults()).ConfigureAwait(false);
                     }
 
-                    return new AccessResult(AccessStatus.SUCCEEDED);
+                    return new AccessResult(AccessStatus.Success);
                 }
             }
             catch (Exception e)
             {
                 log.Error(e);
-                return new AccessResult(AccessStatus.FAILED, err: e);
+                return new AccessResult(AccessStatus.Failure, err: e);
             }
         }
 
@@ -180,7 +180,7 @@ namespace RockyCommon.Data.Publish
         public async Task<AccessResult> SetupAsync(System.Threading.CancellationToken cancellationToken)
         {
             // Nothing to prepare; it always succeeds.
-            return await Task.FromResult(new AccessResult(AccessStatus.SUCCEEDED));
+            return await Task.FromResult(new AccessResult(AccessStatus.Success));
         }
     }
 }

@@ -483,7 +483,7 @@ namespace ConnectCommon.BLE.Impl.Windows
                 }
                 else if (token.IsCancellationRequested)
                 {
-                    return new AccessResult(AccessStatus.UserCancel);
+                    return new AccessResult(AccessStatus.Cancelled);
                 }
 
                 var response = Encoding.UTF8.GetBytes(wait.Result);
@@ -505,7 +505,7 @@ namespace ConnectCommon.BLE.Impl.Windows
             {
                 log.Error(e);
 
-                return new AccessResult(AccessStatus.Error, null, e);
+                return new AccessResult(AccessStatus.Failure, null, e);
             }
         }
     }

@@ -98,7 +98,7 @@ namespace SyveRio.Model.Data.Publish
             catch (Exception ex)
             {
                 log.Error(ex);
-                return new AccessResult(AccessStatus.Exception, null, ex);
+                return new AccessResult(AccessStatus.Failure, null, ex);
             }
         }
         

@@ -79,7 +79,7 @@ namespace SyveRio.Model.Data.Publish
                     }
                     else
                     {
-                        return new AccessResult(AccessStatus.Exception, "Invalid data type");
+                        return new AccessResult(AccessStatus.Failure, "Invalid data type");
                     }
                 }
                 catch (Exception ex)
@@ -91,7 +91,7 @@ namespace SyveRio.Model.Data.Publish
                         OnError?.Invoke(this, new EventArgsWrapper<string>("File write error"));
                     }
                     log.Error(ex);
-                    return new AccessResult(AccessStatus.Exception, null, ex);
+                    return new AccessResult(AccessStatus.Failure, null, ex);
                 }
             }).ConfigureAwait(false);
         }

@@ -113,7 +113,7 @@ namespace SyveRio.Model.Data.Publish
                         OnError?.Invoke(this, new EventArgsWrapper<string>("File write error"));
                     }
                     log.Error(ex);
-                    return new AccessResult(AccessStatus.Exception, null, ex);
+                    return new AccessResult(AccessStatus.Failure, null, ex);
                 }
             }).ConfigureAwait(false);
         }

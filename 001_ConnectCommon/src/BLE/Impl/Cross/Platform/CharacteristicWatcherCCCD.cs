@@ -2,18 +2,14 @@ using System;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.Linq;
-using ConnectCommon.BLE.Impl.UWP.Characteristic;
 using ConnectCommon.BLE.Interface;
 using ValviTra.Event;
-using ConnectCommon.BLE.Impl.UWP.Exceptions;
 using ConnectCommon.BLE.Interface.Device;
 using ConnectCommon.BLE.Interface.Service;
-using ConnectCommon.BLE.Impl.UWP.Adapter;
 using Windows.Storage.Streams;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using ValviTra.Debug;
 using ValviTra.Control;
-using static ValviTra.Directive.DirectiveMethods;
 using ValviTra.Class;
 using ConnectCommon.BLE.Interface.Characteristic;
 
@@ -53,7 +49,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
             this.badReadMsg = badReadMsg;
             return Task.FromResult<AccessResult>(
                 new AccessResult(
-                    AccessStatus.SUCCESS,
+                    AccessStatus.Success,
                     null,
                     null)
                 );
@@ -266,7 +262,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
             }
             catch (Exception ex)
             {
-                return new AccessResult(AccessStatus.UNKNOWN_ERROR,
+                return new AccessResult(AccessStatus.Failure,
                     $"Error occurred while watching sessionChar {NotificationChar.Handle}", ex);
             }
         }

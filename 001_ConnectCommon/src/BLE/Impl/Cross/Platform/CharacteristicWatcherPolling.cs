@@ -2,18 +2,14 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Collections.Generic;
-using ConnectCommon.BLE.Impl.UWP.Characteristic;
 using ConnectCommon.BLE.Interface;
 using ValviTra.Event;
-using ConnectCommon.BLE.Impl.UWP.Exceptions;
 using ConnectCommon.BLE.Interface.Device;
 using ConnectCommon.BLE.Interface.Service;
-using ConnectCommon.BLE.Impl.UWP.Adapter;
 using Windows.Storage.Streams;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using ValviTra.Debug;
 using ValviTra.Control;
-using static ValviTra.Directive.DirectiveMethods;
 using ValviTra.Class;
 using ConnectCommon.BLE.Interface.Characteristic;
 
@@ -72,7 +68,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
                 cts = new CancellationTokenSource();
                 ct = cts.Token;
                 watchTask = WatchCharsAsync(Period);
-                return new AccessResult(AccessStatus.SUCCESS, null, null);
+                return new AccessResult(AccessStatus.Success, null, null);
             });
         }
         /// <summary>
@@ -96,7 +92,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
                             break;
                         }
                         var result = await c.Characteristic.ReadAsync();
-                        if (result.Status == AccessStatus.SUCCESS)
+                        if (result.Status == AccessStatus.Success)
                         {
                             c.BufferVal = result.Result;
                         }

@@ -1,10 +1,6 @@
-using ConnectCommon.BLE.Impl.UWP.Exceptions;
-using ConnectCommon.BLE.Impl.UWP.Service;
 using ConnectCommon.BLE.Interface;
-using ValviTra.Comparator;
 using ValviTra.Control;
 using ValviTra.Event;
-using ValviTra.Native;
 using System;
 using Windows.Foundation;
 

@@ -1,7 +1,6 @@
 using ConnectCommon.BLE.Impl.Cross.Platform;
 using ConnectCommon.BLE.Interface;
 using ConnectCommon.BLE.Interface.Characteristic;
-using ConnectCommon.Mgr;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -139,7 +138,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
             GattDescriptorsResult descriptorResult = await GattChar.GetDescriptorsAsync();
             if(descriptorResult.Status != GattCommunicationStatus.Success)
             {
-                return new AccessResult<ICollection<IBLEDescriptor>>(null, AccessStatus.Error, $"There was an error discovering descriptors for {GattChar.AttributeHandle}" +
+                return new AccessResult<ICollection<IBLEDescriptor>>(null, AccessStatus.Failure, $"There was an error discovering descriptors for {GattChar.AttributeHandle}" +
                     $" - status: {descriptorResult.Status} protocol error: {descriptorResult.ProtocolError}");
             }
 
@@ -219,7 +218,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
             }
             catch(Exception e)
             {
-                return new AccessResult(AccessStatus.Error, $"Could not write Client Characteristic Configuration {ccc} to characteristic {GattChar.AttributeHandle}: Error: {e.Message}", e);
+                return new AccessResult(AccessStatus.Failure, $"Could not write Client Characteristic Configuration {ccc} to characteristic {GattChar.AttributeHandle}: Error: {e.Message}", e);
             }
         }
 
@@ -316,7 +315,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
             }
             else
             {
-                return new AccessResult(AccessStatus.Error, $"Protocol error: {writeResult.ProtocolError}");
+                return new AccessResult(AccessStatus.Failure, $"Protocol error: {writeResult.ProtocolError}");
             }
         }
     }

@@ -48,16 +48,16 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
                     var characteristics = charsResult.Characteristics;
                     refreshGattChars(characteristics);
 
-                    return new AccessResult(AccessStatus.SUCCESS);
+                    return new AccessResult(AccessStatus.Success);
                 }
                 else
                 {
-                    return new AccessResult(AccessStatus.FAILURE, $"An error occurred while attempting to enumerate characteristics.  Protocol error: {charsResult.ProtocolError}");
+                    return new AccessResult(AccessStatus.Failure, $"An error occurred while attempting to enumerate characteristics.  Protocol error: {charsResult.ProtocolError}");
                 }
             }
             catch(Exception e)
             {
-                return new AccessResult(AccessStatus.FAILURE, $"An error occurred: {e.Message}", e);
+                return new AccessResult(AccessStatus.Failure, $"An error occurred: {e.Message}", e);
             }
         }
 
@@ -105,7 +105,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
             if (!useCached)
             {
                 var result = await RefreshCharacteristicsAsync();
-                if (result.Status == AccessStatus.FAILURE)
+                if (result.Status == AccessStatus.Failure)
                 {
                     return new AccessResult<ICollection<IBLECharacteristic>>(null, result.Status, result.Reason, result.Err);
                 }
@@ -187,7 +187,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
             if (!useCached)
             {
                 AccessResult result = await RefreshCharacteristicsAsync();
-                if (result.Status == AccessStatus.FAILURE)
+                if (result.Status == AccessStatus.Failure)
                 {
                     return new AccessResult<IBLECharacteristic>(null, result.Status, result.Reason, result.Err);
                 }

@@ -69,7 +69,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
                 // A timeout is attributed to whichever stage never completed: still never
                 // connected means connecting timed out, otherwise still never paired means pairing
                 // timed out.
-                if (chainResult.Status == AccessStatus.TIMED_OUT)
+                if (chainResult.Status == AccessStatus.Timeout)
                 {
                     if (await _stateContext.HasAsync(NeverConnected))
                         await _stateContext.EnterAsync(_connectingTimedOut).ConfigureAwait(false);
@@ -77,22 +77,21 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
                         await _stateContext.EnterAsync(_pairedTimedOut).ConfigureAwait(false);
                     return chainResult;
                 }
-                else if (chainResult.Status == AccessStatus.CANCELLED)
+                else if (chainResult.Status == AccessStatus.Cancelled)
                 {
                     await _stateContext.EnterAsync(_cancelled).ConfigureAwait(false);
                     return chainResult;
                 }
-                // Any status other than timed out or cancelled, including a failure from the
-                // chain, is reported here as success.
-                return new AccessResult(AccessStatus.SUCCESS, null, null);
+                // Any other status, success or a failure from the chain, is passed on as it is.
+                return chainResult;
             }
             catch (TaskCanceledException e)
             {
-                return new AccessResult(AccessStatus.CANCELLED, null, e);
+                return new AccessResult(AccessStatus.Cancelled, null, e);
             }
             catch (Exception e)
             {
-                return new AccessResult(AccessStatus.FAILURE, null, e);
+                return new AccessResult(AccessStatus.Failure, null, e);
             }
         }
 
@@ -109,14 +108,14 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
             using (await _connectLock.LockAsync().ConfigureAwait(false))
             {
                 await _stateContext.LeaveAsync(_connecting);
-                // On timeout the result was never set, so its reason and error are passed on from
-                // whatever Result holds.
+                // On timeout the result was never set, so Result is null and there is no reason
+                // or error to pass on.
                 if (connectResult.TimedOut)
-                    return new AccessResult(AccessStatus.TIMED_OUT, connectResult.Result.Reason, connectResult.Result.Err);
-                else if (connectResult.Result.Status != AccessStatus.SUCCESS)
+                    return new AccessResult(AccessStatus.Timeout, connectResult.Result?.Reason, connectResult.Result?.Err);
+                else if (connectResult.Result.Status != AccessStatus.Success)
                     return connectResult.Result;
             }
-            return new AccessResult(AccessStatus.SUCCESS, null, null);
+            return new AccessResult(AccessStatus.Success, null, null);
         }
 
         private async Task<AccessResult> pairWithDevice(int timeout, CancellationToken cancellationToken, SetupContext setupContext, int? pinResponseTimeout = null)
@@ -130,7 +129,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
                 await _stateContext.EnterAsync(_pairing).ConfigureAwait(false);
                 var pairResult = await _pairingManager.PairAsync(_handlePairingRequest, BLEPairingType.AUTHENTICATE, cancellationToken, timeout, pinResponseTimeout).ConfigureAwait(false);
                 await _stateContext.LeaveAsync(_pairing).ConfigureAwait(false);
-                if(pairResult.Status == AccessStatus.SUCCESS)
+                if(pairResult.Status == AccessStatus.Success)
                 {
                     // Paired is entered before never paired is left, so there is never a moment
                     // with neither pairing state.
@@ -143,7 +142,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
             }
             catch (Exception e)
             {
-                return new AccessResult(AccessStatus.FAILURE, null, e);
+                return new AccessResult(AccessStatus.Failure, null, e);
             }
             finally
             {
@@ -175,9 +174,9 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
         {
             using (await _connectLock.LockAsync().ConfigureAwait(false))
             {
-                if (e.Args.Status == AccessStatus.SUCCESS)
+                if (e.Args.Status == AccessStatus.Success)
                 {
-                    if (e.Args.Result.Status == DeviceConnectionStatus.CONNECTED) 
+                    if (e.Args.Result.Status == ConnectionStatus.Connected) 
                     {
                         // Connected is entered before never connected is left, so one connection
                         // state is always present.

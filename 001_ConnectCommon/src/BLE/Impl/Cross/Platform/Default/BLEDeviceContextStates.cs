@@ -1,9 +1,6 @@
 using ConnectCommon.BLE.Interface.Device.Context;
 using ValviTra.Stateful.Impl;
-using ValviTra.Stateful.ExceptionUtilities;
 using ValviTra.Stateful.Interface;
-using ValviTra.Comparator;
-using ValviTra.Stateful.Context.Interface;
 using ValviTra.Utility;
 
 namespace ConnectCommon.BLE.Impl.Cross.Platform.Default {

@@ -1,6 +1,5 @@
 using ConnectCommon.BLE.Interface;
 using ConnectCommon.BLE.Interface.Device.Context;
-using ConnectCommon.BLE.Util;
 using log4net;
 using ValviTra.Control;
 using ValviTra.Debug;
@@ -84,7 +83,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
                          var detectResult = await _deviceFoundCompletion.Task.ConfigureAwait(false) ;
                          await detect.UnsubscribeAsync().ConfigureAwait(false);
                          _deviceFoundCompletion = null;
-                         if (detectResult.Status == AccessStatus.SUCCESS)
+                         if (detectResult.Status == AccessStatus.Success)
                              foundDevice = detectResult.Result;
                          return detectResult;
                      });
@@ -94,7 +93,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
             }
             catch (TaskCanceledException e)
             {
-                return new AccessResult<BLEDeviceInfo>(null, AccessStatus.CANCELLED, null, e);
+                return new AccessResult<BLEDeviceInfo>(null, AccessStatus.Cancelled, null, e);
             }
             catch (Exception e)
             {

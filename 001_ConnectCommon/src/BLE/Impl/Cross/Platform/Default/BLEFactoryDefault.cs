@@ -1,6 +1,5 @@
 using ConnectCommon.BLE.Interface;
 using ConnectCommon.BLE.Interface.Device.Context;
-using ConnectCommon.BLE.Util;
 using System;
 using System.Threading.Tasks;
 

@@ -97,7 +97,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
 
 
             // Reached only after cancellation; the failure carries no pair result.
-            return new AccessResult<IDevicePairResult>(null, AccessStatus.FAILURE, null, null);
+            return new AccessResult<IDevicePairResult>(null, AccessStatus.Failure, null, null);
         }
 
         /// <summary>

@@ -27,8 +27,8 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
 
         public void Accept()
         {
-            // A null result means the pairing was confirmed without a passkey.
-            _responseRequestCompletion.TrySetResult(null);
+            // An empty result means the pairing was confirmed without a passkey.
+            _responseRequestCompletion.TrySetResult("");
         }
     }
 }

@@ -56,7 +56,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default.Characteristic
                     // False bypasses any cached characteristics.
                     var charDetectedResult = await svc.GetCharacteristicsAsync(false).ConfigureAwait(false);
 
-                    if (charDetectedResult.Status == AccessStatus.SUCCESS)
+                    if (charDetectedResult.Status == AccessStatus.Success)
                     {
                         foreach (var chr in charDetectedResult.Result)
                         {

@@ -38,7 +38,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default.Service
             _services.Clear();
             var serviceDectionResult = await device.DetectServicesAsync().ConfigureAwait(false);
 
-            if (serviceDectionResult.Status == AccessStatus.SUCCESS)
+            if (serviceDectionResult.Status == AccessStatus.Success)
             {
                 foreach (var svc in serviceDectionResult.Result)
                     _services.Add(svc);

@@ -1,0 +1,6 @@
+namespace ConnectCommon.BLE.Interface
+{
+    public interface IBLEDescriptor : IBLEInfo
+    {
+    }
+}
