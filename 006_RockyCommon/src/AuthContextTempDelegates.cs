@@ -1,7 +1,5 @@
 using ConnectCommon.BLE.Interface.Characteristic;
 using ValviTra.Event;
-using ValviTra.HelperMethods;
-using ValviTra.Threading;
 using System.Threading.Tasks;
 using Windows.Storage.Streams;
 

@@ -1,7 +1,6 @@
 using ConnectCommon.BLE;
 using ConnectCommon.BLE.Interface.Characteristic;
 using ValviTra.Event;
-using ValviTra.Threading;
 using System.Threading.Tasks;
 using Windows.Storage.Streams;
 

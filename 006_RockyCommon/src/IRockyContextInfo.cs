@@ -2,7 +2,6 @@ using ConnectCommon.BLE.Interface;
 using ConnectCommon.BLE.Interface.Device.Context;
 using ConnectCommon.Capture.Interface;
 using ConnectCommon.Comm;
-using ConnectCommon.Comm.Interface;
 using ValviTra.Event;
 using ValviTra.Stateful.Interface;
 using RockyCommon.Data.Bridge;

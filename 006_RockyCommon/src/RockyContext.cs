@@ -1,5 +1,4 @@
 using ConnectCommon.BLE;
-using ConnectCommon.BLE.Device.Reader;
 using ConnectCommon.BLE.Interface;
 using ConnectCommon.BLE.Interface.Characteristic;
 using ConnectCommon.BLE.Interface.Device.Context;
@@ -7,11 +6,9 @@ using ConnectCommon.BLE.Interface.Service;
 using ConnectCommon.Capture;
 using ConnectCommon.Capture.Interface;
 using ConnectCommon.Comm;
-using ConnectCommon.Comm.Repo.Characteristic;
 using log4net;
 using Newtonsoft.Json;
 using ValviTra.Control;
-using ValviTra.Control.Interface;
 using ValviTra.Debug;
 using ValviTra.Event;
 using ValviTra.Stateful.Impl;

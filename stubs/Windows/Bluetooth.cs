@@ -195,6 +195,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         private readonly SimulatedPeripheral _peripheral;
         private byte[] _value;
         private GattClientCharacteristicConfigurationDescriptorValue _cccd;
+        private Task _pushes = Task.CompletedTask;
 
         internal GattCharacteristic(SimulatedPeripheral peripheral, ushort handle, GattCharacteristicProperties properties, Guid uuid, byte[] value)
         {
@@ -223,8 +224,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             Value = value;
             if (_cccd != GattClientCharacteristicConfigurationDescriptorValue.None)
             {
+                // Delivered off the caller's thread, one after another, in the order pushed.
                 var handler = ValueChanged;
-                Task.Run(() => handler?.Invoke(this, new GattValueChangedEventArgs(value.AsBuffer())));
+                lock (this)
+                    _pushes = _pushes.ContinueWith(_ => handler?.Invoke(this, new GattValueChangedEventArgs(value.AsBuffer())), TaskScheduler.Default);
             }
         }
 

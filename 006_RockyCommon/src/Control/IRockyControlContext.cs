@@ -1,7 +1,6 @@
 using ConnectCommon.Capture.Interface;
 using ValviTra;
 using ValviTra.Event;
-using ValviTra.Threading;
 using RockyCommon.Configuration;
 using RockyCommon.Configuration.Factory;
 using System.Threading;

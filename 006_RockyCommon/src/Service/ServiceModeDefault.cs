@@ -50,7 +50,7 @@ namespace RockyCommon.Service
                 // under the name "ServiceModeCaptureContext".
                 var result = (AccessResult)await _captureContext.CaptureAsync(HandleInputEvent
                     , serviceModeNotificationChar
-                    , Notification
+                    , NOTIFY
                     , "ServiceModeCaptureContext"
                     , 100_000_000
                     , serviceModeReadChar);

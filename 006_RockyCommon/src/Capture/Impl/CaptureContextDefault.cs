@@ -72,7 +72,7 @@ namespace RockyCommon.Capture.Impl
         public async Task<AccessResult<IUnsubscribableAsync>> CaptureAsync(
             Action<List<CaptureData>> captureCallback,
             HandleContext notifyHandle,
-            ClientCharacteristicConfiguration ccc = ClientCharacteristicConfiguration.Notify,
+            ClientCharacteristicConfiguration ccc = ClientCharacteristicConfiguration.NOTIFY,
             string name = null,
             uint timeout = 100000000,
             params HandleContext[] handlesToUpdate)
@@ -90,7 +90,7 @@ namespace RockyCommon.Capture.Impl
             ICharacteristicWatcher watcher;
             // Characteristics that support NOTIFY get a CCCD watcher; others fall back to polling
             // with the given timeout.
-            if (characteristic.AccessInfo.HasFlag(AccessInfo.NOTIFY))
+            if (characteristic.AccessInfo.HasFlag(AccessInfo.NOTIFIABLE))
             {
                 var watcherCCCD = new CharacteristicWatcherCCCD(ccc);
                 await watcherCCCD.Create(characteristic,

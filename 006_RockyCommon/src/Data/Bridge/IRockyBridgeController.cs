@@ -1,8 +1,6 @@
 using ValviTra.Class;
 using ValviTra.Event;
-using ValviTra.HelperMethods;
 using ValviTra.Stateful.Interface;
-using ValviTra.Threading;
 using RockyCommon.Data.Measurement;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using ValviTra.Event;
-using ValviTra.Threading;
 using RockyCommon.Data.Measurement;
 
 namespace RockyCommon.Data.Bridge

@@ -1,7 +1,6 @@
 using ConnectCommon.BLE;
 using ConnectCommon.Capture;
 using ConnectCommon.Capture.Interface;
-using ConnectCommon.Utility;
 using log4net;
 using ValviTra.Class;
 using ValviTra.Conversion;

@@ -1,7 +1,5 @@
 using ValviTra.Event;
-using ValviTra.HelperMethods;
 using ValviTra.Stateful.Interface;
-using ValviTra.Threading;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Timers;

@@ -1,7 +1,6 @@
 using ValviTra;
 using ValviTra.Class;
 using ValviTra.Event;
-using ValviTra.Threading;
 using System;
 using System.Threading.Tasks;
 

@@ -1,6 +1,5 @@
 using ValviTra.Class;
 using ValviTra.Event;
-using ValviTra.Threading;
 using RockyCommon.Data.Measurement;
 using System.Threading.Tasks;
 
@@ -9,6 +8,17 @@ namespace RockyCommon.Data.Publish
     /// <summary>
     /// Provides asynchronous controls for the Rocky Sequence Context.
     /// </summary>
+    public interface IRockySequenceContext : IRockySequenceContextInfo, IRockySequenceContextController, ICleanupAsync, IResetAsync
+    {
+        new string DeviceName { get; set; }
+
+        new string SerialNumber { get; set; }
+
+        new string FirmwareRevision { get; set; }
+
+        new string SoftwareRevision { get; set; }
+    }
+
     public interface IRockySequenceContextController : IRockySequenceContextProperties
     {
 

@@ -2,8 +2,6 @@ using log4net;
 using ValviTra;
 using ValviTra.Class;
 using ValviTra.Event;
-using ValviTra.HelperMethods;
-using ValviTra.Threading;
 using ConnectCommon.Capture;
 using System;
 using System.Collections.Generic;

@@ -1,0 +1,6 @@
+namespace RockyCommon.Data.Bridge
+{
+    public interface IRockyBridge : IRockyBridgeInfo, IRockyBridgeController
+    {
+    }
+}
