@@ -65,9 +65,6 @@ namespace LanmeLia.Web.Impl
             if (parameters != null)
             {
                 var builder = new UriBuilder(builtUrl);
-                // Port -1 makes UriBuilder omit the port, so a default port is not written into
-                // the rebuilt URL.
-                builder.Port = -1;
                 // Existing query parameters in the endpoint are kept; a parameter with the same
                 // key overwrites them.
                 var query = HttpUtility.ParseQueryString(builder.Query);
@@ -97,7 +94,6 @@ namespace LanmeLia.Web.Impl
                 var request = new HttpRequestMessage();
 
                 request.Headers.Add(HttpRequestHeader.AcceptLanguage.ToString(), @"application/x-www-form-urlencoded");
-                request.Headers.Add(HttpRequestHeader.ContentType.ToString(), @"application/x-www-form-urlencoded");
 
                 request.RequestUri = new Uri(endpoint);
 
@@ -136,14 +132,12 @@ namespace LanmeLia.Web.Impl
                 var client = new HttpClient();
 
                 var content = new StringContent(
-                    JsonConvert.SerializeObject(t)
+                    JsonConvert.SerializeObject(t), System.Text.Encoding.UTF8, @"application/json"
                 );
 
                 var request = new HttpRequestMessage();
 
                 request.RequestUri = new Uri(endpoint);
-
-                request.Headers.Add(HttpRequestHeader.ContentType.ToString(), @"application/json");
 
                 request.Method = HttpMethod.Put;
                 

@@ -113,7 +113,7 @@ namespace UpdateCommon.Impl
                     {
                         log.Info("Setting UCP to indicate.");
 
-                        return (await updateControlPointChar.SetClientCharacteristicConfigurationAsync(ClientCharacteristicConfiguration.Indicate));
+                        return (await updateControlPointChar.SetClientCharacteristicConfigurationAsync(ClientCharacteristicConfiguration.INDICATE));
                     })
 
                     //prepare device for update
@@ -292,10 +292,10 @@ namespace UpdateCommon.Impl
             }
 
             var ackVal = result.Result;
-            // Any nonzero reply yields PartialSuccess carrying the value in its message.
+            // Any nonzero reply is a refusal: a failure carrying the value in its message.
             if (ackVal != WS_UPGRADE_EVT_RESPONSE_OK)
             {
-                return new AccessResult(AccessStatus.PartialSuccess, String.Format("Ack was {0}", ackVal));
+                return new AccessResult(AccessStatus.Failure, String.Format("Ack was {0}", ackVal));
             }
             return new AccessResult(AccessStatus.Success);
         }

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using ConnectCommon.Dto;
-using ConnectCommon.HostCommunication.Factory;
 using log4net;
-using ValviTra.Communication.Enumerated;
 using ValviTra.Event;
 using ValviTra.Utility;
 using ValmeTix;
@@ -17,7 +14,6 @@ namespace UpdateCommon.Impl
     using System.IO;
     using System.Reflection;
     using System.Security.Cryptography;
-    using ValviTra.Enumerated;
 
     public class UpdateContextForRestart : IUpdateContext, IScheduleInstaller
     {
@@ -31,6 +27,10 @@ namespace UpdateCommon.Impl
         private byte[] _installerCode;
         private string _tempFolder;
         public List<IApplyUpdate> UpdateAppliers { get; set; }
+        /// <summary>
+        /// The program that RestartSync starts again after installing.
+        /// </summary>
+        public string AppPath { get; set; }
         public float Progress { get; private set; }
         
         public event UpdateContextDelegates.UpdateProgressDelegate OnProgressUpdated;
@@ -68,7 +68,7 @@ namespace UpdateCommon.Impl
                     File.WriteAllBytes(tempInstallerPath, _installerCode);
 
                     var currentExe = Process.GetCurrentProcess().Id;
-                    var updateContext = Assembly.GetExecutingAssembly().Location;
+                    var updateContext = AppPath ?? Assembly.GetExecutingAssembly().Location;
                     var assembly =
                         Assembly.Load(new AssemblyName {Name = "RestartSync"});
                     var sample = new ProcessStartInfo();

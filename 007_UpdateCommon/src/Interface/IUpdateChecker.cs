@@ -1,0 +1,9 @@
+using ValmeTix;
+
+namespace UpdateCommon.Interface
+{
+    public interface IUpdateChecker : IUpdateCheckerController, IUpdateCheckerInfo
+    {
+        new VersionInfo CurrentVersion { get; set; }
+    }
+}
