@@ -82,10 +82,10 @@ namespace RockyCommon
         /// (KVDB Setup flow: SetupContextBaseline()).
         /// </summary>
         /// <param name="deviceName">The device name of the Rocky device.</param>
-        /// <param name="requestTimeout">The request timeout in milliseconds.</param>
+        /// <param name="requestTimeout">The request timeout in milliseconds; -1 waits without limit.</param>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
-        Task<AccessResult> SetupAsync(string deviceName, int requestTimeout, CancellationToken cancellationToken);
+        Task<AccessResult> SetupAsync(string deviceName, int requestTimeout = -1, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Reset the device.
@@ -99,9 +99,9 @@ namespace RockyCommon
         /// (KVDB Setup flow: DiscoverService()).
         /// </summary>
         /// <param name="deviceDetectedHandler">The delegate for handling devices that are detected.</param>
-        /// <param name="cancellationToken">The cancellation token.</param>
+        /// <param name="cancel">The cancellation token.</param>
         /// <returns>Returns the processing task result.</returns>
-        Task<AccessResult> BeginDiscoverAsync(Action<BLEDeviceInfo> deviceDetectedHandler, CancellationToken cancellationToken);
+        Task<AccessResult> BeginDiscoverAsync(Action<BLEDeviceInfo> deviceDetectedHandler, CancellationToken cancel);
 
         /// <summary>
         /// Stops discovering Rocky devices asynchronously.
@@ -115,10 +115,10 @@ namespace RockyCommon
         /// (KVDB Setup flow: ConnectDeviceService()).
         /// </summary>
         /// <param name="device">The device to connect to.</param>
-        /// <param name="requestTimeout">The request timeout in milliseconds.</param>
-        /// <param name="cancellationToken">The cancellation token.</param>
+        /// <param name="requestTimeout">The request timeout in milliseconds; -1 waits without limit.</param>
+        /// <param name="cancel">The cancellation token.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
-        Task<AccessResult> ConnectDeviceAsync(BLEDeviceInfo device, int requestTimeout, CancellationToken cancellationToken);
+        Task<AccessResult> ConnectDeviceAsync(BLEDeviceInfo device, int requestTimeout = -1, CancellationToken cancel = default);
 
     }
 

@@ -168,7 +168,7 @@ namespace SyveRio.Tests
             {
                 File.WriteAllText(path, "{\"DataFolder\":\"/data\",\"FileName\":\"exam\",\"CaptureMode\":\"MINIMAL\",\"ShowResults\":true,\"DeviceName\":\"TonoVera 1\"}");
                 var users = new AppSettingsFileLoader(product, "UserSettings.json");
-                var devices = new ResourceFileLoader(typeof(RockyCommonTests).Assembly, Simulated.DeviceSettingsResource);
+                var devices = new ResourceFileLoader(typeof(SyveRio.Model.RockyContext).Assembly, Simulated.DeviceSettingsResource);
                 var loaded = new SyveRioConfigurationLoader().Load(devices, users);
                 Assert.Equal(AccessStatus.Success, loaded.Status);
                 Assert.Equal(CaptureMode.MINIMAL, loaded.Result.UserSettings.CaptureMode);

@@ -21,7 +21,7 @@ namespace SyveRio.Tests
         public const string DeviceSettingsResource = "SyveRio.Configuration.DeviceSettings.json";
 
         public static SyveRioDeviceSettings DeviceSettings()
-            => GarvanorSettingsLoader<SyveRioDeviceSettings>.Load(new ResourceFileLoader(typeof(Simulated).Assembly, DeviceSettingsResource)).Result;
+            => GarvanorSettingsLoader<SyveRioDeviceSettings>.Load(new ResourceFileLoader(typeof(SyveRio.Model.RockyContext).Assembly, DeviceSettingsResource)).Result;
 
         public static SyveRioContextConfiguration Configuration(CaptureMode mode)
             => new SyveRioContextConfiguration { DeviceSettings = DeviceSettings(), UserSettings = new SyveRioUserSettings { CaptureMode = mode } };

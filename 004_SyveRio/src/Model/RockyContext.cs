@@ -384,6 +384,65 @@ namespace SyveRio.Model
             }
         }
 
+        /// <summary>
+        /// Three chained steps: let the caller pick a device through the ISelectDevice handed to
+        /// receiveDeviceSelector; reset everything under the lock while keeping the chosen device
+        /// as found; then set up against it. A failing step stops the chain.
+        /// </summary>
+        public async Task<AccessResult> SwitchDeviceAsync(Action<ISelectDevice> receiveDeviceSelector, Action<BLEDeviceInfo> deviceDetectedHandler, int requestTimeout, CancellationToken cancellationToken)
+        {
+            var executionChain = new CancellableExecutionChain<BLEDeviceInfo>(cancellationToken);
+            executionChain.Chain(async chainContext =>
+            {
+                var bleDeviceDetector = _bleFactory.CreateDeviceDetector();
+                try
+                {
+                    var discoverSetupResponse = await bleDeviceDetector.SetupAsync(cancellationToken);
+                    if (discoverSetupResponse.Status != AccessStatus.Success)
+                    {
+                        return discoverSetupResponse;
+                    }
+                    var deviceSelectedCompletion = new TaskCompletionSource<BLEDeviceInfo>();
+                    cancellationToken.Register(() => deviceSelectedCompletion.TrySetCanceled());
+                    receiveDeviceSelector(new SelectDevice(deviceSelectedCompletion));
+                    var deviceDetect = await bleDeviceDetector.Detect((s, e) => deviceDetectedHandler(e.Args));
+                    var selected = await deviceSelectedCompletion.Task;
+                    await deviceDetect.UnsubscribeAsync().ConfigureAwait(false);
+                    chainContext.Context = selected;
+                    return new AccessResult(AccessStatus.Success);
+                }
+                finally
+                {
+                    await bleDeviceDetector.CleanupAsync().ConfigureAwait(false);
+                }
+            }).Chain(async chainContext =>
+            {
+                using (await _setupLocker.LockAsync().ConfigureAwait(false))
+                {
+                    await ResetInternalAsync().ConfigureAwait(false);
+                    await _stateContext.LeaveAllExceptForAsync(_neverSetUp, _neverSetUpDevice, _neverSetUpCapture).ConfigureAwait(false);
+                    await _stateContext.EnterAsync(_neverSetUpDevice).ConfigureAwait(false);
+                    await _stateContext.EnterAsync(_neverSetUpCapture).ConfigureAwait(false);
+                    await _stateContext.EnterAsync(_neverSetUp).ConfigureAwait(false);
+                    await _stateContext.EnterAsync(_deviceFound).ConfigureAwait(false);
+                }
+                return new AccessResult(AccessStatus.Success);
+            }).Chain(async chainContext =>
+            {
+                await _stateContext.EnterAsync(_settingUp).ConfigureAwait(false);
+                try
+                {
+                    return await SetupInternalAsync(chainContext.Context, requestTimeout, cancellationToken).ConfigureAwait(false);
+                }
+                finally
+                {
+                    await _stateContext.LeaveAsync(_settingUp).ConfigureAwait(false);
+                }
+            });
+
+            return await Validate(await executionChain.ExecuteAsync(), DeviceName, requestTimeout, cancellationToken);
+        }
+
         private async Task<AccessResult> FindDevice(
             string deviceName,
             IChainContext<BLEDeviceInfo> chainContext,

@@ -39,6 +39,7 @@ using UpdateCommon;
 using UpdateCommon.Impl;
 using UpdateCommon.Interface;
 using Application = System.Windows.Application;
+using RockyContext = SyveRio.Model.RockyContext;
 
 namespace SyveRio.ViewModel
 {
@@ -755,9 +756,9 @@ namespace SyveRio.ViewModel
                     // Setup is cancelled on two outcomes: a denied pairing while waiting for a
                     // passkey, and any completed pairing result. Cancelling also clears the saved
                     // device name, as Handler_Ble_Connect_Cancel does.
-                    if ((DeviceState == DeviceStates.Pairing_Requires_Key && args.Args.Status == PairStatus.Denied) ||
-                        args.Args.Status == PairStatus.Completed_Direct ||
-                        args.Args.Status == PairStatus.Completed_Indirect)
+                    if ((DeviceState == DeviceStates.Pairing_Requires_Key && args.Args.Status == PairStatus.Failure) ||
+                        args.Args.Status == PairStatus.InactionTimeout ||
+                        args.Args.Status == PairStatus.Disconnected)
                     {
                         log.Info($"Received pair status of {args.Args.Status}.  Cancelling setup.");
                         if ((_CancellationSource_Connect != null) && !_CancellationSource_Connect.IsCancellationRequested)

@@ -1,6 +1,7 @@
+extern alias MvvmLightLibs;
 using CommonServiceLocator;
 using GalaSoft.MvvmLight;
-using GalaSoft.MvvmLight.Ioc;
+using MvvmLightLibs::GalaSoft.MvvmLight.Ioc;
 
 namespace SyveRio.ViewModel
 {

@@ -1,13 +1,8 @@
 using RockyCommon.Capture;
 using RockyCommon.Capture.Impl;
-using RockyCommon.Capture.Stream;
-using RockyCommon.Characteristic.Impl;
-using RockyCommon.Characteristic.Sub;
 using RockyCommon.Configuration;
 using RockyCommon.Configuration.Factory;
-using RockyCommon.Configuration.Impl;
 using RockyCommon.Control;
-using RockyCommon.Control.Widget.Keyboard;
 using RockyCommon.Data.Publish;
 using System.Configuration;
 using SyveRio.Model.Data.Publish;

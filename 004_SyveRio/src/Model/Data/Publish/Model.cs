@@ -45,10 +45,10 @@ namespace SyveRio.Model.Data.Publish
             CompanyName = "GARVANOR";
             Model = deviceModel;
             // ExamDate and ExamTime read the clock separately, so a call straddling midnight can
-            // pair one day's date with the next second's time. "hh" is the 12-hour clock with no
-            // AM/PM marker, so 14:05:09 is written as 02:05:09.
+            // pair one day's date with the next second's time. "HH" is the 24-hour clock, so
+            // 14:05:09 is written as 14:05:09.
             ExamDate = System.DateTime.Now.ToString("MM/dd/yyyy");
-            ExamTime = System.DateTime.Now.ToString("hh:mm:ss");
+            ExamTime = System.DateTime.Now.ToString("HH:mm:ss");
         }
     }
 

@@ -126,9 +126,15 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
                 {
                     cts.Cancel();
                 }
-                // When the loop was cancelled during its delay, awaiting it rethrows the
-                // cancellation to the caller.
-                await watchTask.ConfigureAwait(false);
+                // A loop cancelled during its delay ends as cancelled, which is how watching
+                // stops, so that cancellation is not passed on to the caller.
+                try
+                {
+                    await watchTask.ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                }
                 watchTask = null;
             }
 
