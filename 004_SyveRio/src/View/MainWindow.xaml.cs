@@ -1,6 +1,8 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.Windows;
+using SyveRio.ViewModel;
 using WinForms = System.Windows.Forms;
 
 namespace SyveRio.View
@@ -59,6 +61,28 @@ namespace SyveRio.View
                 // States other than Minimized and Normal, such as Maximized, are left unchanged by
                 // a click.
                 WindowState = WindowState.Minimized;
+            }
+        }
+
+        private MainViewModel ViewModel => (MainViewModel)DataContext;
+
+        private bool _closing;
+
+        // Reconnects to the saved device once the window is up.
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            ViewModel.Cmd_Application_Loaded.Execute(null);
+        }
+
+        // The first close is held back while the view model cleans up; it then shuts the
+        // application down, which closes this window for good.
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (!_closing)
+            {
+                _closing = true;
+                e.Cancel = true;
+                ViewModel.Cmd_Application_Close.Execute(null);
             }
         }
 
