@@ -17,13 +17,11 @@ namespace UpdateCommon.Impl
         public static readonly string TempFolder = Path.Combine(Path.GetTempPath(), "SyveRio", "Update");
 
         private readonly byte[] _installer;
-        private readonly SyveRioContextConfiguration _configuration;
         private readonly string _appPath;
 
         public ApplyInstallerUpdate(byte[] installer, SyveRioContextConfiguration configuration, string appPath)
         {
             _installer = installer;
-            _configuration = configuration;
             _appPath = appPath;
         }
 
