@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using ConnectCommon.BLE;
@@ -111,15 +112,33 @@ namespace SyveRio.Tests
             var sequence = await committed.Task.Within();
             _context.SequenceContextInfo.OnSequenceCommitted -= handler;
             _context.SequenceContextInfo.OnMeasurementResultsRecorded -= recorded;
+            await FullData(sequence);
             return sequence;
         }
 
-        private static async Task<string> Single(string folder, string pattern)
+        /// <summary>
+        /// The full-data file is written last, so once the file of this sequence reads whole and
+        /// decrypts, the publish of the sequence has finished.
+        /// </summary>
+        private async Task<string> FullData(Sequence sequence)
         {
-            for (var i = 0; i < 100 && (!Directory.Exists(folder) || Directory.GetFiles(folder, pattern).Length == 0); i++)
-                await Task.Delay(50);
-            await Task.Delay(100);
-            return Assert.Single(Directory.GetFiles(folder, pattern));
+            var privateKey = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "rsaPrivate.xml"));
+            var folder = Path.Combine(_folder, "Full");
+            for (var i = 0; i < 200; i++, await Task.Delay(50))
+            {
+                foreach (var file in Directory.Exists(folder) ? Directory.GetFiles(folder, "TonoVera_Full_*.xml") : new string[0])
+                {
+                    try
+                    {
+                        var encrypted = Convert.FromHexString(XDocument.Load(file).Root.Element("Data").Value);
+                        var xml = System.Text.Encoding.UTF8.GetString((await DecryptDefault.Create(privateKey).DecryptAsync(encrypted)).Result);
+                        if (((Sequence)new XmlSerializer(typeof(Sequence)).Deserialize(new StringReader(xml))).SequenceGuid == sequence.SequenceGuid)
+                            return xml;
+                    }
+                    catch (Exception e) when (e is IOException || e is XmlException) { }   // still being written
+                }
+            }
+            throw new TimeoutException("No full-data file of sequence " + sequence.SequenceGuid);
         }
 
         [Fact]
@@ -128,7 +147,7 @@ namespace SyveRio.Tests
             await Connect();
             var sequence = await Measure("15.2", "16.1");
 
-            var emrFile = await Single(Path.Combine(_folder, "EMR"), "TonoVera_*.xml");
+            var emrFile = Assert.Single(Directory.GetFiles(Path.Combine(_folder, "EMR"), "TonoVera_*.xml"));
             Assert.Matches(@"TonoVera_\d{14}\.xml$", emrFile);
             var emr = XDocument.Load(emrFile);
             Assert.Equal("GarvanorData-XML", emr.Root.Name.LocalName);
@@ -138,20 +157,16 @@ namespace SyveRio.Tests
             Assert.Matches(@"^\d\d:\d\d:\d\d$", examTime);
             Assert.Equal(DateTime.Now.Hour, int.Parse(examTime.Substring(0, 2)));   // a 24-hour clock
 
-            var full = XDocument.Load(await Single(Path.Combine(_folder, "Full"), "TonoVera_Full_*.xml"));
-            var encrypted = Convert.FromHexString(full.Root.Element("Data").Value);
-            var privateKey = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "rsaPrivate.xml"));
-            var decrypted = await DecryptDefault.Create(privateKey).DecryptAsync(encrypted);
-            var xml = System.Text.Encoding.UTF8.GetString(decrypted.Result);
-            var readBack = (Sequence)new XmlSerializer(typeof(Sequence)).Deserialize(new StringReader(xml));
-            Assert.Equal((sequence.SequenceGuid, "SN-0042"), (readBack.SequenceGuid, readBack.SerialNumber));
+            Assert.Single(Directory.GetFiles(Path.Combine(_folder, "Full"), "TonoVera_Full_*.xml"));
+            var xml = await FullData(sequence);
+            Assert.Equal("SN-0042", ((Sequence)new XmlSerializer(typeof(Sequence)).Deserialize(new StringReader(xml))).SerialNumber);
             Assert.Contains("<IOPValue>16.1</IOPValue>", xml);
             Assert.Contains("<OdValue>15.2</OdValue>", xml);
 
             _context.PublishContext.AppendTimestampToFilename = false;
             _context.PublishContext.FileName = "exam";
             await Measure("17.0", "18.0");
-            var staticFile = await Single(Path.Combine(_folder, "EMR"), "*.xml");
+            var staticFile = Assert.Single(Directory.GetFiles(Path.Combine(_folder, "EMR"), "*.xml"));
             Assert.EndsWith("exam.xml", staticFile);
             var staticEmr = XDocument.Load(staticFile);
             Assert.Equal("17.0", staticEmr.Root.Element("DataSet").Element("Tono_Data").Element("OD").Element("IOP").Value);
