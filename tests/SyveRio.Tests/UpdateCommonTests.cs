@@ -128,6 +128,14 @@ namespace SyveRio.Tests
             var chunks = new List<int>();
             device.Written += (handle, value) => { if (handle == device.Handle("Data")) chunks.Add(value.Length); };
             var (capture, configuration, _) = await Connect(device);
+            var acknowledgements = new List<byte>();
+            var barrier = new TaskCompletionSource<bool>();
+            capture.CharacteristicRepo.Characteristics[device.Handle("UpdateControlPoint")].RequestNotification((s, e) =>
+            {
+                var ack = ValviTra.Utility.BufferUtility.ReadByte(e.Args.BufferVal);
+                lock (acknowledgements) acknowledgements.Add(ack);
+                if (ack == 9) barrier.TrySetResult(true);
+            });
 
             var update = new ApplyOtaBtUpdate(Installer, configuration, capture.CharacteristicRepo);
             Assert.Equal(AccessStatus.Success, (await update.ApplyUpdate(CancellationToken.None)).Status);
@@ -137,6 +145,11 @@ namespace SyveRio.Tests
 
             device.FlashSize = 100;
             Assert.Equal(AccessStatus.Failure, (await new ApplyOtaBtUpdate(Installer, configuration, capture.CharacteristicRepo).ApplyUpdate(CancellationToken.None)).Status);
+            // Each update writes the CCC again; every acknowledgement still arrives once. Indications
+            // are delivered in order, so the last one shows that all before it have arrived.
+            device.Notify(device.Handle("UpdateControlPoint"), new byte[] { 9 });
+            await barrier.Task.Within();
+            lock (acknowledgements) Assert.Equal(new byte[] { 0, 0, 0, 0, 1, 9 }, acknowledgements);
 
             var silent = new SimulatedPeripheral("Silent " + Guid.NewGuid().ToString("N"), "123456");
             var ota = silent.AddService(0x0050);

@@ -11,6 +11,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
             lock (this)
             {
                 GattChar.ValueChanged -= GattChar_ValueChanged;
+                _watching = false;
             }
             CharDataUpdated = null;
         }

@@ -26,8 +26,8 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
         private Dictionary<UInt16, IBLEDescriptor> bleDescriptors;
         private AccessInfo _accessInfo;
         /// <summary>
-        /// Set once a CCC write succeeds and the value-changed handler is attached; nothing in this
-        /// class reads it or sets it back to false.
+        /// Set once a CCC write succeeds and the value-changed handler is attached, so later CCC
+        /// writes do not attach it again; Cleanup detaches the handler and sets it back to false.
         /// </summary>
         private bool _watching = false;
         /// <summary>
@@ -210,7 +210,8 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
                 // Can't watch unless writing a valid CCC.
                 lock(this) // need because event handlers could come in here
                 {
-                    GattChar.ValueChanged += GattChar_ValueChanged;
+                    if (!_watching)
+                        GattChar.ValueChanged += GattChar_ValueChanged;
                     _watching = true;
                 }
 
