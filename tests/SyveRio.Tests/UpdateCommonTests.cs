@@ -181,7 +181,8 @@ namespace SyveRio.Tests
             var installerPath = Path.Combine(ApplyInstallerUpdate.TempFolder, "update.exe");
             Assert.Equal(Installer, File.ReadAllBytes(installerPath));
 
-            // RestartSync, as the restart path starts it, on a stand-in installer and program.
+            // RestartSync, as the restart path starts it, on a stand-in installer and program whose
+            // paths hold a space.
             var installed = Path.Combine(_folder, "installed");
             var restarted = Path.Combine(_folder, "restarted");
             var installer = Script("installer.sh", $"echo done > '{installed}'");
@@ -204,7 +205,7 @@ namespace SyveRio.Tests
 
         private string Script(string name, string command)
         {
-            var path = Path.Combine(_folder, name);
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(_folder, "Program Files")).FullName, name);
             File.WriteAllText(path, "#!/bin/sh\n" + command + "\n");
             File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             return path;
@@ -213,7 +214,7 @@ namespace SyveRio.Tests
         private static int RestartSync(int processId, string app, string installer, string sha)
         {
             var restarter = Path.Combine(AppContext.BaseDirectory, "RestartSync.dll");
-            using (var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{restarter}\" -p {processId} -a \"{app}\" -i \"{installer}\" -c {sha}") { RedirectStandardError = true }))
+            using (var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{restarter}\" " + UpdateContextForRestart.RestartSyncArguments(processId, app, installer, sha)) { RedirectStandardError = true }))
             {
                 process.WaitForExit(30000);
                 return process.ExitCode;

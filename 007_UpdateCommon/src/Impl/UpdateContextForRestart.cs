@@ -73,7 +73,7 @@ namespace UpdateCommon.Impl
                         Assembly.Load(new AssemblyName {Name = "RestartSync"});
                     var sample = new ProcessStartInfo();
                     sample.FileName = $"{assembly.Location}";
-                    sample.Arguments = $"-p {currentExe} -a {updateContext} -i {tempInstallerPath} -c {sha}";
+                    sample.Arguments = RestartSyncArguments(currentExe, updateContext, tempInstallerPath, sha);
                     Process.Start(sample);
                     await OnUpdateFinished(this).ConfigureAwait(false);
                     return AccessResult<object>.Success(null);
@@ -85,6 +85,13 @@ namespace UpdateCommon.Impl
                 return AccessResult<object>.Failure(err: e);
             }
         }
+
+        /// <summary>
+        /// The argument line RestartSync is started with; the two paths are quoted, as they may
+        /// hold spaces.
+        /// </summary>
+        public static string RestartSyncArguments(int processId, string appPath, string installerPath, string sha)
+            => $"-p {processId} -a \"{appPath}\" -i \"{installerPath}\" -c {sha}";
 
         public void ScheduleInstall(byte[] installerCode, string tempFolder)
         {
