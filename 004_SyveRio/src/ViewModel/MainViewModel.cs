@@ -406,7 +406,9 @@ namespace SyveRio.ViewModel
             {
                 if (Set(ref _device_Passkey, value))
                 {
-                    Cmd_Ble_Passkey_Enter.RaiseCanExecuteChanged();
+                    // Pairing clears the passkey from a pool thread; the buttons listen on the UI
+                    // thread.
+                    Application.Current.Dispatcher.Invoke(Cmd_Ble_Passkey_Enter.RaiseCanExecuteChanged);
                 }
             }
         }
@@ -596,7 +598,7 @@ namespace SyveRio.ViewModel
                 // currentVersions entry that has the same id.
                 _updateConfiguration = new UpdateContextConfiguration
                 {
-                    UpdateEndpoint = "https://updates.example/Prod",
+                    UpdateEndpoint = System.Configuration.ConfigurationManager.AppSettings["UpdateEndpoint"],
                     CurrentVersions = currentVersions.ToList(),
                     ComparatorMappings = new Dictionary<string, IVersionInfoComparator>
                     {
@@ -753,9 +755,9 @@ namespace SyveRio.ViewModel
             {
                 if (args.Args != null)
                 {
-                    // Setup is cancelled on two outcomes: a denied pairing while waiting for a
-                    // passkey, and any completed pairing result. Cancelling also clears the saved
-                    // device name, as Handler_Ble_Connect_Cancel does.
+                    // Setup is cancelled when pairing fails while waiting for a passkey, and when
+                    // pairing ends by an inaction timeout or a disconnection. Cancelling also
+                    // clears the saved device name, as Handler_Ble_Connect_Cancel does.
                     if ((DeviceState == DeviceStates.Pairing_Requires_Key && args.Args.Status == PairStatus.Failure) ||
                         args.Args.Status == PairStatus.InactionTimeout ||
                         args.Args.Status == PairStatus.Disconnected)
@@ -1006,8 +1008,8 @@ namespace SyveRio.ViewModel
         private async void Handler_Ble_Discover_Cancel()
         {
             DeviceState = DeviceStates.Discover_Cancelling;
-            // This throws NullReferenceException if no discovery was started in this session.
-            _CancellationSource_Discover.Cancel();
+            // Nothing to cancel if no discovery was started in this session.
+            _CancellationSource_Discover?.Cancel();
 
             if (_Task_Ble_Discover != null)
             {
@@ -1083,9 +1085,8 @@ namespace SyveRio.ViewModel
         {
             DeviceState = DeviceStates.Attempting_Connection_Cancelling;
 
-            // This throws if no connect token source exists, for example after startup setup has
-            // already finished and set it to null.
-            _CancellationSource_Connect.Cancel();
+            // No connect token source exists once startup setup has finished and set it to null.
+            _CancellationSource_Connect?.Cancel();
             if (_Task_Ble_Connect != null)
                 await _Task_Ble_Connect;
 
@@ -1195,7 +1196,7 @@ namespace SyveRio.ViewModel
                                         Assembly.GetExecutingAssembly().Location);
 
                                     _updateCts = new CancellationTokenSource();
-                                    Cmd_Update_Cancel.RaiseCanExecuteChanged();
+                                    Application.Current.Dispatcher.Invoke(Cmd_Update_Cancel.RaiseCanExecuteChanged);
 
                                     await applyUpdate.ApplyUpdate(_updateCts.Token);
                                 }
@@ -1214,6 +1215,7 @@ namespace SyveRio.ViewModel
                                         _rockyContext.CaptureContext.CharacteristicRepo);
 
                                     _updateCts = new CancellationTokenSource();
+                                    Application.Current.Dispatcher.Invoke(Cmd_Update_Cancel.RaiseCanExecuteChanged);
 
                                     (await applyUpdate.ApplyUpdate(_updateCts.Token)).ToString();
                                 }
@@ -1239,7 +1241,7 @@ namespace SyveRio.ViewModel
                                         _rockyContext.DeviceContextInfo);
 
                                     _updateCts = new CancellationTokenSource();
-                                    Cmd_Update_Cancel.RaiseCanExecuteChanged();
+                                    Application.Current.Dispatcher.Invoke(Cmd_Update_Cancel.RaiseCanExecuteChanged);
 
                                     (await applyUpdate.ApplyUpdate(_updateCts.Token)).ToString();
                                 }
@@ -1280,9 +1282,8 @@ namespace SyveRio.ViewModel
 
         private void Handler_Update_Cancel()
         {
-            // This throws if no update is in progress. The command's CanExecute guards this only
-            // when RaiseCanExecuteChanged has been called.
-            _updateCts.Cancel();
+            // Nothing to cancel when no update is in progress.
+            _updateCts?.Cancel();
             _updateCts = null;
         }
 
