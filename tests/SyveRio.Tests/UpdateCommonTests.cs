@@ -93,6 +93,9 @@ namespace SyveRio.Tests
             Assert.Equal(Installer, (await new UpdateDownloaderDefault(_configuration).Download(latest)).Result);
             Assert.Equal(AccessStatus.Failure, (await new UpdateDownloaderDefault(_configuration).Download(new VersionInfo { UpdatePayloadId = "none" })).Status);
             Assert.Equal("SyveRioSetup", (await new ProductInfoRepositoryDefault(_configuration).GetProductInfoAsync("gateway")).Result.InstallerProduct);
+            // The shared helpers keep the endpoint's port when they add a query.
+            var query = new Dictionary<string, string> { { "ProductId", "gateway" }, { "VersionNumber", "v2.10.0" } };
+            Assert.Equal("g3", (await ValviTra.Http.HttpCommon.GetAndTransform<VersionInfo>(_server.Endpoint + "/version", query)).Result.UpdatePayloadId);
 
             var products = new ProductGateway(_server.Endpoint);
             Assert.Equal("ota", (await products.Add(new ProductPart { Id = "ota", ProductName = "TonoVera BT" })).Result.Id);

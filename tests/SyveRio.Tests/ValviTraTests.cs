@@ -12,6 +12,7 @@ using ValviTra.Stateful;
 using ValviTra.Stateful.Condition;
 using ValviTra.Stateful.Impl;
 using ValviTra.Utility;
+using RockyCommon.Configuration;
 using Xunit;
 
 namespace SyveRio.Tests
@@ -43,6 +44,10 @@ namespace SyveRio.Tests
                 var file = new AppSettingsFileLoader(product, "UserSettings.json").Load();
                 Assert.Equal(AccessStatus.Success, file.Status);
                 Assert.Equal("{\"FileName\":\"exam\"}", BufferUtility.ReadString(file.Result));
+
+                // A handle that is not hex fails the load instead of becoming handle 0.
+                File.WriteAllText(AppSettingsContext.GetPath(product, "DeviceSettings.json"), "{\"HandleConfigurations\":[{\"HandleType\":\"Data\",\"Handle\":\"zz\"}]}");
+                Assert.Equal(AccessStatus.Failure, GarvanorSettingsLoader<SyveRioDeviceSettings>.Load(new AppSettingsFileLoader(product, "DeviceSettings.json")).Status);
             }
             finally
             {
@@ -120,6 +125,12 @@ namespace SyveRio.Tests
             context.Enter(c);
             Assert.True(await or.IsSatisfiedAsync());
 
+            // A group of the other kind becomes one child of the new group, on either side.
+            Assert.False(await StaticConditionMethods.HasC(a).OrC(StaticConditionMethods.HasC(b)).AndC(StaticConditionMethods.HasC(c)).IsSatisfiedAsync());
+            Assert.False(await StaticConditionMethods.HasC(b).AndC(StaticConditionMethods.HasC(a).OrC(StaticConditionMethods.HasC(c))).IsSatisfiedAsync());
+            Assert.True(await StaticConditionMethods.HasC(a).AndC(StaticConditionMethods.HasC(b)).OrC(StaticConditionMethods.HasC(c)).IsSatisfiedAsync());
+            Assert.True(await StaticConditionMethods.HasC(c).OrC(StaticConditionMethods.HasC(a).AndC(StaticConditionMethods.HasC(b))).IsSatisfiedAsync());
+
             var and = StaticConditionMethods.HasC(a).AndC(StaticConditionMethods.HasC(b));
             Assert.False(await StaticConditionMethods.NotC(StaticConditionMethods.HasAllC(c)).WithStateTrackerIfNotSet(context).IsSatisfiedAsync());
 
@@ -144,6 +155,18 @@ namespace SyveRio.Tests
             Assert.Equal(AccessStatus.Timeout, (await never.WithTimeout(20, CancellationToken.None)).Status);
             Assert.Equal(AccessStatus.Success, (await Task.FromResult(3).WithTimeout(5000, CancellationToken.None)).Status);
             Assert.Equal(AccessStatus.Failure, (await Task.FromException<int>(new IOException()).WithTimeout(5000, CancellationToken.None)).Status);
+            Assert.Equal(AccessStatus.Failure, (await Task.FromException(new IOException()).WithTimeout(5000, CancellationToken.None)).Status);
+            using (var cancel = new CancellationTokenSource())
+            {
+                var waiting = never.WithTimeout(60000, cancel.Token);
+                var waitingPlain = ((Task)never).WithTimeout(60000, cancel.Token);
+                cancel.Cancel();
+                Assert.Equal(AccessStatus.Cancelled, (await waiting.WaitAsync(TimeSpan.FromSeconds(5))).Status);
+                Assert.Equal(AccessStatus.Cancelled, (await waitingPlain.WaitAsync(TimeSpan.FromSeconds(5))).Status);
+            }
+#pragma warning disable CS0612
+            await Assert.ThrowsAsync<IOException>(() => new CriticalSection().ExecuteAsync<int>(async () => { await Task.Yield(); throw new IOException(); }));
+#pragma warning restore CS0612
 
             var steps = 0;
             var chain = new CancellableExecutionChain<int>(CancellationToken.None)
@@ -157,6 +180,24 @@ namespace SyveRio.Tests
             cancelled.Cancel();
             var stopped = new CancellableExecutionChain<int>(cancelled.Token).Chain(ctx => Task.FromResult(new AccessResult(AccessStatus.Success)));
             Assert.Equal(AccessStatus.Cancelled, (await stopped.ExecuteAsync()).Status);
+
+            var cleanups = 0;
+            var loop = new CancellableExecutionChain(CancellationToken.None)
+                .ChainFor(0, i => i < 3, i => i + 1, i => Task.FromResult(new AccessResult(AccessStatus.Success)))
+                .Finally(() => { cleanups++; return Task.FromResult(new AccessResult(AccessStatus.Success)); });
+            Assert.Equal(AccessStatus.Success, (await loop.ExecuteAsync()).Status);
+            Assert.Equal(1, cleanups);
+        }
+
+        [Fact]
+        public async Task Throttle_PassesAnActionsErrorToItsCaller_AndRunsTheNextAction()
+        {
+            var throttle = new Throttle();
+            await Assert.ThrowsAsync<InvalidOperationException>(() => throttle.ScheduleAsync(new Action(() => throw new InvalidOperationException())).WaitAsync(TimeSpan.FromSeconds(5)));
+            var ran = false;
+            await throttle.ScheduleAsync(new Action(() => ran = true)).WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.True(ran);
+            await throttle.Cleanup();
         }
     }
 }

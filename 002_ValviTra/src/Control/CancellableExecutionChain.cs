@@ -73,11 +73,6 @@ namespace ValviTra.Control
 				{
 					return new AccessResult(AccessStatus.Failure, err: e);
 				}
-				finally
-				{
-					if (_finallyFunc != null)
-						await _finallyFunc().ConfigureAwait(false);
-				}
 			};
 
 			_taskQueue.Enqueue(run);

@@ -46,8 +46,7 @@ namespace ValviTra.Control
             await this.ExecuteAsync(async () => { await Task.Run(action); });
         }
         /// <summary>
-        /// Any exception from func is swallowed and the default of U is returned, so callers cannot
-        /// tell a failure from a default result.
+        /// An exception from func reaches the caller once the semaphore is released.
         /// </summary>
         public async Task<U> ExecuteAsync<U>(Func<Task<U>> func)
         {
@@ -58,7 +57,6 @@ namespace ValviTra.Control
                 await semaphoreSlim.WaitAsync();
                 result = await func.Invoke();
             }
-            catch { }
             finally
             {
                 semaphoreSlim.Release();

@@ -38,11 +38,11 @@ namespace ValviTra.Control
         {
             try
             {
-                // If the token is cancelled, the delay is cancelled but ContinueWith still runs,
-                // so the result is Timeout, not Cancelled.
-                Task<AccessResult> timeoutResult = Task.Delay(TimeSpan.FromMilliseconds(milliseconds), cancellationToken).ContinueWith(t => new AccessResult(AccessStatus.Timeout));
+                // If the token is cancelled, the delay and so this continuation are cancelled, and
+                // awaiting it below throws TaskCanceledException, which the catch reports as Cancelled.
+                Task<AccessResult> timeoutResult = Task.Delay(TimeSpan.FromMilliseconds(milliseconds), cancellationToken).ContinueWith(t => new AccessResult(AccessStatus.Timeout), TaskContinuationOptions.OnlyOnRanToCompletion);
 
-                Task<AccessResult> taskResult = task.ContinueWith(t => new AccessResult(AccessStatus.Success));
+                Task<AccessResult> taskResult = task.ContinueWith(t => t.IsFaulted ? new AccessResult(AccessStatus.Failure, err: t.Exception) : new AccessResult(AccessStatus.Success));
 
                 var firstCompleteTask = await Task.WhenAny(taskResult, timeoutResult).ConfigureAwait(false);
 
@@ -63,9 +63,9 @@ namespace ValviTra.Control
             try
             {
                 T dflt = default(T);
-                // Unlike the non-generic overload, the token is not passed to the delay, so
-                // cancellation has no effect here.
-                Task<AccessResult<T>> timeoutResult = Task.Delay(TimeSpan.FromMilliseconds(milliseconds)).ContinueWith(t => new AccessResult<T>(dflt, AccessStatus.Timeout));
+                // As in the non-generic overload, a cancelled token cancels the delay and this
+                // continuation, which the catch below reports as Cancelled.
+                Task<AccessResult<T>> timeoutResult = Task.Delay(TimeSpan.FromMilliseconds(milliseconds), cancellationToken).ContinueWith(t => new AccessResult<T>(dflt, AccessStatus.Timeout), TaskContinuationOptions.OnlyOnRanToCompletion);
 
                 // A faulted task makes t.Result throw an AggregateException, which the catch below
                 // turns into Failure.

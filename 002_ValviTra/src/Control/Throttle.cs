@@ -2,6 +2,7 @@ using ValviTra.Class;
 using log4net;
 using System;
 using System.Collections.Generic;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -99,23 +100,32 @@ namespace ValviTra.Control
         }
 
         /// <summary>
-        /// Completes only after the queued action has run, so callers observe FIFO completion.
+        /// Completes only after the queued action has run, so callers observe FIFO completion. An
+        /// exception from the action is rethrown to its caller and does not stop the loop.
         /// </summary>
         public async Task ScheduleAsync(Func<Task> action)
         {
             var actionFinished = new SemaphoreSlim(0, 1);
+            Exception actionError = null;
 
             using (await _actionsLock.LockAsync().ConfigureAwait(false))
             {
                 _actionsLock.Resource.Enqueue(async () => {
-                    await action.Invoke().ConfigureAwait(false);
-                    // If the action throws, this release is skipped and the caller's wait never
-                    // completes.
+                    try
+                    {
+                        await action.Invoke().ConfigureAwait(false);
+                    }
+                    catch (Exception e)
+                    {
+                        actionError = e;
+                    }
                     actionFinished.Release();
                 });
             }
             SignalDoActionsTask();
             await actionFinished.WaitAsync().ConfigureAwait(false);
+            if (actionError != null)
+                ExceptionDispatchInfo.Capture(actionError).Throw();
         }
 
         public async Task ScheduleAsync(Action action) => await ScheduleAsync(async () => await Task.Run(action).ConfigureAwait(false)).ConfigureAwait(false);

@@ -36,7 +36,7 @@ namespace ValviTra.Conversion
 			catch (Exception ex)
 			{
 				log.Error(ex);
-				return 0;
+				throw new JsonSerializationException(badValue(reader.Value), ex);
 			}
 		}
 	}

@@ -12,16 +12,20 @@ namespace ValviTra.Http
 {
 	public static class HttpCommon
 	{
+		// One client for every call, so connections are reused instead of left open per request.
+		private static readonly HttpClient Client = new HttpClient();
+
 		public static async Task<AccessResult<T>> GetAndTransform<T>(string endpoint, Dictionary<string, string> parameters = null)
 		{
 			try
 			{
-				var response = await GetAsync(endpoint, parameters).ConfigureAwait(false);
+				using (var response = await GetAsync(endpoint, parameters).ConfigureAwait(false))
+				{
+					if (response.IsSuccessStatusCode)
+						return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false)));
 
-				if (response.IsSuccessStatusCode)
-					return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false)));
-
-				return await HttpError<T>(response).ConfigureAwait(false);
+					return await HttpError<T>(response).ConfigureAwait(false);
+				}
 			}
 			catch (Exception e)
 			{
@@ -31,11 +35,10 @@ namespace ValviTra.Http
 
 		public static async Task<HttpResponseMessage> GetAsync(string endpoint, Dictionary<string, string> parameters = null)
 		{
-			var client = new HttpClient();
 			var request = new HttpRequestMessage();
 
 			var url = UpdateUrl(parameters, endpoint);
-			return await client.GetAsync(url).ConfigureAwait(false);
+			return await Client.GetAsync(url).ConfigureAwait(false);
 		}
 
 		private static string UpdateUrl(Dictionary<string, string> parameters, string url)
@@ -45,7 +48,6 @@ namespace ValviTra.Http
 			if (parameters != null)
 			{
 				var uriBuilder = new UriBuilder(url);
-				uriBuilder.Port = -1;
 
 				NameValueCollection query = HttpUtility.ParseQueryString(uriBuilder.Query);
 				foreach (var kvPair in parameters)
@@ -65,19 +67,20 @@ namespace ValviTra.Http
 		{
 			try
 			{
-				var client = new HttpClient();
-				var request = new HttpRequestMessage();
-				request.Headers.Add(HttpRequestHeader.AcceptLanguage.ToString(), "application/x-www-form-urlencoded");
-				request.Headers.Add(HttpRequestHeader.ContentType.ToString(), "application/x-www-form-urlencoded");
-				request.RequestUri = new Uri(endpoint);
-				request.Method = HttpMethod.Delete;
-				request.Content = new FormUrlEncodedContent(parameters);
+				using (var request = new HttpRequestMessage())
+				{
+					request.RequestUri = new Uri(endpoint);
+					request.Method = HttpMethod.Delete;
+					request.Content = new FormUrlEncodedContent(parameters);
 
-				var response = await client.SendAsync(request).ConfigureAwait(false);
-				if (response.IsSuccessStatusCode)
-					return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false)));
+					using (var response = await Client.SendAsync(request).ConfigureAwait(false))
+					{
+						if (response.IsSuccessStatusCode)
+							return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync().ConfigureAwait(false)));
 
-				return await HttpError<T>(response).ConfigureAwait(false);
+						return await HttpError<T>(response).ConfigureAwait(false);
+					}
+				}
 			}
 			catch (Exception e)
 			{
@@ -89,20 +92,22 @@ namespace ValviTra.Http
 		{
 			try
 			{
-				var client = new HttpClient();
-				HttpContent content = new StringContent(JsonConvert.SerializeObject(t));
+				HttpContent content = new StringContent(JsonConvert.SerializeObject(t), System.Text.Encoding.UTF8, "application/json");
 
-				var request = new HttpRequestMessage();
-				request.RequestUri = new Uri(endpoint);
-				request.Headers.Add(HttpRequestHeader.ContentType.ToString(), "application/json");
-				request.Method = HttpMethod.Put;
-				request.Content = content;
+				using (var request = new HttpRequestMessage())
+				{
+					request.RequestUri = new Uri(endpoint);
+					request.Method = HttpMethod.Put;
+					request.Content = content;
 
-				var response = await client.SendAsync(request).ConfigureAwait(false);
-				if (response.IsSuccessStatusCode)
-					return AccessResult<U>.Success(JsonConvert.DeserializeObject<U>(await response.Content.ReadAsStringAsync().ConfigureAwait(false)));
-				else
-					return await HttpError<U>(response).ConfigureAwait(false);
+					using (var response = await Client.SendAsync(request).ConfigureAwait(false))
+					{
+						if (response.IsSuccessStatusCode)
+							return AccessResult<U>.Success(JsonConvert.DeserializeObject<U>(await response.Content.ReadAsStringAsync().ConfigureAwait(false)));
+						else
+							return await HttpError<U>(response).ConfigureAwait(false);
+					}
+				}
 			}
 			catch (Exception e)
 			{

@@ -21,15 +21,19 @@ namespace ValviTra.Utility
             // manifest resource.
             var resName_g = assembly.GetName().Name + ".g.resources";
             var resourceStream = assembly.GetManifestResourceStream(resName_g);
-            var resourceReader = new ResourceReader(resourceStream);
-            // Keys in this resource are lower case, so the requested name is lowered before
-            // comparing.
-            var query = from item in resourceReader.OfType<DictionaryEntry>()
-                        where (item.Key as string) == resName.ToLower()
-                        select item;
-            // First throws if no key matches, and the cast fails if the entry is not an unmanaged
-            // memory stream.
-            return (UnmanagedMemoryStream) query.First().Value;
+            // The reader closes the manifest stream when disposed; the entry returned is a stream of
+            // its own over the loaded assembly's memory.
+            using (var resourceReader = new ResourceReader(resourceStream))
+            {
+                // Keys in this resource are lower case, so the requested name is lowered before
+                // comparing.
+                var query = from item in resourceReader.OfType<DictionaryEntry>()
+                            where (item.Key as string) == resName.ToLower()
+                            select item;
+                // First throws if no key matches, and the cast fails if the entry is not an unmanaged
+                // memory stream.
+                return (UnmanagedMemoryStream) query.First().Value;
+            }
         }
     }
 }

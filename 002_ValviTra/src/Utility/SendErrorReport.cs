@@ -32,6 +32,11 @@ namespace ValviTra.Utility
             {
                 Console.Write(ex.Message);
             }
+            finally
+            {
+                mm.Dispose();
+                smtpClient.Dispose();
+            }
         }
     }
 }

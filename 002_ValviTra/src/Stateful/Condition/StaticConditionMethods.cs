@@ -19,11 +19,11 @@ namespace ValviTra.Stateful.Condition
 
 				return left.Concat(right);
 			}
-			else if (cur is CompositeCondition)
+			else if (cur is AndCondition)
 			{
 				return Append(cur, next);
 			}
-			else if (next is CompositeCondition)
+			else if (next is AndCondition)
 			{
 				return Prepend(cur, next);
 			}
@@ -56,11 +56,11 @@ namespace ValviTra.Stateful.Condition
 
 				return left.Concat(right);
 			}
-			else if (cur is CompositeCondition)
+			else if (cur is OrCondition)
 			{
 				return Append(cur, next);
 			}
-			else if (next is CompositeCondition)
+			else if (next is OrCondition)
 			{
 				return Prepend(cur, next);
 			}
