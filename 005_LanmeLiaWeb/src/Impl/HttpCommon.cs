@@ -15,6 +15,9 @@ namespace LanmeLia.Web.Impl
     /// </summary>
     public static class HttpCommon
     {
+        // One client for every call, so connections are reused instead of left open per request.
+        private static readonly HttpClient Client = new HttpClient();
+
         /// <summary>
         /// Deserializes the body as T on any 2xx status; other statuses become a failure carrying
         /// the status code and body text.
@@ -23,16 +26,18 @@ namespace LanmeLia.Web.Impl
         {
             try
             {
-                var response = await GetAsync(endpoint, parameters)
-                    .ConfigureAwait(false);
-                if (response.IsSuccessStatusCode)
+                using (var response = await GetAsync(endpoint, parameters)
+                    .ConfigureAwait(false))
                 {
-                    return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(
-                        await response.Content.ReadAsStringAsync()
-                            .ConfigureAwait(false)));
-                }
+                    if (response.IsSuccessStatusCode)
+                    {
+                        return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(
+                            await response.Content.ReadAsStringAsync()
+                                .ConfigureAwait(false)));
+                    }
 
-                return await HttpError<T>(response).ConfigureAwait(false);
+                    return await HttpError<T>(response).ConfigureAwait(false);
+                }
             }
             catch (Exception e)
             {
@@ -48,14 +53,13 @@ namespace LanmeLia.Web.Impl
         /// </summary>
         public static async Task<HttpResponseMessage> GetAsync(string endpoint, Dictionary<string, string> parameters = null)
         {
-            var client = new HttpClient();
             var request = new HttpRequestMessage();
 
             // With null parameters the endpoint is used unchanged, so the caller must build any
             // query string itself.
             var url = UpdateUrl(parameters, endpoint);
 
-            return await client.GetAsync(url)
+            return await Client.GetAsync(url)
                 .ConfigureAwait(false);
         }
 
@@ -90,31 +94,30 @@ namespace LanmeLia.Web.Impl
         {
             try
             {
-                var client = new HttpClient();
-                var request = new HttpRequestMessage();
-
-                request.Headers.Add(HttpRequestHeader.AcceptLanguage.ToString(), @"application/x-www-form-urlencoded");
-
-                request.RequestUri = new Uri(endpoint);
-
-                request.Method = HttpMethod.Delete;
-                // Add control variables to the content
-                request.Content = new FormUrlEncodedContent(parameters);
-
-                // Create and fire the request
-                var response = await client.SendAsync(request)
-                    .ConfigureAwait(false);
-
-                // Check the response to see if the service returned and OK signal
-
-                if (response.IsSuccessStatusCode)
+                using (var request = new HttpRequestMessage())
                 {
-                    return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(
-                        await response.Content.ReadAsStringAsync()
-                            .ConfigureAwait(false)));
-                }
+                    request.RequestUri = new Uri(endpoint);
 
-                return await HttpError<T>(response).ConfigureAwait(false);
+                    request.Method = HttpMethod.Delete;
+                    // Add control variables to the content
+                    request.Content = new FormUrlEncodedContent(parameters);
+
+                    // Create and fire the request
+                    using (var response = await Client.SendAsync(request)
+                        .ConfigureAwait(false))
+                    {
+                        // Check the response to see if the service returned and OK signal
+
+                        if (response.IsSuccessStatusCode)
+                        {
+                            return AccessResult<T>.Success(JsonConvert.DeserializeObject<T>(
+                                await response.Content.ReadAsStringAsync()
+                                    .ConfigureAwait(false)));
+                        }
+
+                        return await HttpError<T>(response).ConfigureAwait(false);
+                    }
+                }
             }
             catch (Exception e)
             {
@@ -129,31 +132,31 @@ namespace LanmeLia.Web.Impl
         {
             try
             {
-                var client = new HttpClient();
-
                 var content = new StringContent(
                     JsonConvert.SerializeObject(t), System.Text.Encoding.UTF8, @"application/json"
                 );
 
-                var request = new HttpRequestMessage();
-
-                request.RequestUri = new Uri(endpoint);
-
-                request.Method = HttpMethod.Put;
-                
-                request.Content = content;
-
-                var response = await client.SendAsync(request)
-                    .ConfigureAwait(false);
-
-                if (response.IsSuccessStatusCode)
+                using (var request = new HttpRequestMessage())
                 {
-                    return AccessResult<U>.Success(JsonConvert.DeserializeObject<U>(
-                        await response.Content.ReadAsStringAsync()
-                            .ConfigureAwait(false)));
-                }
+                    request.RequestUri = new Uri(endpoint);
 
-                return await HttpError<U>(response).ConfigureAwait(false);
+                    request.Method = HttpMethod.Put;
+                
+                    request.Content = content;
+
+                    using (var response = await Client.SendAsync(request)
+                        .ConfigureAwait(false))
+                    {
+                        if (response.IsSuccessStatusCode)
+                        {
+                            return AccessResult<U>.Success(JsonConvert.DeserializeObject<U>(
+                                await response.Content.ReadAsStringAsync()
+                                    .ConfigureAwait(false)));
+                        }
+
+                        return await HttpError<U>(response).ConfigureAwait(false);
+                    }
+                }
             }
             catch (Exception e)
             {

@@ -47,16 +47,18 @@ namespace LanmeLia.Web.Impl
             {
                 // No ConfigureAwait here, so the continuation resumes on the caller's context,
                 // unlike the other calls.
-                var response =
-                    await HttpCommon.GetAsync(_updateEndpoint + "/update/" + updateId);
-                if (response.IsSuccessStatusCode)
+                using (var response =
+                    await HttpCommon.GetAsync(_updateEndpoint + "/update/" + updateId))
                 {
-                    return AccessResult<string>.Success(await response.Content.ReadAsStringAsync());
-                }
+                    if (response.IsSuccessStatusCode)
+                    {
+                        return AccessResult<string>.Success(await response.Content.ReadAsStringAsync());
+                    }
 
-                // The failure holds the status and reason phrase only; the response body is not
-                // included.
-                return AccessResult<string>.Failure($"{response.StatusCode}: {response.ReasonPhrase}", null);
+                    // The failure holds the status and reason phrase only; the response body is not
+                    // included.
+                    return AccessResult<string>.Failure($"{response.StatusCode}: {response.ReasonPhrase}", null);
+                }
             }
             catch (Exception e)
             {
