@@ -30,8 +30,9 @@ namespace Windows.Devices.Enumeration
         public IReadOnlyDictionary<string, object> Properties { get; }
         public DeviceInformationPairing Pairing { get; }
 
+        /// <summary>The System.Devices.Aep properties belong to association endpoints; other kinds do not carry them.</summary>
         public static DeviceWatcher CreateWatcher(string aqsFilter, IEnumerable<string> additionalProperties, DeviceInformationKind kind)
-            => new DeviceWatcher(aqsFilter, additionalProperties.ToList());
+            => new DeviceWatcher(aqsFilter, additionalProperties.Where(p => kind == DeviceInformationKind.AssociationEndpoint || !p.StartsWith("System.Devices.Aep.")).ToList());
 
         public static IAsyncOperation<DeviceInformation> CreateFromIdAsync(string deviceId)
         {
@@ -182,6 +183,8 @@ namespace Windows.Devices.Enumeration
         private async Task<DevicePairingResult> PairCoreAsync(DevicePairingKinds kinds, DevicePairingProtectionLevel level)
         {
             await Task.Yield();
+            // Pairing takes a link, so it connects the peripheral first, as Windows does.
+            _peripheral.Access();
             DevicePairingResult Result(DevicePairingResultStatus status) => new DevicePairingResult { Status = status, ProtectionLevelUsed = level };
             if (_peripheral.IsPaired)
                 return Result(DevicePairingResultStatus.AlreadyPaired);

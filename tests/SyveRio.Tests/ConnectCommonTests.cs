@@ -108,13 +108,13 @@ namespace SyveRio.Tests
         }
 
         [Fact]
-        public async Task DeviceContext_ConnectTimeoutIsReportedAsTimeout()
+        public async Task DeviceContext_ADeviceThatCannotBeOpenedFailsAtOnce()
         {
             var context = _factory.CreateDeviceContext();
             var info = new BLEDeviceInfo { DeviceName = "gone", DeviceId = "BluetoothLE#none" };
-            var result = await context.SetupAsync(info, 200, CancellationToken.None);
-            Assert.Equal(AccessStatus.Timeout, result.Status);
-            Assert.True(context.StateTracker.Has(context.ConnectingTimedOut));
+            var result = await context.SetupAsync(info, 60000, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(AccessStatus.Failure, result.Status);
+            Assert.False(context.StateTracker.HasAny(new[] { context.ConnectingTimedOut, context.Connected }));
         }
 
         [Fact]
@@ -146,13 +146,24 @@ namespace SyveRio.Tests
             await cccd.Create(repo.Characteristics[Notifying], r => r.AccessResult.Reason);
             var pushed = new TaskCompletionSource<string[]>();
             cccd.OnValuesRead += (s, e) => pushed.TrySetResult(e.Args.Select(d => BufferUtility.ReadString(d.BufferVal)).ToArray());
-            var watched = new ICharacteristicData[] { new CharacteristicData(repo.Characteristics[Notifying]), new CharacteristicData(repo.Characteristics[Info]) };
+            // A lazy sequence: the watcher reads into and reports the same objects every time.
+            var watched = new[] { Notifying, Info }.Select(h => (ICharacteristicData)new CharacteristicData(repo.Characteristics[h]));
             Assert.Equal(AccessStatus.Success, (await cccd.Watch(watched)).Status);
             peripheral.SetValue(Info, Encoding.UTF8.GetBytes("info 2"));
             peripheral.Notify(Notifying, Encoding.UTF8.GetBytes("OD:15.2"));
             Assert.Equal(new[] { "OD:15.2", "info 2" }, await pushed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
             await cccd.StopWatching();
             Assert.False(cccd.IsWatching);
+
+            // A characteristic that cannot notify refuses the configuration write.
+            var refused = new CharacteristicWatcherCCCD(ClientCharacteristicConfiguration.NOTIFY);
+            await refused.Create(repo.Characteristics[Info], r => r.AccessResult.Reason);
+            Assert.Equal(AccessStatus.Failure, (await refused.Watch(new ICharacteristicData[] { new CharacteristicData(repo.Characteristics[Info]) })).Status);
+
+            // A value pushed to an indicator nobody listens to yet is kept.
+            var battery = new ConnectCommon.Comm.IndicatorManual<Windows.Storage.Streams.IBuffer>();
+            await battery.UpdateValue(BufferUtility.GetBuffer("80:95"));
+            Assert.Equal("80:95", BufferUtility.ReadString(battery.Value));
 
             var polling = new CharacteristicWatcherPolling(100000);
             var polled = new TaskCompletionSource<string>();

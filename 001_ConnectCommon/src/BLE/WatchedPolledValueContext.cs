@@ -74,11 +74,11 @@ namespace ConnectCommon.BLE
 
         public async Task ResetAsync()
         {
-            // The handler is detached only while watching, so a reset before setup leaves the
-            // subscription untouched.
+            // The handler is detached whether or not watching started, so the next setup attaches
+            // it once.
+            _watcher.OnValuesRead -= _watcher_OnValuesRead;
             if (_watcher.IsWatching)
             {
-                _watcher.OnValuesRead -= _watcher_OnValuesRead;
                 await _watcher.StopWatching().ConfigureAwait(false);
             }
         }

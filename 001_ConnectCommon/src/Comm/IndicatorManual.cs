@@ -36,7 +36,7 @@ namespace ConnectCommon.Comm
 
             // The value is stored before subscribers are awaited, so a handler that reads Value
             // sees the new reading.
-            await OnValueRead.Invoke(this, new EventArgsWrapper<T>(_value)).ConfigureAwait(false);
+            await (OnValueRead?.Invoke(this, new EventArgsWrapper<T>(_value)) ?? Task.CompletedTask).ConfigureAwait(false);
 
         } 
 

@@ -174,8 +174,16 @@ namespace ConnectCommon.BLE.Impl.Windows
         /// </summary>
         private async void _deviceWatcher_Updated(DeviceWatcher sender, DeviceInformationUpdate args)
         {
-            var devInfo = await DeviceInformation.CreateFromIdAsync(args.Id);
-            AddDevice(devInfo, args);
+            try
+            {
+                var devInfo = await DeviceInformation.CreateFromIdAsync(args.Id);
+                AddDevice(devInfo, args);
+            }
+            catch (Exception e)
+            {
+                // The device went away before it could be looked up; it is not reported.
+                log.Error(e);
+            }
         }
 
         private void _deviceWatcher_Removed(DeviceWatcher sender, DeviceInformationUpdate args)
@@ -237,7 +245,7 @@ namespace ConnectCommon.BLE.Impl.Windows
                 _deviceWatcher = DeviceInformation.CreateWatcher(
                         BluetoothLEDevice.GetDeviceSelectorFromConnectionStatus(BluetoothConnectionStatus.Disconnected),
                         RequestedProperties,
-                        DeviceInformationKind.AssociationEndpointContainer);
+                        DeviceInformationKind.AssociationEndpoint);
 
                 // Nothing here is asynchronous; the result is wrapped in a task only to fit the
                 // signature.

@@ -92,19 +92,32 @@ namespace ConnectCommon.BLE.Impl.Windows
         /// </summary>
         public async Task ConnectAsync()
         {
-            bluetoothLEDevice = await BluetoothLEDevice.FromIdAsync(DeviceInfo.DeviceId);
-
-            using (await _connectedLock.LockAsync())
+            try
             {
-                if (!_connected)
+                bluetoothLEDevice = await BluetoothLEDevice.FromIdAsync(DeviceInfo.DeviceId);
+                if (bluetoothLEDevice == null)
+                    throw new InvalidOperationException($"No Bluetooth LE device {DeviceInfo.DeviceId}.");
+
+                using (await _connectedLock.LockAsync())
                 {
-                    LogUtility.LogDebug(log, "Subscribing to ConnectionStatusChanged");
-                    bluetoothLEDevice.ConnectionStatusChanged += HandleConnectionStatusChanged;
-                    var access = bluetoothLEDevice.DeviceAccessInformation;
-                    access.AccessChanged += DeviceAccessInformation_AccessChanged;
+                    if (!_connected)
+                    {
+                        LogUtility.LogDebug(log, "Subscribing to ConnectionStatusChanged");
+                        bluetoothLEDevice.ConnectionStatusChanged += HandleConnectionStatusChanged;
+                        var access = bluetoothLEDevice.DeviceAccessInformation;
+                        access.AccessChanged += DeviceAccessInformation_AccessChanged;
                     
-                    _connected = true;
+                        _connected = true;
+                    }
                 }
+            }
+            catch (Exception e)
+            {
+                // Connect does not await this task, so a device that cannot be opened is reported
+                // through the same event as a failure.
+                log.Error(e);
+                DeviceConnected?.Invoke(this, new EventArgsWrapper<AccessResult<DeviceConnectionInfo>>(AccessResult<DeviceConnectionInfo>.Failure(null, e)));
+                return;
             }
 
             DeviceConnected?.Invoke(this, new EventArgsWrapper<AccessResult<DeviceConnectionInfo>>(AccessResult<DeviceConnectionInfo>.Success(new DeviceConnectionInfo(ConnectionStatus.Connected))));
@@ -242,17 +255,18 @@ namespace ConnectCommon.BLE.Impl.Windows
                     // Cleared on every attempt so that CleanupPairState only unpairs after a
                     // pairing that produced a result.
                     _pairedLock.Resource = false;
+                    // A result left by an earlier attempt must not be read as this one's.
+                    _pairingRequestResult = null;
 
                     if (bluetoothLEDevice != null)
                     {
                         DevicePairRequested += pairResponseRequestHandler;
                         CancelPairSource = new CancellationTokenSource();
                         var pairRequestCompletionSource = new TaskCompletionSource<bool>();
+                        var custom = bluetoothLEDevice.DeviceInformation.Pairing.Custom;
 
                         try
                         {
-
-                            var custom = bluetoothLEDevice.DeviceInformation.Pairing.Custom;
 
                             //if the device is already paired, don't require session authentication
                             if (bluetoothLEDevice.DeviceInformation.Pairing.IsPaired)
@@ -324,6 +338,10 @@ namespace ConnectCommon.BLE.Impl.Windows
                             // Cleared on every exit path, so outside a pairing attempt the
                             // property is null.
                             CancelPairSource = null;
+                            // Also when pairing threw, so no handler stays attached for a later
+                            // attempt; after the unsubscribe above these do nothing.
+                            await UnsubscribeToPairing(custom);
+                            DevicePairRequested -= pairResponseRequestHandler;
                         }
                     }
 
@@ -376,8 +394,9 @@ namespace ConnectCommon.BLE.Impl.Windows
             CancellationToken token)
         {
             // Mapping the delay to false gives both tasks the type Task<bool>. A false result then
-            // means the timeout won, because the completion source is only ever set to true.
-            var waitTask = Task.Delay(timeout).ContinueWith(t => false);
+            // means the timeout or the token won, because the completion source is set to true
+            // until this wait has ended.
+            var waitTask = Task.Delay(timeout, token).ContinueWith(t => false);
 
             LogUtility.LogDebug(log, $"Waiting for completion source or timeout.");
 
@@ -395,6 +414,9 @@ namespace ConnectCommon.BLE.Impl.Windows
                 return await Task.WhenAny(mainTask, localSource.Task).Unwrap().ConfigureAwait(false);
             }
 
+            // Set to false, the source tells a pairing request handled from now on that the server
+            // wait has already ended.
+            completionSource.TrySetResult(false);
             LogUtility.LogDebug(log, $"Exiting NullIfCompletionSourceTimeout");
             return null;
         }
@@ -426,23 +448,24 @@ namespace ConnectCommon.BLE.Impl.Windows
             _pairingRequestResult = await WaitForPasskey(args, token, pinResponseTimeout).ConfigureAwait(false);
 
             //device connected, server request timed out, a pin response occurred for a console pair build in the app (windows launch)
-            if (bluetoothLEDevice.ConnectionStatus == BluetoothConnectionStatus.Connected && !pairCompletionSource.Task.IsCompleted &&
+            if (bluetoothLEDevice.ConnectionStatus == BluetoothConnectionStatus.Connected && pairCompletionSource.Task.IsCompleted && !pairCompletionSource.Task.Result &&
                 _pairingRequestResult.Status == AccessStatus.Success)
             {
                 LogUtility.LogDebug(log, $"Device still paired, and connected, but server transaction timed out.  Setting _disconnectCompletionSource.");
-                // Subscribed before _disconnectCompletionSource is created, so a disconnect event
-                // arriving in between would read the previous source.
+                // Created before subscribing, so a disconnect event arriving at once finds this
+                // source.
+                _disconnectCompletionSource = new TaskCompletionSource<AccessResult>();
                 bluetoothLEDevice.ConnectionStatusChanged += SetDisconnectCompletionSourceIfDisconnected;
 
                 LogUtility.LogDebug(log, $"Pairing request handled by PIN end user. Waiting for disconnect.");
-                _disconnectCompletionSource = new TaskCompletionSource<AccessResult>();
                 await _disconnectCompletionSource.Task.ConfigureAwait(false);
                 bluetoothLEDevice.ConnectionStatusChanged -= SetDisconnectCompletionSourceIfDisconnected;
             }
 
             // The completion source is set before the deferral completes, so the server wait in
-            // NullIfCompletionSourceTimeout is released first.
-            pairCompletionSource.SetResult(true);
+            // NullIfCompletionSourceTimeout is released first. It may already be set, for a paired
+            // device or a server wait that has ended.
+            pairCompletionSource.TrySetResult(true);
 
             deferral.Complete();
         }

@@ -60,8 +60,15 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
         private async void handleCharDataUpdated(Object sender, EventArgsWrapper<ICharacteristicData> e)
         {
             // async void keeps the event handler signature, so exceptions thrown by the awaited
-            // task are not observed by the caller.
-            await HandleCharDataUpdatedAsync(e);
+            // task are passed to OnExcepionMessage here instead of escaping the handler.
+            try
+            {
+                await HandleCharDataUpdatedAsync(e);
+            }
+            catch (Exception ex)
+            {
+                notifyDbgError(ex);
+            }
         }
 
         private async Task HandleCharDataUpdatedAsync(EventArgsWrapper<ICharacteristicData> e)
@@ -243,18 +250,25 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
         public async Task<AccessResult> Watch(IEnumerable<ICharacteristicData> characteristics)
         {
             List<ICharacteristicData> chars = new List<ICharacteristicData>(characteristics);
-            // The caller's enumerable is kept as is and enumerated again on every notification;
-            // the copied list above is not used.
-            _watchedChars = characteristics;
+            // The copied list is kept, so every notification reads into and reports the same
+            // objects, whatever kind of sequence the caller passed.
+            _watchedChars = chars;
             _isWatching = true;
             try
             {
                 // The configuration is written before subscribing, so the device is set to send
-                // notifications first; a failure returns UNKNOWN_ERROR, but IsWatching has already
-                // been set to true.
+                // notifications first; if that write fails, nothing is subscribed.
                 var result = await NotificationChar.SetClientCharacteristicConfigurationAsync(CCC);
+                if (result.Status != AccessStatus.Success)
+                {
+                    _isWatching = false;
+                    return result;
+                }
                 using (await _watchUnsubscribableLock.LockAsync())
                 {
+                    // A second Watch replaces the earlier subscription instead of adding to it.
+                    if (_watchUnsubscribableLock.Resource != null)
+                        await _watchUnsubscribableLock.Resource.UnsubscribeAsync();
                     _watchUnsubscribableLock.Resource = NotificationChar.RequestNotification(
                         this.handleCharDataUpdated);
                 }
@@ -262,6 +276,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
             }
             catch (Exception ex)
             {
+                _isWatching = false;
                 return new AccessResult(AccessStatus.Failure,
                     $"Error occurred while watching sessionChar {NotificationChar.Handle}", ex);
             }

@@ -203,9 +203,10 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
         {
             try
             {
-                // The GATT status returned by this write is not checked; only an exception sends
-                // control to the error result.
-                await GattChar.WriteClientCharacteristicConfigurationDescriptorAsync(fromCCC(ccc));
+                // A write the device refuses or cannot take leaves the handler detached.
+                var status = await GattChar.WriteClientCharacteristicConfigurationDescriptorAsync(fromCCC(ccc));
+                if (status != GattCommunicationStatus.Success)
+                    return new AccessResult(AccessStatus.Failure, $"Could not write Client Characteristic Configuration {ccc} to characteristic {GattChar.AttributeHandle}: Status: {status}");
 
                 // Can't watch unless writing a valid CCC.
                 lock(this) // need because event handlers could come in here

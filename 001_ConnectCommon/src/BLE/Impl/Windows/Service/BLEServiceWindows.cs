@@ -78,16 +78,13 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
         /// </summary>
         private void refreshGattChars(IReadOnlyList<GattCharacteristic> gattChars)
         {
-            bleCharDict = new Dictionary<ushort, IBLECharacteristic>();
-            // This locks the new dictionary, so a reader still holding the old instance is not
-            // blocked. Readers take the lock on whichever instance the field holds at that moment.
-            lock (bleCharDict)
+            var refreshed = new Dictionary<ushort, IBLECharacteristic>();
+            foreach (GattCharacteristic characteristic in gattChars)
             {
-                foreach (GattCharacteristic characteristic in gattChars)
-                {
-                    bleCharDict.Add(characteristic.AttributeHandle, new BLECharacteristicWindows(characteristic));
-                }
+                refreshed.Add(characteristic.AttributeHandle, new BLECharacteristicWindows(characteristic));
             }
+            // Published only once filled, so a reader sees the old dictionary or the whole new one.
+            bleCharDict = refreshed;
         }
 
         public async Task<AccessResult<ICollection<IBLECharacteristic>>> GetCharacteristicsAsync(bool useCached = true)

@@ -142,6 +142,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
             }
             catch (Exception e)
             {
+                await _stateContext.LeaveAsync(_pairing).ConfigureAwait(false);
                 return new AccessResult(AccessStatus.Failure, null, e);
             }
             finally
@@ -192,6 +193,9 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
                         await _stateContext.LeaveAsync(_connected);
                     }
                 }
+                // A failed connection attempt ends the connect wait with that failure.
+                else if (await _stateContext.HasAsync(Connecting).ConfigureAwait(false))
+                    _connectCompletion.TrySetResult(e.Args);
                 // Listeners get every connect event, including failures and disconnects.
                 OnDeviceConnectionEvent?.Invoke(this, e);
             }

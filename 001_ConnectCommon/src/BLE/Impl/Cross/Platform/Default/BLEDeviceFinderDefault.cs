@@ -40,7 +40,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
                     // throws once cancelled, which is caught and logged.
                     _tempCompletion?.TrySetCanceled();
                 }
-                if (_tempCompletion != null) await _deviceFoundCompletion.Task;
+                if (_tempCompletion != null) await _tempCompletion.Task;
             }
             catch (Exception e)
             {
@@ -76,11 +76,12 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
                      {
                          // Cancellation completes the discovery wait as cancelled, which the catch
                          // turns into a cancelled result.
-                         cancellationToken.Register(cancelOperation);
+                         var registration = cancellationToken.Register(cancelOperation);
                          var detect = await detector.Detect(deviceDiscovered).ConfigureAwait(false);
                          // Waits with no timeout, so only a matching device or cancellation ends
                          // the search.
                          var detectResult = await _deviceFoundCompletion.Task.ConfigureAwait(false) ;
+                         registration.Dispose();
                          await detect.UnsubscribeAsync().ConfigureAwait(false);
                          _deviceFoundCompletion = null;
                          if (detectResult.Status == AccessStatus.Success)
