@@ -336,9 +336,11 @@ namespace RockyCommon {
                 // latest one.
                 _deviceDiscoverCompletion = new TaskCompletionSource<string>();
                 // On cancellation the await below throws TaskCanceledException, which is reported
-                // as Cancelled. The unsubscribe call after it is skipped in that case.
+                // as Cancelled. The unsubscribe call after it is skipped in that case. The callback
+                // holds this discovery's own source, so a later cancel cannot end a newer one.
+                var discoverCompletion = _deviceDiscoverCompletion;
                 cancellationToken.Register(() => {
-                    _deviceDiscoverCompletion.TrySetCanceled();
+                    discoverCompletion.TrySetCanceled();
                 });
 
                 IUnsubscribableAsync deviceDetect = await bleDeviceDetector.Detect((s, e) => {
@@ -458,10 +460,10 @@ namespace RockyCommon {
 
             AccessResult accessResult = await executionChain.ExecuteAsync();
 
-            // SwitchDeviceAsync validates with the current DeviceName, not the newly selected
-            // device. A failed switch therefore retries SetupAsync by searching for the previously
-            // set-up name.
-            return await Validate(accessResult, DeviceName, requestTimeout, cancellationToken);
+            // Validated with the selected device's name, so a switch sets DeviceName to it and a
+            // failed switch retries by searching for that device; with none selected the current
+            // name is kept.
+            return await Validate(accessResult, executionChain.Context?.DeviceName ?? DeviceName, requestTimeout, cancellationToken);
         }
 
         private void CaptureContext_OnDebugMessage(object sender, EventArgsWrapper<String> e) {

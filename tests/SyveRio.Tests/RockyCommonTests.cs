@@ -88,6 +88,25 @@ namespace SyveRio.Tests
         }
 
         [Fact]
+        public async Task SequenceContext_KeepsARecordMadeWhileACommitIsPublished()
+        {
+            var context = new RockySequenceContextDefault();
+            var late = new Measurement();
+            var sequences = new List<Sequence>();
+            context.OnSequenceCommitted += async sequence =>
+            {
+                sequences.Add(sequence);
+                if (sequences.Count == 1) await context.RecordMeasurementAsync(late);
+            };
+            await context.RecordMeasurementAsync(new Measurement());
+            await context.CommitAsync();
+            await context.CommitAsync();
+            Assert.Single(sequences[0].Measurements);
+            Assert.Same(late, Assert.Single(sequences[1].Measurements));
+            Assert.Equal(sequences[1].SequenceGuid, late.SequenceGuid);
+        }
+
+        [Fact]
         public async Task MinimalCapture_TakesOnlyTheIndicatedMeasurementText()
         {
             var (device, capture, configuration) = await Capture(CaptureMode.Format3_Points_Data);
@@ -173,6 +192,9 @@ namespace SyveRio.Tests
                 Assert.Equal(AccessStatus.Success, loaded.Status);
                 Assert.Equal(CaptureMode.MINIMAL, loaded.Result.UserSettings.CaptureMode);
                 Assert.Equal(0x0038, loaded.Result.DeviceSettings.HandleConfigurations.Single(h => h.HandleType == "Measurement").Handle);
+                // A handle that is not hex fails the load instead of becoming handle 0.
+                File.WriteAllText(AppSettingsContext.GetPath(product, "DeviceSettings.json"), "{\"HandleConfigurations\":[{\"HandleType\":\"Data\",\"Handle\":\"zz\"}]}");
+                Assert.Equal(AccessStatus.Failure, new SyveRioConfigurationLoader().Load(new AppSettingsFileLoader(product, "DeviceSettings.json"), users).Status);
 
                 var writer = new RockyConfigurationWriter(users, path);
                 var written = writer.WriteSetting("FileName", "visit");

@@ -12,7 +12,6 @@ using ValviTra.Stateful;
 using ValviTra.Stateful.Condition;
 using ValviTra.Stateful.Impl;
 using ValviTra.Utility;
-using RockyCommon.Configuration;
 using Xunit;
 
 namespace SyveRio.Tests
@@ -44,10 +43,6 @@ namespace SyveRio.Tests
                 var file = new AppSettingsFileLoader(product, "UserSettings.json").Load();
                 Assert.Equal(AccessStatus.Success, file.Status);
                 Assert.Equal("{\"FileName\":\"exam\"}", BufferUtility.ReadString(file.Result));
-
-                // A handle that is not hex fails the load instead of becoming handle 0.
-                File.WriteAllText(AppSettingsContext.GetPath(product, "DeviceSettings.json"), "{\"HandleConfigurations\":[{\"HandleType\":\"Data\",\"Handle\":\"zz\"}]}");
-                Assert.Equal(AccessStatus.Failure, GarvanorSettingsLoader<SyveRioDeviceSettings>.Load(new AppSettingsFileLoader(product, "DeviceSettings.json")).Status);
             }
             finally
             {

@@ -111,7 +111,7 @@ namespace RockyCommon.Capture.Impl
             watcher.Name = name ?? Guid.NewGuid().ToString();
 
             // Subscribed before Watch starts so no early values are lost; the handler looks up the
-            // context, which is only added after Watch returns.
+            // context, which is added before Watch is called.
             watcher.OnValuesRead += Watcher_OnValuesRead;
 
             var charsToWatch = new List<ICharacteristicData>();
@@ -122,19 +122,22 @@ namespace RockyCommon.Capture.Impl
 
             using (await _watcherLock.LockAsync().ConfigureAwait(false))
             {
-                var addResult = await watcher.Watch(charsToWatch);
-
-                if (addResult.Status != AccessStatus.Success)
-                {
-                    return new AccessResult<IUnsubscribableAsync>(null, addResult.Status, addResult.Reason, addResult.Err);
-                }
-
                 // ToDictionary throws on duplicate handles, so a handle must appear only once in
                 // handlesToUpdate.
                 var d = handlesToUpdate.ToDictionary(h => h.Handle);
 
-                _watcherCaptureContexts.Add(
-                    watcher, new CaptureDataContext() { HandleToHandleContext = d, Callback = captureCallback });
+                lock (_watcherCaptureContexts)
+                    _watcherCaptureContexts.Add(
+                        watcher, new CaptureDataContext() { HandleToHandleContext = d, Callback = captureCallback });
+
+                var addResult = await watcher.Watch(charsToWatch);
+
+                if (addResult.Status != AccessStatus.Success)
+                {
+                    lock (_watcherCaptureContexts)
+                        _watcherCaptureContexts.Remove(watcher);
+                    return new AccessResult<IUnsubscribableAsync>(null, addResult.Status, addResult.Reason, addResult.Err);
+                }
             }
 
             return AccessResult<IUnsubscribableAsync>.Success(
@@ -145,7 +148,8 @@ namespace RockyCommon.Capture.Impl
                     using (await _watcherLock.LockAsync().ConfigureAwait(false))
                     {
                         await UnsubscribeFromWatcher(watcher).ConfigureAwait(false);
-                        _watcherCaptureContexts.Remove(watcher);
+                        lock (_watcherCaptureContexts)
+                            _watcherCaptureContexts.Remove(watcher);
                     }
                 }));
         }
@@ -166,9 +170,12 @@ namespace RockyCommon.Capture.Impl
         {
             // Update capture context
             var watcher = sender as ICharacteristicWatcher;
-            // Throws KeyNotFoundException if values arrive for a watcher no longer in the map, or
-            // before its context is added.
-            var cc = _watcherCaptureContexts[watcher];
+            // The map is read under its own lock, as values arrive on the watcher's thread; values
+            // of a watcher no longer in the map are dropped.
+            CaptureDataContext cc;
+            lock (_watcherCaptureContexts)
+                if (!_watcherCaptureContexts.TryGetValue(watcher, out cc))
+                    return;
 
             // Every value read gets the same UTC receive timestamp at the moment of delivery, not
             // the time of the device measurement.
@@ -197,15 +204,19 @@ namespace RockyCommon.Capture.Impl
                 {
                     foreach (var kv in _watcherCaptureContexts)
                     {
-                        // Cease any captures from this watcher
+                        // Cease any captures from this watcher; one still watching is cleaned up
+                        // there, any other here.
+                        var watching = kv.Key.IsWatching;
                         await UnsubscribeFromWatcher(kv.Key).ConfigureAwait(false);
 
-                        await kv.Key.CleanupAsync();
+                        if (!watching)
+                            await kv.Key.CleanupAsync();
                     }
 
                     // Cleared after the loop, since removing entries while enumerating the
                     // dictionary would throw.
-                    _watcherCaptureContexts.Clear();
+                    lock (_watcherCaptureContexts)
+                        _watcherCaptureContexts.Clear();
                 }
 
                 // now safe to cleanup our characteristics and services

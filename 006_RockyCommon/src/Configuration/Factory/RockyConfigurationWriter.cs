@@ -10,7 +10,7 @@ namespace RockyCommon.Configuration.Factory
 {
     public class RockyConfigurationWriter
     {
-        private static ILog log = LogManager.GetLogger(typeof(SyveRioConfigurationLoader));
+        private static ILog log = LogManager.GetLogger(typeof(RockyConfigurationWriter));
 
         private readonly ILoader _userSettingsLoader;
         private readonly string _userSettingsPath;

@@ -76,15 +76,16 @@ namespace RockyCommon.Data.Publish
                         timeStamp = DateTime.Now.ToString("_yyyyMMddHHmmss");
                     }
 
-                    string extension = "";
+                    // The timestamp goes before FileName's own extension; ".xml" is used only when
+                    // FileName has none.
+                    string extension = Path.GetExtension(FileName);
 
-                    // ".xml" is added only when FileName has no extension of its own.
-                    if (string.IsNullOrEmpty(Path.GetExtension(FileName)))
+                    if (string.IsNullOrEmpty(extension))
                     {
                         extension = ".xml";
                     }
                     
-                    using (StreamWriter writer = new StreamWriter(Path.Combine(FileDirectory, FileName + timeStamp + extension)))
+                    using (StreamWriter writer = new StreamWriter(Path.Combine(FileDirectory, Path.GetFileNameWithoutExtension(FileName) + timeStamp + extension)))
                     {
                         using (var xmlWriter = XmlWriter.Create(writer,
                             new XmlWriterSettings { Encoding = Encoding.UTF8, Indent = true, IndentChars = "\t" }))

@@ -57,15 +57,23 @@ namespace RockyCommon.Data.Publish
 
         public async Task<AccessResult> CommitAsync()
         {
-            // The copies are taken without the lock, so a record arriving at the same moment may
-            // or may not be included.
-            var measurementResults = CopyMeasurementResults();
-            var finalMeasurementResults = CopyFinalMeasurementResults();
+            // The copies are taken under the lock, and the GUID changes with them, so a record
+            // arriving during the commit belongs to the next sequence.
+            List<Measurement> measurementResults;
+            List<Result> finalMeasurementResults;
+            string guid;
+            using (await _lock.LockAsync().ConfigureAwait(false))
+            {
+                measurementResults = CopyMeasurementResults();
+                finalMeasurementResults = CopyFinalMeasurementResults();
+                guid = _guid;
+                _guid = Guid.NewGuid().ToString();
+            }
 
-            // The Sequence gets the copies, so the clear in ResetSequence does not empty what
-            // subscribers receive.
+            // The Sequence gets the copies, so removing the committed records below does not
+            // empty what subscribers receive.
             var sequence = new Sequence(
-                _guid,
+                guid,
                 DeviceName,
                 SerialNumber,
                 FirmwareRevision,
@@ -78,14 +86,19 @@ namespace RockyCommon.Data.Publish
 
             if (OnSequenceCommitted != null)
             {
-                // Only the first step is awaited before the reset. If the handler throws, the
-                // exception propagates and the sequence is not reset.
+                // Only the first step is awaited before the records are removed. If the handler
+                // throws, the exception propagates and the records stay.
                 await OnSequenceCommitted(sequence);
             }
 
-            // The reset runs after the handler finishes. Records that arrive between the copy and
-            // the clear are lost.
-            return await ResetSequence().ConfigureAwait(false);
+            // Only the committed records are removed; records that arrived during the handler
+            // stay for the next sequence.
+            using (await _lock.LockAsync().ConfigureAwait(false))
+            {
+                _measurementResults.RemoveAll(measurementResults.Contains);
+                _finalMeasurementResults.RemoveAll(finalMeasurementResults.Contains);
+            }
+            return new AccessResult(AccessStatus.Success);
         }
 
         private List<Result> CopyFinalMeasurementResults()
