@@ -87,6 +87,13 @@ namespace SyveRio.Tests
             await _context.SetClientReadinessAsync(true);
             Assert.Equal("R1", _device.Text("MeasurementControlPoint"));
 
+            // Switching to another device takes that device's name.
+            var other = Simulated.TonoVera("Other");
+            RockyCommon.ISelectDevice selector = null;
+            var switched = await _context.SwitchDeviceAsync(s => selector = s, d => { if (d.DeviceName == other.Name) selector.Select(d); }, 5000, CancellationToken.None).Within();
+            Assert.Equal(AccessStatus.Success, switched.Status);
+            Assert.Equal(other.Name, _context.DeviceName);
+
             await _context.ResetDeviceAsync();
             Assert.True(_context.StateTracker.HasAll(new[] { _context.NeverSetUp, _context.NeverSetUpDevice, _context.DeviceFound }));
             Assert.False(_context.StateTracker.HasAny(new[] { _context.SetupCompleted, _context.DeviceReady }));
@@ -95,6 +102,7 @@ namespace SyveRio.Tests
             Assert.True(_context.StateTracker.Has(_context.CleanedUp));
             Assert.False(_context.StateTracker.HasAny(new[] { _context.NeverCleanedUp, _context.NeverSetUp, _context.DeviceFound }));
             Assert.Equal(AccessStatus.Failure, (await _context.SetClientReadinessAsync(true)).Status);
+            SimulatedPeripheral.Unregister(other);
         }
 
         private async Task<Sequence> Measure(string od, string os)
@@ -163,6 +171,11 @@ namespace SyveRio.Tests
             Assert.Contains("<IOPValue>16.1</IOPValue>", xml);
             Assert.Contains("<OdValue>15.2</OdValue>", xml);
 
+            // A name with its own extension keeps it after the timestamp.
+            _context.PublishContext.FileName = "exam.txt";
+            Assert.Equal(AccessStatus.Success, (await _context.PublishContext.PublishAsync(sequence)).Status);
+            Assert.Matches(@"exam_\d{14}\.txt$", Assert.Single(Directory.GetFiles(Path.Combine(_folder, "EMR"))));
+
             _context.PublishContext.AppendTimestampToFilename = false;
             _context.PublishContext.FileName = "exam";
             await Measure("17.0", "18.0");
@@ -176,8 +189,9 @@ namespace SyveRio.Tests
             var blocked = Path.Combine(_folder, "blocked");
             File.WriteAllText(blocked, "");
             _context.PublishContext.FileDirectory = blocked;
-            await Measure("19.0", "20.0");
+            var failed = await Measure("19.0", "20.0");
             Assert.Equal("File write error", await error.Task.Within());
+            Assert.Equal(AccessStatus.Failure, (await _context.PublishContext.PublishAsync(failed)).Status);
         }
 
         [Fact]

@@ -57,9 +57,10 @@ namespace SyveRio.Model
                 .RecordFinalMeasurementAsync(finalMeasurementResult)
                 .ConfigureAwait(false);
             // Each final measurement commits the sequence at once. Commit raises
-            // OnSequenceCommitted, which publishes the sequence, and the AccessResult returned
-            // here is discarded.
-            await PublishAsync("");
+            // OnSequenceCommitted, which publishes the sequence; a failed commit is logged.
+            var commitResult = await PublishAsync("");
+            if (commitResult.Status != AccessStatus.Success)
+                log.Error(commitResult.GetProblemPhrase());
         }
 
         private async Task RockyBridge_OnMeasurementResultCaptured(IRockyBridgeInfo sender, Measurement measurementResult)
@@ -203,9 +204,8 @@ namespace SyveRio.Model
         {
             try
             {
-                await _rockySequenceContext
+                return await _rockySequenceContext
                     .CommitAsync();
-                return new AccessResult(AccessStatus.Success);
             }
             catch (Exception ex)
             {
@@ -326,13 +326,10 @@ namespace SyveRio.Model
                     .Chain(async () =>
                     {
                         // The registration removes nothing from the token when discovery ends, and
-                        // later calls replace _deviceDiscoverCompletion. A cancellation that
-                        // arrives late may therefore cancel a newer discovery's completion source.
-                        cancellationToken.Register(async () =>
-                        {
-                            if (_deviceDiscoverCompletion != null)
-                                _deviceDiscoverCompletion.TrySetCanceled();
-                        });
+                        // later calls replace _deviceDiscoverCompletion, so the callback holds this
+                        // discovery's own source; a late cancellation cannot end a newer one.
+                        var discoverCompletion = _deviceDiscoverCompletion;
+                        cancellationToken.Register(() => discoverCompletion.TrySetCanceled());
                         var unsubscribableAsync =
                             await bleDeviceDetector.Detect((s, e) => deviceDetectedHandler(e.Args));
                         // Discovery stays open until EndDiscoverAsync sets the result or the token
@@ -440,7 +437,9 @@ namespace SyveRio.Model
                 }
             });
 
-            return await Validate(await executionChain.ExecuteAsync(), DeviceName, requestTimeout, cancellationToken);
+            // Validated with the selected device's name, so a switch sets DeviceName to it; with
+            // none selected the current name is kept.
+            return await Validate(await executionChain.ExecuteAsync(), executionChain.Context?.DeviceName ?? DeviceName, requestTimeout, cancellationToken);
         }
 
         private async Task<AccessResult> FindDevice(
@@ -485,10 +484,9 @@ namespace SyveRio.Model
             {
                 await _stateContext.LeaveAsync(_settingUp).ConfigureAwait(false);
             }
-            // The retry path in Validate uses a fixed 1000 in place of the caller's
-            // requestTimeout. A retry started here also goes through SetupAsync, which searches
-            // for the device by name again instead of reusing the device passed in.
-            return await Validate(accessResult, device.DeviceName, 1000, cancellationToken);
+            // A retry started here goes through SetupAsync, with the caller's requestTimeout,
+            // which searches for the device by name again instead of reusing the device passed in.
+            return await Validate(accessResult, device.DeviceName, requestTimeout, cancellationToken);
         }
 
         /// <summary>
@@ -823,10 +821,11 @@ namespace SyveRio.Model
             // has released the lock. It cannot be called from inside a locked block because that
             // would wait on itself.
             await ResetSetupAsync().ConfigureAwait(false);
-            // Setup retries by recursion with no attempt limit or delay. Every faulted or
-            // timed-out attempt resets the state and starts over with the same name and timeout,
-            // so the chain ends only on success or cancellation. Each retry also adds a stack
-            // frame to the await chain.
+            // Setup retries by recursion with no attempt limit. Every faulted or timed-out attempt
+            // resets the state and, after a pause that cancellation cuts short, starts over with
+            // the same name and timeout, so the chain ends only on success or cancellation. Each
+            // retry also adds a frame to the await chain.
+            await Task.Delay(RetryDelay, cancellationToken).ContinueWith(t => { }).ConfigureAwait(false);
             return await SetupAsync(deviceName, requestTimeout, cancellationToken).ConfigureAwait(false);
         }
 
@@ -849,6 +848,9 @@ namespace SyveRio.Model
 
         private static readonly ILog log =
             LogManager.GetLogger(typeof(RockyContext));
+
+        /// <summary>The pause in milliseconds before a failed setup is tried again.</summary>
+        private const int RetryDelay = 1000;
 
         private static readonly string[] _constantHandleTypes =
         {

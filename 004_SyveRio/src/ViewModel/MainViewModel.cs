@@ -748,8 +748,7 @@ namespace SyveRio.ViewModel
 
         private async Task RockyContext_OnPairResult(IRockyContext sender, EventArgsWrapper<IDevicePairResult> args)
         {
-            // This line reads args.Args before the null check below, so a null Args throws here.
-            log.Info($"Received PairResult {args.Args.Status}");
+            log.Info($"Received PairResult {args.Args?.Status}");
 
             await Task.Run(() =>
             {

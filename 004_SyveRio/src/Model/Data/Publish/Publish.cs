@@ -89,11 +89,11 @@ namespace SyveRio.Model.Data.Publish
             OnError?.Invoke(this, new EventArgsWrapper<string>(""));
             try
             {
-                // The inner publishers return a failure result instead of throwing, and those
-                // results are ignored here, so Success is returned even when a write failed.
-                await _publish_EMR.PublishAsync(dataset);
-                await _publish_Garvanor.PublishAsync(dataset);
-                return new AccessResult(AccessStatus.Success);
+                // The inner publishers return a failure result instead of throwing. Both are
+                // written whatever the other's outcome, and the first failure is returned.
+                var emrResult = await _publish_EMR.PublishAsync(dataset);
+                var fullDataResult = await _publish_Garvanor.PublishAsync(dataset);
+                return emrResult.Status != AccessStatus.Success ? emrResult : fullDataResult;
             }
             catch (Exception ex)
             {

@@ -48,15 +48,15 @@ namespace SyveRio.Model.Data.Publish
                             timeStamp = DateTime.Now.ToString("_yyyyMMddHHmmss");
                         }
 
-                        string ext = "";
-                        // The extension is added only when the name has none, so "export.txt"
-                        // stays as it is.
-                        if (string.IsNullOrEmpty(Path.GetExtension(FileName)))
+                        string ext = Path.GetExtension(FileName);
+                        // ".xml" is added only when the name has no extension, so "export.txt"
+                        // keeps its own, after the timestamp.
+                        if (string.IsNullOrEmpty(ext))
                         {
                             ext = ".xml";
                         }
                         
-                        using (StreamWriter sw = new StreamWriter(Path.Combine(FileDirectory, FileName + timeStamp + ext)))
+                        using (StreamWriter sw = new StreamWriter(Path.Combine(FileDirectory, Path.GetFileNameWithoutExtension(FileName) + timeStamp + ext)))
                         {
                             var xws = new XmlWriterSettings();
                             xws.Encoding = System.Text.Encoding.UTF8;
@@ -84,9 +84,9 @@ namespace SyveRio.Model.Data.Publish
                 }
                 catch (Exception ex)
                 {
-                    // Only IO failures raise the user-visible error; every other exception is just
-                    // logged and returned.
-                    if (ex is IOException)
+                    // Only IO and access failures raise the user-visible error; every other
+                    // exception is just logged and returned.
+                    if (ex is IOException || ex is UnauthorizedAccessException)
                     {
                         OnError?.Invoke(this, new EventArgsWrapper<string>("File write error"));
                     }
