@@ -68,12 +68,12 @@ namespace SyveRio.Tests
         [Fact]
         public async Task Poller_ReportsOnlyProductsWithANewerVersion()
         {
-            var poller = new UpdatePollerDefault(_configuration) { PollingInterval = 50 };
+            var poller = new UpdatePollerDefault(_configuration) { PollingInterval = 600000 };
             var detected = new TaskCompletionSource<List<VersionComparison>>();
             poller.OnUpdateDetected += (s, e) => detected.TrySetResult(e);
             await poller.PollForUpdates();
             var update = Assert.Single(await detected.Task.Within());
-            await poller.CancelAsync();
+            await poller.CancelAsync().WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(("gateway", "v2.0.0.9", "v2.10.0"), (update.LatestVersion.ProductId, update.CurrentVersion.VersionNumber, update.LatestVersion.VersionNumber));
 
             var comparator = new SyveRioComparator();
@@ -183,6 +183,11 @@ namespace SyveRio.Tests
             await new ApplyInstallerUpdate(Installer, null, "SyveRio.exe").ApplyUpdate(CancellationToken.None);
             var installerPath = Path.Combine(ApplyInstallerUpdate.TempFolder, "update.exe");
             Assert.Equal(Installer, File.ReadAllBytes(installerPath));
+
+            // With no installer scheduled, the restart path finishes without starting RestartSync.
+            var nothingScheduled = new UpdateContextForRestart(new UpdateContextConfiguration());
+            nothingScheduled.OnUpdateFinished += _ => Task.CompletedTask;
+            Assert.Equal(AccessStatus.Success, (await nothingScheduled.Update(CancellationToken.None)).Status);
 
             // RestartSync, as the restart path starts it, on a stand-in installer and program whose
             // paths hold a space.

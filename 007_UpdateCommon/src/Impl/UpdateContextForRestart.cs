@@ -64,17 +64,21 @@ namespace UpdateCommon.Impl
 
                 using (var installerSha = SHA256.Create())
                 {
-                    var sha = BitConverter.ToString(installerSha.ComputeHash(_installerCode));
-                    File.WriteAllBytes(tempInstallerPath, _installerCode);
+                    // With no installer scheduled there is nothing to write or run.
+                    if (_installerCode != null)
+                    {
+                        var sha = BitConverter.ToString(installerSha.ComputeHash(_installerCode));
+                        File.WriteAllBytes(tempInstallerPath, _installerCode);
 
-                    var currentExe = Process.GetCurrentProcess().Id;
-                    var updateContext = AppPath ?? Assembly.GetExecutingAssembly().Location;
-                    var assembly =
-                        Assembly.Load(new AssemblyName {Name = "RestartSync"});
-                    var sample = new ProcessStartInfo();
-                    sample.FileName = $"{assembly.Location}";
-                    sample.Arguments = RestartSyncArguments(currentExe, updateContext, tempInstallerPath, sha);
-                    Process.Start(sample);
+                        var currentExe = Process.GetCurrentProcess().Id;
+                        var updateContext = AppPath ?? Assembly.GetExecutingAssembly().Location;
+                        var assembly =
+                            Assembly.Load(new AssemblyName {Name = "RestartSync"});
+                        var sample = new ProcessStartInfo();
+                        sample.FileName = $"{assembly.Location}";
+                        sample.Arguments = RestartSyncArguments(currentExe, updateContext, tempInstallerPath, sha);
+                        Process.Start(sample);
+                    }
                     await OnUpdateFinished(this).ConfigureAwait(false);
                     return AccessResult<object>.Success(null);
                 }

@@ -84,7 +84,8 @@ namespace UpdateCommon.Impl
                     OnUpdateDetected?.Invoke(this, updates);
                 }
 
-                await Task.Delay(PollingInterval);
+                // Cancelling ends the wait at once; the loop then stops at its token check.
+                await Task.Delay(PollingInterval, token).ContinueWith(t => { }).ConfigureAwait(false);
             }
         }
     }
