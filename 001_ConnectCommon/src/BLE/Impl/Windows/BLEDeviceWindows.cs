@@ -394,8 +394,8 @@ namespace ConnectCommon.BLE.Impl.Windows
             CancellationToken token)
         {
             // Mapping the delay to false gives both tasks the type Task<bool>. A false result then
-            // means the timeout or the token won, because the completion source is set to true
-            // until this wait has ended.
+            // means the timeout or the token won, because until this wait ends the completion
+            // source is only ever set to true.
             var waitTask = Task.Delay(timeout, token).ContinueWith(t => false);
 
             LogUtility.LogDebug(log, $"Waiting for completion source or timeout.");
