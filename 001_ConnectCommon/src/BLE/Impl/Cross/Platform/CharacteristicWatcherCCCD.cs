@@ -253,17 +253,13 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
             // The copied list is kept, so every notification reads into and reports the same
             // objects, whatever kind of sequence the caller passed.
             _watchedChars = chars;
-            _isWatching = true;
             try
             {
                 // The configuration is written before subscribing, so the device is set to send
                 // notifications first; if that write fails, nothing is subscribed.
                 var result = await NotificationChar.SetClientCharacteristicConfigurationAsync(CCC);
                 if (result.Status != AccessStatus.Success)
-                {
-                    _isWatching = false;
                     return result;
-                }
                 using (await _watchUnsubscribableLock.LockAsync())
                 {
                     // A second Watch replaces the earlier subscription instead of adding to it.
@@ -272,11 +268,11 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
                     _watchUnsubscribableLock.Resource = NotificationChar.RequestNotification(
                         this.handleCharDataUpdated);
                 }
+                _isWatching = true;
                 return result;
             }
             catch (Exception ex)
             {
-                _isWatching = false;
                 return new AccessResult(AccessStatus.Failure,
                     $"Error occurred while watching sessionChar {NotificationChar.Handle}", ex);
             }
