@@ -53,8 +53,6 @@ namespace LanmeLia.Web.Impl
         /// </summary>
         public static async Task<HttpResponseMessage> GetAsync(string endpoint, Dictionary<string, string> parameters = null)
         {
-            var request = new HttpRequestMessage();
-
             // With null parameters the endpoint is used unchanged, so the caller must build any
             // query string itself.
             var url = UpdateUrl(parameters, endpoint);
