@@ -58,7 +58,7 @@ namespace RockyCommon {
 
         public event EventHandler<EventArgsWrapper<string>> OnDebugMessage;
 
-        public event EventHandler<EventArgsWrapper<Exception>> OnExcepionMessage;
+        public event EventHandler<EventArgsWrapper<Exception>> OnExceptionMessage;
 
         public event AsyncDelegate<IRockyContext, IDevicePairResult>.AsyncHandler OnPairResult;
 
@@ -140,7 +140,7 @@ namespace RockyCommon {
             _rockyPublish = rockyConfigurationFactory.GiveRockyPublish();
 
             _captureContext.OnDebugMessage += CaptureContext_OnDebugMessage;
-            _captureContext.OnExcepionMessage += CaptureContext_OnExcepionMessage;
+            _captureContext.OnExceptionMessage += CaptureContext_OnExceptionMessage;
            
 
             _rockyBridge.OnMeasurementResultCaptured += RockyBridge_OnMeasurementResultCaptured;
@@ -470,8 +470,8 @@ namespace RockyCommon {
             OnDebugMessage?.Invoke(sender, e);
         }
 
-        private void CaptureContext_OnExcepionMessage(object sender, EventArgsWrapper<Exception> e) {
-            OnExcepionMessage?.Invoke(sender, e);
+        private void CaptureContext_OnExceptionMessage(object sender, EventArgsWrapper<Exception> e) {
+            OnExceptionMessage?.Invoke(sender, e);
         }
 
         /// <summary>

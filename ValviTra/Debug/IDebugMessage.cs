@@ -9,6 +9,6 @@ namespace ValviTra.Debug
     public interface IDebugMessage
     {
         event EventHandler<EventArgsWrapper<string>> OnDebugMessage;
-        event EventHandler<EventArgsWrapper<Exception>> OnExcepionMessage;
+        event EventHandler<EventArgsWrapper<Exception>> OnExceptionMessage;
     }
 }

@@ -96,7 +96,7 @@ namespace SyveRio.Model
             _rockyPublish = rockyConfigurationFactory.GiveRockyPublish();
 
             _captureContext.OnDebugMessage += CaptureContext_OnDebugMessage;
-            _captureContext.OnExcepionMessage += CaptureContext_OnExcepionMessage;
+            _captureContext.OnExceptionMessage += CaptureContext_OnExceptionMessage;
             _rockyBridge.OnMeasurementResultCaptured += RockyBridge_OnMeasurementResultCaptured;
             _rockyBridge.OnFinalMeasurementResultCaptured += RockyBridge_OnFinalMeasurementResultCaptured;
             _rockySequenceContext.OnSequenceCommitted += RockySequenceContext_OnSequenceCommitted;
@@ -145,9 +145,9 @@ namespace SyveRio.Model
             OnDebugMessage?.Invoke(sender, e);
         }
 
-        private void CaptureContext_OnExcepionMessage(object sender, EventArgsWrapper<Exception> e)
+        private void CaptureContext_OnExceptionMessage(object sender, EventArgsWrapper<Exception> e)
         {
-            OnExcepionMessage?.Invoke(sender, e);
+            OnExceptionMessage?.Invoke(sender, e);
         }
 
         #endregion
@@ -879,6 +879,6 @@ namespace SyveRio.Model
         #endregion
 
         public event System.EventHandler<EventArgsWrapper<string>> OnDebugMessage;
-        public event System.EventHandler<EventArgsWrapper<Exception>> OnExcepionMessage;
+        public event System.EventHandler<EventArgsWrapper<Exception>> OnExceptionMessage;
     }
 }

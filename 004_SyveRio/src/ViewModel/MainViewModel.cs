@@ -565,7 +565,7 @@ namespace SyveRio.ViewModel
                 _rockyContext.DeviceContextInfo.OnPairResponseRequest += DeviceContextInfo_OnPairResponseRequest;
                 _rockyContext.OnPairResult += RockyContext_OnPairResult;
                 _rockyContext.OnDebugMessage += RockyContext_OnDebugMessage;
-                _rockyContext.OnExcepionMessage += RockyContext_OnExceptionMessage;
+                _rockyContext.OnExceptionMessage += RockyContext_OnExceptionMessage;
                 _rockyContext.SequenceContextInfo.OnFinalMeasurementResultsRecorded += SequenceContextInfo_OnFinalMeasurementResultsRecorded;
                 _rockyContext.DeviceContextInfo.Paired.OnStatusChanged += DeviceContextInfo_HandlePairingDone;
                 _rockyContext.DeviceContextInfo.PairedTimedOut.OnStatusChanged += DeviceContextInfo_HandlePairingDone;

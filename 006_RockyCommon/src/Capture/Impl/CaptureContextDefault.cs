@@ -53,7 +53,7 @@ namespace RockyCommon.Capture.Impl
         public ICharacteristicRepoInfo CharacteristicRepo => _characteristicRepo;
 
         public event EventHandler<EventArgsWrapper<string>> OnDebugMessage;
-        public event EventHandler<EventArgsWrapper<Exception>> OnExcepionMessage;
+        public event EventHandler<EventArgsWrapper<Exception>> OnExceptionMessage;
 
         public CaptureContextDefault(
             CaptureMode captureMode)
@@ -251,7 +251,7 @@ namespace RockyCommon.Capture.Impl
                         foreach (var c in _characteristicRepo.Characteristics.Values)
                         {
                             c.OnDebugMessage += C_OnDebugMessage;
-                            c.OnExcepionMessage += C_OnExcepionMessage;
+                            c.OnExceptionMessage += C_OnExceptionMessage;
                             c.OnCharacteristicRead += C_OnCharacteristicRead;
                         }
 
@@ -281,9 +281,9 @@ namespace RockyCommon.Capture.Impl
             OnDebugMessage?.Invoke(this, new EventArgsWrapper<string>(msg));
         }
 
-        private void C_OnExcepionMessage(object sender, EventArgsWrapper<Exception> e)
+        private void C_OnExceptionMessage(object sender, EventArgsWrapper<Exception> e)
         {
-            OnExcepionMessage?.Invoke(sender, e);
+            OnExceptionMessage?.Invoke(sender, e);
         }
 
         private void C_OnDebugMessage(object sender, EventArgsWrapper<string> e)

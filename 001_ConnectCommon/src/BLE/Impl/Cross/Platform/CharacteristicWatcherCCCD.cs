@@ -60,7 +60,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
         private async void handleCharDataUpdated(Object sender, EventArgsWrapper<ICharacteristicData> e)
         {
             // async void keeps the event handler signature, so exceptions thrown by the awaited
-            // task are passed to OnExcepionMessage here instead of escaping the handler.
+            // task are passed to OnExceptionMessage here instead of escaping the handler.
             try
             {
                 await HandleCharDataUpdatedAsync(e);
@@ -176,7 +176,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
 
         /// <summary>
         /// Starts all reads at once and waits for them together; read failures inside continuations
-        /// go to OnExcepionMessage rather than into the buffer.
+        /// go to OnExceptionMessage rather than into the buffer.
         /// </summary>
         private async Task ReadCharsParallel(EventArgsWrapper<ICharacteristicData> e)
         {
@@ -218,7 +218,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
         }
         private void notifyDbgError(Exception err)
         {
-            OnExcepionMessage?.Invoke(this, new EventArgsWrapper<Exception>(err));
+            OnExceptionMessage?.Invoke(this, new EventArgsWrapper<Exception>(err));
         }
         private int _waitForReadCounter = 0;
         private TaskCompletionSource<bool> _waitForReadSource;
@@ -226,7 +226,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
 
         public event EventHandler<EventArgsWrapper<IEnumerable<ICharacteristicData>>> OnValuesRead;
         public event EventHandler<EventArgsWrapper<String>> OnDebugMessage;
-        public event EventHandler<EventArgsWrapper<Exception>> OnExcepionMessage;
+        public event EventHandler<EventArgsWrapper<Exception>> OnExceptionMessage;
         private bool _isWatching=false;
         public bool IsWatching { get { return _isWatching; } }
         private readonly CriticalResource<IUnsubscribableAsync> 

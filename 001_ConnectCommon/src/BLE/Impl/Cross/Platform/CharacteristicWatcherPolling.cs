@@ -30,7 +30,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
 
         public event EventHandler<EventArgsWrapper<IEnumerable<ICharacteristicData>>> OnValuesRead;
         public event EventHandler<EventArgsWrapper<String>> OnDebugMessage;
-        public event EventHandler<EventArgsWrapper<Exception>> OnExcepionMessage;
+        public event EventHandler<EventArgsWrapper<Exception>> OnExceptionMessage;
         public uint Period { get; set; }
 
         /// <summary>

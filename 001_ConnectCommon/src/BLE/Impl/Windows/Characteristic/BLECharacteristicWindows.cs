@@ -39,7 +39,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Characteristic
         #region IBLEInfo
 
         public event EventHandler<EventArgsWrapper<string>> OnDebugMessage;
-        public event EventHandler<EventArgsWrapper<Exception>> OnExcepionMessage;
+        public event EventHandler<EventArgsWrapper<Exception>> OnExceptionMessage;
 
         /// <summary>
         /// Exposed for platform specific pulling of information
