@@ -63,14 +63,12 @@ namespace ValviTra.Encryption
 				// Encrypted Data 
 				using (var msEncrypt = new MemoryStream())
 				{
-					byte[] eaklb = BitConverter.GetBytes(encryptedAesKey.Length);
-					byte[] eivlb = BitConverter.GetBytes(encryptedAesIV.Length);
+					byte[] encryptedAesKeyLengthBytes = BitConverter.GetBytes(encryptedAesKey.Length);
+					byte[] encryptedAesIVLengthBytes = BitConverter.GetBytes(encryptedAesIV.Length);
 
-					int keyLengthSize = eaklb.Length;
-					await msEncrypt.WriteAsync(eaklb, 0, keyLengthSize);
+					await msEncrypt.WriteAsync(encryptedAesKeyLengthBytes, 0, encryptedAesKeyLengthBytes.Length);
 
-					int ivLengthSize = eivlb.Length;
-					await msEncrypt.WriteAsync(eivlb, 0, ivLengthSize);
+					await msEncrypt.WriteAsync(encryptedAesIVLengthBytes, 0, encryptedAesIVLengthBytes.Length);
 
 					await msEncrypt.WriteAsync(encryptedAesKey, 0, encryptedAesKey.Length);
 					await msEncrypt.WriteAsync(encryptedAesIV, 0, encryptedAesIV.Length);

@@ -13,12 +13,12 @@ namespace ValviTra.Event
 		private Func<Task<AccessResult>> resubscribe;
 		public ActionBasedResubscribableAsync(Func<Task> unsubscribe, Func<Task<AccessResult>> resubscribe) : base(unsubscribe)
 			=> this.resubscribe = resubscribe;
-		public ActionBasedResubscribableAsync(Func<Task> unsubscribe, Func<AccessResult> resusbscribe) : base(unsubscribe)
-			=> resubscribe = async () => await Task.Run(resusbscribe);
+		public ActionBasedResubscribableAsync(Func<Task> unsubscribe, Func<AccessResult> resubscribe) : base(unsubscribe)
+			=> this.resubscribe = async () => await Task.Run(resubscribe);
 		public ActionBasedResubscribableAsync(Action unsubscribe, Func<Task<AccessResult>> resubscribe) : base(unsubscribe)
 			=> this.resubscribe = resubscribe;
-		public ActionBasedResubscribableAsync(Action unsubscribe, Func<AccessResult> resusbscribe) : base(unsubscribe)
-			=> resubscribe = async () => await Task.Run(resusbscribe);
+		public ActionBasedResubscribableAsync(Action unsubscribe, Func<AccessResult> resubscribe) : base(unsubscribe)
+			=> this.resubscribe = async () => await Task.Run(resubscribe);
 
 		public new async Task<AccessResult> Resubscribe()
 			=> await resubscribe();

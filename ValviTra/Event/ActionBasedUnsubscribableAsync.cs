@@ -9,20 +9,20 @@ namespace ValviTra.Event
 	/// </summary>
 	public class ActionBasedUnsubscribableAsync : IUnsubscribableAsync
 	{
-		private Func<Task> p;
+		private Func<Task> unsubscribe;
 
-		public ActionBasedUnsubscribableAsync(Func<Task> p)
+		public ActionBasedUnsubscribableAsync(Func<Task> unsubscribe)
 		{
-			this.p = p;
+			this.unsubscribe = unsubscribe;
 		}
-		public ActionBasedUnsubscribableAsync(Action a)
+		public ActionBasedUnsubscribableAsync(Action unsubscribe)
 		{
-			this.p = async () => await Task.Run(a);
+			this.unsubscribe = async () => await Task.Run(unsubscribe);
 		}
 
 		public async Task UnsubscribeAsync()
 		{
-			await p();
+			await unsubscribe();
 		}
 	}
 }

@@ -216,12 +216,12 @@ namespace ValviTra.Stateful.Impl
         {
             // Computed before IntersectWith so the set of states actually left is known for
             // notification.
-            var statesChangedTo0 = new HashSet<IState>(_states.Except(exceptFor));
+            var statesToLeave = new HashSet<IState>(_states.Except(exceptFor));
             // All removals happen first, so every handler sees the final set, not a partly cleared
             // one.
             _states.IntersectWith(exceptFor);
 
-            foreach (var state in statesChangedTo0)
+            foreach (var state in statesToLeave)
             {
                 state.CurStatus = StateStatus.NotEntered;
                 var statusChangeInfo = new StatusChangeInfo

@@ -28,8 +28,8 @@ namespace ValviTra.Utility
             {
                 // Reads as text and re-encodes as UTF-8, so a byte order mark is dropped and the
                 // buffer holds only the text's bytes.
-                var stream = File.ReadAllText(_path);
-                return AccessResult<IBuffer>.Success(BufferUtility.GetBuffer(stream));
+                var text = File.ReadAllText(_path);
+                return AccessResult<IBuffer>.Success(BufferUtility.GetBuffer(text));
             }
             catch (Exception e)
             {

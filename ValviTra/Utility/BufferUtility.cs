@@ -34,9 +34,9 @@ namespace ValviTra.Utility
 
         public static IBuffer GetBuffer(string value)
         {
-            byte[] str = System.Text.Encoding.UTF8.GetBytes(value);
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(value);
             DataWriter writer = new DataWriter();
-            writer.WriteBytes(str);
+            writer.WriteBytes(bytes);
             return writer.DetachBuffer();
         }
 

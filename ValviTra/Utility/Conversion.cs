@@ -6,10 +6,9 @@ namespace ValviTra.Utility
     internal class Conversion
     {
         /// <summary>
-        /// Despite the name, digits-only input is parsed as decimal first: "10" gives 10, while
-        /// "0x10" gives 16.
+        /// Digits-only input is parsed as decimal first: "10" gives 10, while "0x10" gives 16.
         /// </summary>
-        public static ushort ConvertToHex(string hexStr)
+        public static ushort ToUShort(string hexStr)
         {
             if (hexStr is null)
             {

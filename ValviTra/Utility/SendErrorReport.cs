@@ -11,22 +11,22 @@ namespace ValviTra.Utility
         /// </summary>
         public static void Send(Exception e)
         {
-            var usr = "error-reports@mail.example";
+            var account = "error-reports@mail.example";
             var subject = string.Format("Error Report {0}", DateTime.Now);
             var message = "Your server encountered the following error: \n\r " + e.Message;
 
-            var mm = new MailMessage(usr, "error-reports@mail.example", subject, message);
+            var mailMessage = new MailMessage(account, "error-reports@mail.example", subject, message);
 
             var smtpClient = new SmtpClient("smtp.gmail.com", 587);
             smtpClient.EnableSsl = true;
             smtpClient.UseDefaultCredentials = false;
-            smtpClient.Credentials = new NetworkCredential(usr, "<smtp-password>");
+            smtpClient.Credentials = new NetworkCredential(account, "<smtp-password>");
 
             try
             {
                 // Sending is synchronous and blocks the caller; failures are written to the
                 // console and never rethrown.
-                smtpClient.Send(mm);
+                smtpClient.Send(mailMessage);
             }
             catch (Exception ex)
             {
@@ -34,7 +34,7 @@ namespace ValviTra.Utility
             }
             finally
             {
-                mm.Dispose();
+                mailMessage.Dispose();
                 smtpClient.Dispose();
             }
         }
