@@ -17,8 +17,7 @@ namespace ValviTra.Conversion
 		{
 			try
 			{
-				var tmp = value;
-				writer.WriteValue(tmp.ToString("X4"));
+				writer.WriteValue(value.ToString("X4"));
 			}
 			catch (Exception ex)
 			{

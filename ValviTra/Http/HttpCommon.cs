@@ -35,8 +35,6 @@ namespace ValviTra.Http
 
 		public static async Task<HttpResponseMessage> GetAsync(string endpoint, Dictionary<string, string> parameters = null)
 		{
-			var request = new HttpRequestMessage();
-
 			var url = UpdateUrl(parameters, endpoint);
 			return await Client.GetAsync(url).ConfigureAwait(false);
 		}

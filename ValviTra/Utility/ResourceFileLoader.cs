@@ -2,7 +2,6 @@ using ValviTra.Event;
 using System;
 using System.Reflection;
 using System.Text;
-using Microsoft.Extensions.FileProviders;
 using Windows.Storage.Streams;
 
 namespace ValviTra.Utility
@@ -30,16 +29,14 @@ namespace ValviTra.Utility
         {
             try
             {
-                var embeddedFileProvider = new EmbeddedFileProvider(_assembly);
-
                 using (var stream = _assembly.GetManifestResourceStream(_resourcePath))
                 {
-                    var sr = new byte[stream.Length];
+                    var bytes = new byte[stream.Length];
                     // A single Read may return fewer bytes than requested; the result is not
                     // checked, so unread bytes stay zero.
-                    stream.Read(sr, 0, Convert.ToInt32(stream.Length));
+                    stream.Read(bytes, 0, Convert.ToInt32(stream.Length));
                     // Decoding and re-encoding keeps UTF-8 content but replaces invalid sequences.
-                    var value = Encoding.UTF8.GetString(sr);
+                    var value = Encoding.UTF8.GetString(bytes);
                     return AccessResult<IBuffer>.Success(BufferUtility.GetBuffer(value));
                 }
             }
