@@ -11,7 +11,7 @@ namespace ConnectCommon.BLE.Interface
     {
         IBLEDeviceContext CreateDeviceContext();
 
-        IBLEPairingManager CreatePairingManager(IBLEDevice _bleDevice);
+        IBLEPairingManager CreatePairingManager(IBLEDevice bleDevice);
 
         IBLEDeviceFinder CreateDeviceFinder();
     }

@@ -17,7 +17,7 @@ namespace ConnectCommon.Capture.Interface
     /// </summary>
     public interface ICaptureContext : ICleanupAsync, IResetAsync, IDebugMessage
     {
-        Task<AccessResult> SetupAsync(IBLEDevice _bleDevice, CancellationToken cancellationToken);
+        Task<AccessResult> SetupAsync(IBLEDevice bleDevice, CancellationToken cancellationToken);
         /// <summary>
         /// Notifications from notifyHandle trigger callbacks; handlesToUpdate are extra handles
         /// passed with the capture.

@@ -122,12 +122,12 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
         {
             // A fresh pairing manager is made for each pairing attempt and is always unsubscribed
             // and cleaned up in finally, even when pairing throws.
-            var _pairingManager = _bleFactory.CreatePairingManager(_bleDevice);
-            _pairingManager.OnPairEvent += PairingManager_OnPairEvent;
+            var pairingManager = _bleFactory.CreatePairingManager(_bleDevice);
+            pairingManager.OnPairEvent += PairingManager_OnPairEvent;
             try
             {
                 await _stateContext.EnterAsync(_pairing).ConfigureAwait(false);
-                var pairResult = await _pairingManager.PairAsync(_handlePairingRequest, BLEPairingType.AUTHENTICATE, cancellationToken, timeout, pinResponseTimeout).ConfigureAwait(false);
+                var pairResult = await pairingManager.PairAsync(_handlePairingRequest, BLEPairingType.AUTHENTICATE, cancellationToken, timeout, pinResponseTimeout).ConfigureAwait(false);
                 await _stateContext.LeaveAsync(_pairing).ConfigureAwait(false);
                 if(pairResult.Status == AccessStatus.Success)
                 {
@@ -147,8 +147,8 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
             }
             finally
             {
-                _pairingManager.OnPairEvent -= PairingManager_OnPairEvent;
-                await _pairingManager.CleanupAsync().ConfigureAwait(false);
+                pairingManager.OnPairEvent -= PairingManager_OnPairEvent;
+                await pairingManager.CleanupAsync().ConfigureAwait(false);
             }
         }
 

@@ -32,15 +32,15 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
         {
             try
             {
-                TaskCompletionSource<AccessResult<BLEDeviceInfo>> _tempCompletion = null;
+                TaskCompletionSource<AccessResult<BLEDeviceInfo>> tempCompletion = null;
                 using (await _lock.LockAsync().ConfigureAwait(false))
                 {
-                    _tempCompletion = _deviceFoundCompletion;
+                    tempCompletion = _deviceFoundCompletion;
                     // Cancels any pending search under the lock, then waits for it; that await
                     // throws once cancelled, which is caught and logged.
-                    _tempCompletion?.TrySetCanceled();
+                    tempCompletion?.TrySetCanceled();
                 }
-                if (_tempCompletion != null) await _tempCompletion.Task;
+                if (tempCompletion != null) await tempCompletion.Task;
             }
             catch (Exception e)
             {

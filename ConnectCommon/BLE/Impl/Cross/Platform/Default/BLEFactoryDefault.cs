@@ -28,9 +28,9 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default
             return _platformSpecificFactory.CreateDeviceDetector();
         }
 
-        public IBLEPairingManager CreatePairingManager(IBLEDevice _bleDevice)
+        public IBLEPairingManager CreatePairingManager(IBLEDevice bleDevice)
         {
-            return new BLEPairingManagerDefault(_bleDevice);
+            return new BLEPairingManagerDefault(bleDevice);
         }
 
         public async Task<BLEDeviceInfo> Update(BLEDeviceInfo oldInfo)

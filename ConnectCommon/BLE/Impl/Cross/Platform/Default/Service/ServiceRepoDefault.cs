@@ -36,16 +36,16 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform.Default.Service
             // Clearing first means a failed detection leaves the repo empty rather than holding
             // stale services; earlier services are not disposed here.
             _services.Clear();
-            var serviceDectionResult = await device.DetectServicesAsync().ConfigureAwait(false);
+            var serviceDetectionResult = await device.DetectServicesAsync().ConfigureAwait(false);
 
-            if (serviceDectionResult.Status == AccessStatus.Success)
+            if (serviceDetectionResult.Status == AccessStatus.Success)
             {
-                foreach (var svc in serviceDectionResult.Result)
+                foreach (var svc in serviceDetectionResult.Result)
                     _services.Add(svc);
             }
 
             // The detection result goes back as is, so the caller sees the failure status.
-            return serviceDectionResult;
+            return serviceDetectionResult;
         }
     }
 }
