@@ -85,11 +85,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public enum GattClientCharacteristicConfigurationDescriptorValue { None = 0, Notify = 1, Indicate = 2 }
 
-    public static class GattServiceUuids
-    {
-        public static Guid GenericAccess { get; } = new Guid("00001800-0000-1000-8000-00805f9b34fb");
-    }
-
     public class GattResult
     {
         public GattCommunicationStatus Status { get; internal set; }
@@ -148,8 +143,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             _characteristics.Add(characteristic);
             return characteristic;
         }
-
-        public static string GetDeviceSelectorFromUuid(Guid serviceUuid) => SimulatedPeripheral.ServiceSelector + serviceUuid;
 
         public IAsyncOperation<GattCharacteristicsResult> GetCharacteristicsAsync() => GetCharacteristics(_characteristics);
 

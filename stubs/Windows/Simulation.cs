@@ -13,7 +13,6 @@ namespace Windows.Devices.Simulation
     {
         internal const string ConnectedSelector = "System.Devices.Aep.IsConnected:=";
         internal const string NameSelector = "System.ItemNameDisplay:=";
-        internal const string ServiceSelector = "System.Devices.AepService.ServiceClassId:=";
         private static readonly List<SimulatedPeripheral> Registered = new List<SimulatedPeripheral>();
         private readonly List<BluetoothLEDevice> _clients = new List<BluetoothLEDevice>();
         private readonly List<GattDeviceService> _services = new List<GattDeviceService>();
@@ -56,8 +55,7 @@ namespace Windows.Devices.Simulation
             lock (Registered)
                 return Registered.Where(p =>
                     selector.StartsWith(ConnectedSelector) ? selector == ConnectedSelector + (p.ConnectionStatus == BluetoothConnectionStatus.Connected)
-                    : selector.StartsWith(NameSelector) ? selector == NameSelector + p.Name
-                    : !selector.StartsWith(ServiceSelector) || p._services.Any(s => selector == ServiceSelector + s.Uuid)).ToList();
+                    : !selector.StartsWith(NameSelector) || selector == NameSelector + p.Name).ToList();
         }
 
         internal static IReadOnlyDictionary<string, object> PropertiesOf(SimulatedPeripheral peripheral, IEnumerable<string> requested)

@@ -14,15 +14,15 @@ using Windows.Devices.Enumeration;
 
 namespace ConnectCommon.BLE.Impl.Windows
 {
+    /// <summary>
+    /// Finds connectable BLE devices with a DeviceWatcher and raises OnDeviceDetected for each
+    /// one seen while the watcher is started.
+    /// </summary>
     internal partial class BLEDeviceDetectorWindowsEnumeratorBased : IBLEDeviceDetector, ICleanupAsync
     {
         // Additional properties we would like about the device.
         // Property strings are documented here https://msdn.microsoft.com/en-us/library/windows/desktop/ff521659(v=vs.85).aspx
         static string[] RequestedProperties = { "System.Devices.Aep.DeviceAddress", "System.Devices.Aep.IsConnected", "System.Devices.Aep.Bluetooth.Le.IsConnectable"};
-        /// <summary>
-        /// Finds connectable BLE devices with a DeviceWatcher and raises OnDeviceDetected for each
-        /// one seen while the watcher is started.
-        /// </summary>
         private static readonly ILog log = LogManager.GetLogger(typeof(BLEDeviceDetectorWindowsEnumeratorBased));
 
         /// <summary>
@@ -47,10 +47,6 @@ namespace ConnectCommon.BLE.Impl.Windows
         /// </summary>
         public BLEDeviceDetectorWindowsEnumeratorBased()
         {
-            Guid gattServiceUuid = GattServiceUuids.GenericAccess;
-
-            string aqsFilter = GattDeviceService.GetDeviceSelectorFromUuid(gattServiceUuid);
-
             // The watcher is created in SetupAsync, so SetupAsync must run before Detect or
             // StartDeviceWatcher dereferences a null watcher.
             _deviceWatcher = null;

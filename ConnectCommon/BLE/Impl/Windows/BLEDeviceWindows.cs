@@ -245,8 +245,6 @@ namespace ConnectCommon.BLE.Impl.Windows
 
         public async Task<IDevicePairResult> PairAsync(EventHandler<EventArgsWrapper<IDevicePairResponseRequest>> pairResponseRequestHandler, BLEPairingType pairingType, CancellationToken token, int? serverTimeout = null, int? pinResponseTimeout = null)
         {
-            DevicePairingResult pairResult = null;
-
             LogUtility.LogDebug(log, "Entering critical pairing section.");
             using (await _pairedLock.LockAsync())
             {
@@ -297,9 +295,7 @@ namespace ConnectCommon.BLE.Impl.Windows
 
                             // Returns null when the server timeout elapses before the pairing
                             // request is handled.
-                            var pairResults = await NullIfCompletionSourceTimeout(PairAsync(pairingType, custom), pairRequestCompletionSource, serverTimeout.Value, token);
-
-                            pairResult = pairResults;
+                            var pairResult = await NullIfCompletionSourceTimeout(PairAsync(pairingType, custom), pairRequestCompletionSource, serverTimeout.Value, token);
 
                             
                             // Unsubscribes before the results are examined, so a later
@@ -308,7 +304,7 @@ namespace ConnectCommon.BLE.Impl.Windows
                             await UnsubscribeToPairing(custom);
                             DevicePairRequested -= pairResponseRequestHandler;
 
-                            if (pairResults != null)
+                            if (pairResult != null)
                             {                            
                                 //request session access
                                 var accessStatus = await bluetoothLEDevice.RequestAccessAsync();
@@ -319,7 +315,7 @@ namespace ConnectCommon.BLE.Impl.Windows
                                 _pairedLock.Resource = true;
                                 LogUtility.LogDebug(log, $"Pair result: {pairResult.Status}, {pairResult.ProtectionLevelUsed}");
 
-                                return new DevicePairResultWindows(pairResults);
+                                return new DevicePairResultWindows(pairResult);
                             }
                             else if (_pairingRequestResult?.Status == AccessStatus.Timeout)
                             {

@@ -156,7 +156,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
                     AccessResult<IBuffer> r;
                     // The notifying characteristic is not read again; its value comes from the
                     // notification payload.
-                    if ((c.Characteristic).Handle == (NotificationChar).Handle)
+                    if (c.Characteristic.Handle == NotificationChar.Handle)
                     {
                         r = AccessResult<IBuffer>.Success(e.Args.BufferVal);
                     }
@@ -187,7 +187,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
                 {
                     c.TimeUpdated = DateTime.Now;
                     Task<AccessResult<IBuffer>> r;
-                    if ((c.Characteristic).Handle == (NotificationChar).Handle)
+                    if (c.Characteristic.Handle == NotificationChar.Handle)
                     {
                         r = Task.FromResult(AccessResult<IBuffer>.Success(e.Args.BufferVal));
                     }
@@ -237,7 +237,7 @@ namespace ConnectCommon.BLE.Impl.Cross.Platform
         /// </summary>
         public async Task StopWatching()
         {
-            using(var l = await _watchUnsubscribableLock.LockAsync())
+            using (await _watchUnsubscribableLock.LockAsync())
             { 
                 if (_watchUnsubscribableLock.Resource != null)
                 {

@@ -35,7 +35,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
 
         /// <summary>
         /// Reloads the characteristic cache from the device. Failures and exceptions are returned
-        /// as a FAILURE result rather than thrown, and the previous cache is kept when the call
+        /// as a Failure result rather than thrown, and the previous cache is kept when the call
         /// fails.
         /// </summary>
         public async Task<AccessResult> RefreshCharacteristicsAsync() 
@@ -45,8 +45,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
                 var charsResult = await gattService.GetCharacteristicsAsync();
                 if (charsResult.Status == GattCommunicationStatus.Success)
                 {
-                    var characteristics = charsResult.Characteristics;
-                    refreshGattChars(characteristics);
+                    refreshGattChars(charsResult.Characteristics);
 
                     return new AccessResult(AccessStatus.Success);
                 }
@@ -74,7 +73,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
 
         /// <summary>
         /// Builds a new dictionary rather than clearing the old one. A duplicate attribute handle
-        /// would make Add throw, and the catch in the caller turns that into a FAILURE.
+        /// would make Add throw, and the catch in the caller turns that into a Failure.
         /// </summary>
         private void refreshGattChars(IReadOnlyList<GattCharacteristic> gattChars)
         {
@@ -89,8 +88,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
 
         public async Task<AccessResult<ICollection<IBLECharacteristic>>> GetCharacteristicsAsync(bool useCached = true)
         {
-            var flags = AccessInfo.ALL;
-            return await GetCharacteristicsAsync(flags, useCached);
+            return await GetCharacteristicsAsync(AccessInfo.ALL, useCached);
         }
 
         /// <summary>
@@ -136,7 +134,7 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
             return await GetCharacteristicsAsync(AccessInfo.READABLE, useCached);
         }
 
-        private static string bad(ushort charHandle, ushort serviceHandle)
+        private static string notDetected(ushort charHandle, ushort serviceHandle)
         {
             return $"The characteristic, {charHandle} has not been detected for service {serviceHandle}.";
         }
@@ -201,8 +199,8 @@ namespace ConnectCommon.BLE.Impl.Windows.Service
             // force a refresh; the text says true, but the refresh only happens when the value is
             // false.
             if (useCached)
-                throw new InvalidOperationException(bad(handle, gattService.AttributeHandle) + "  You might need to refresh service by setting useCached to true.");
-            throw new InvalidOperationException(bad(handle, gattService.AttributeHandle));
+                throw new InvalidOperationException(notDetected(handle, gattService.AttributeHandle) + "  You might need to refresh service by setting useCached to true.");
+            throw new InvalidOperationException(notDetected(handle, gattService.AttributeHandle));
         }
     }
 }
