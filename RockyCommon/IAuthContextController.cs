@@ -27,7 +27,6 @@ namespace RockyCommon
 
         /// <summary>
         /// Sends the authentication challenge.
-        /// (KVDB Setup flow: SetupService()).
         /// </summary>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
         Task<AccessResult> SendAuthChallenge();

@@ -44,7 +44,6 @@ namespace RockyCommon
 
         /// <summary>
         /// Commits publish data to destined locations.
-        /// (KVDB Setup flow: CommitSequenceResults()).
         /// </summary>
         /// <param name="patientId">The patient's identification.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
@@ -52,7 +51,6 @@ namespace RockyCommon
 
         /// <summary>
         /// Switches to the given device.
-        /// (KVDB Setup flow: SwitchDeviceService()).
         /// </summary>
         /// <param name="receiveDeviceSelector">The device to select for switching.</param>
         /// <param name="deviceDetectedHandler">The delegate for handling devices that are detected.</param>
@@ -63,7 +61,6 @@ namespace RockyCommon
 
         /// <summary>
         /// Sets the client readiness of the device.
-        /// (KVDB Setup flow: SetupCapture()).
         /// </summary>
         /// <param name="readiness">The client readiness indicator.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
@@ -71,7 +68,6 @@ namespace RockyCommon
 
         /// <summary>
         /// Sets the capture mode for capture context use.
-        /// (KVDB Setup flow: SetupCaptureContext()).
         /// </summary>
         /// <param name="captureMode">The capture mode.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
@@ -79,7 +75,6 @@ namespace RockyCommon
 
         /// <summary>
         /// Sets up the capture context once services/characteristics are defined/found.
-        /// (KVDB Setup flow: SetupContextBaseline()).
         /// </summary>
         /// <param name="deviceName">The device name of the Rocky device.</param>
         /// <param name="requestTimeout">The request timeout in milliseconds; -1 waits without limit.</param>
@@ -89,14 +84,12 @@ namespace RockyCommon
 
         /// <summary>
         /// Reset the device.
-        /// (KVDB Setup flow: WriteResetCommand()).
         /// </summary>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
         Task<AccessResult> ResetDeviceAsync();
 
         /// <summary>
         /// Attempts to discover Rocky devices asynchronously.
-        /// (KVDB Setup flow: DiscoverService()).
         /// </summary>
         /// <param name="deviceDetectedHandler">The delegate for handling devices that are detected.</param>
         /// <param name="cancel">The cancellation token.</param>
@@ -105,14 +98,12 @@ namespace RockyCommon
 
         /// <summary>
         /// Stops discovering Rocky devices asynchronously.
-        /// (KVDB Setup flow: DiscoverService()).
         /// </summary>
         /// <returns>Returns the processing task result.</returns>
         Task<AccessResult> EndDiscoverAsync();
 
         /// <summary>
         /// Connects to the given Rocky device.
-        /// (KVDB Setup flow: ConnectDeviceService()).
         /// </summary>
         /// <param name="device">The device to connect to.</param>
         /// <param name="requestTimeout">The request timeout in milliseconds; -1 waits without limit.</param>

@@ -21,7 +21,6 @@ namespace RockyCommon.Control
 
         /// <summary>
         /// Sets the client readiness of the device.
-        /// (KVDB Setup flow: SetClientReadinessDefault()).
         /// </summary>
         /// <param name="readiness">The client readiness indicator.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
@@ -29,7 +28,6 @@ namespace RockyCommon.Control
 
         /// <summary>
         /// Sets the capture mode for use.
-        /// (KVDB Setup flow: SetCaptureModeFull()).
         /// </summary>
         /// <param name="captureMode">The capture mode.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
@@ -37,7 +35,6 @@ namespace RockyCommon.Control
 
         /// <summary>
         /// Sets up the Rocky Control Context once characteristics/services/etc. are defined.
-        /// (KVDB Setup flow: SetupDevice2(CancellationToken cancellationToken)).
         /// </summary>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>

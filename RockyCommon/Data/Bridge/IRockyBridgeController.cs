@@ -20,7 +20,6 @@ namespace RockyCommon.Data.Bridge
 
         /// <summary>
         /// Sets up the Rocky Bridge.
-        /// (KVDB Setup flow: None).
         /// </summary>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>

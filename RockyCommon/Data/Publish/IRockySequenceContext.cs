@@ -28,14 +28,12 @@ namespace RockyCommon.Data.Publish
 
         /// <summary>
         /// Commits this measurement sequence into the local database.
-        /// (KVDB Setup flow: SetupOriginalSequence()).
         /// </summary>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
         Task<AccessResult> CommitAsync();
 
         /// <summary>
         /// Records a final measurement result.
-        /// (KVDB Setup flow: SetupOriginalSequence()).
         /// </summary>
         /// <param name="finalMeasurementResult">The final measurement result to record.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
@@ -43,7 +41,6 @@ namespace RockyCommon.Data.Publish
 
         /// <summary>
         /// Records a non-final measurement result.
-        /// (KVDB Setup flow: SetupOriginalSequence()).
         /// </summary>
         /// <param name="measurementResult">The measurement result to record.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
@@ -55,7 +52,6 @@ namespace RockyCommon.Data.Publish
 
         /// <summary>
         /// Sets up the Rocky Sequence Context.
-        /// (KVDB Setup flow: SetupSequenceContext()).
         /// </summary>
         /// <param name="cancellationToken">The cancellation token.</param>
         /// <returns>Returns a result indicating whether or not the operation was successful.</returns>
