@@ -209,7 +209,7 @@ namespace RockyCommon.Data.Bridge
             if (_captureMode.Equals(CaptureMode.MINIMAL))
             {
                 result = await _captureContext.CaptureAsync(
-                       HandleMeasurment
+                       HandleMeasurement
                      , _outputTypeToHandleContexts[RockyHandleType.Measurement.GetName()]
                      , ClientCharacteristicConfiguration.INDICATE
                      , "Measurement"
@@ -220,7 +220,7 @@ namespace RockyCommon.Data.Bridge
             else
             {
                 result = await _captureContext.CaptureAsync(
-                    HandleMeasurment
+                    HandleMeasurement
                     , _outputTypeToHandleContexts[RockyHandleType.Measurement.GetName()]
                     , ClientCharacteristicConfiguration.NOTIFY
                     , "Individual"
@@ -243,7 +243,7 @@ namespace RockyCommon.Data.Bridge
         /// This is async void, so callers cannot await it and exceptions would otherwise escape.
         /// Everything is caught and logged, and a malformed packet drops the whole measurement.
         /// </summary>
-        private async void HandleMeasurment(List<CaptureData> capturedData)
+        private async void HandleMeasurement(List<CaptureData> capturedData)
         {
             try
             {
