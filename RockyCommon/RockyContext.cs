@@ -600,7 +600,7 @@ namespace RockyCommon {
         /// Runs the setup steps in a fixed order, stopping at the first step that does not succeed.
         /// Capture needs the connected BleDevice from SetUpDevice. Control and
         /// constant-characteristic reads rely on the capture context's characteristic repository.
-        /// The bridge, sequence and publish steps come last. Any thrown exception becomes an Error
+        /// The bridge, sequence and publish steps come last. Any thrown exception becomes a Failure
         /// result instead of propagating.
         /// </summary>
         private async Task<AccessResult> SetupInternalAsync(BLEDeviceInfo deviceInfo, int requestTimeout, CancellationToken cancellationToken) {
@@ -729,7 +729,7 @@ namespace RockyCommon {
 
         /// <summary>
         /// Retries until setup succeeds or is cancelled. Success and Cancelled clear the fault and
-        /// timeout states and return. Any other status marks the setup faulted (Error) or timed out
+        /// timeout states and return. Any other status marks the setup faulted (Failure) or timed out
         /// (every other status), resets, then calls SetupAsync again with the same arguments. There
         /// is no retry limit, so a device that keeps failing keeps this loop going until the token
         /// is cancelled.

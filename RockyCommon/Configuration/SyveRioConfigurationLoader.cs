@@ -27,22 +27,20 @@ namespace RockyCommon.Configuration
                 {
                     return AccessResult<SyveRioContextConfiguration>.Failure(deviceSettings);
                 }
-                var devSettings = deviceSettings.Result;
 
                 var userSettings = GarvanorSettingsLoader<SyveRioUserSettings>.Load(userSettingsFileLoader);
                 if (userSettings.Status != AccessStatus.Success)
                 {
                     return AccessResult<SyveRioContextConfiguration>.Failure(userSettings);
                 }
-                var usrSettings = userSettings.Result;
 
                 // Both parts are set only after each one loaded successfully, so a successful
                 // result never carries a half-loaded configuration.
                 return AccessResult<SyveRioContextConfiguration>.Success(
                     new SyveRioContextConfiguration()
                     {
-                        DeviceSettings = devSettings,
-                        UserSettings = usrSettings
+                        DeviceSettings = deviceSettings.Result,
+                        UserSettings = userSettings.Result
                     });
             }
             catch (Exception ex)

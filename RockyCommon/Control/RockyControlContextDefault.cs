@@ -40,7 +40,7 @@ namespace RockyCommon.Control
         public async Task<AccessResult> SetClientReadinessAsync(bool readiness)
         {
             // Before SetupAsync there is no characteristic to write to, so readiness reports
-            // FAILED instead of throwing.
+            // Failure instead of throwing.
             if (_measurementControlPointCharacteristic == null)
             {
                 return new AccessResult(AccessStatus.Failure);
@@ -70,7 +70,7 @@ namespace RockyCommon.Control
                 // FULL maps to "OF"; every other mode maps to "OM".
                 var buffer = BufferUtility.GetBuffer(_captureMode.Equals(CaptureMode.FULL) ? "OF" : "OM");
                 // Unlike readiness there is no null check here; before SetupAsync this throws and
-                // lands in the catch as FAILED.
+                // lands in the catch as Failure.
                 return await _measurementControlPointCharacteristic.WriteAsync(buffer).ConfigureAwait(false);
             }
             catch (Exception ex)

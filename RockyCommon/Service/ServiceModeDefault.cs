@@ -48,7 +48,7 @@ namespace RockyCommon.Service
 
                 // Incoming notifications arrive in HandleInputEvent; the capture is registered
                 // under the name "ServiceModeCaptureContext".
-                var result = (AccessResult)await _captureContext.CaptureAsync(HandleInputEvent
+                var result = await _captureContext.CaptureAsync(HandleInputEvent
                     , serviceModeNotificationChar
                     , NOTIFY
                     , "ServiceModeCaptureContext"
@@ -56,7 +56,7 @@ namespace RockyCommon.Service
                     , serviceModeReadChar);
 
                 // Both lookups run even when capture did not succeed, so a missing handle here
-                // throws and is reported as a Fail result rather than leaving IsOpen set.
+                // throws and is reported as a Failure result rather than leaving IsOpen set.
                 _writeCharacteristic = _captureContext.CharacteristicRepo.Characteristics[serviceModeWriteChar.Handle];
                 _readCharacteristic = _captureContext.CharacteristicRepo.Characteristics[serviceModeReadChar.Handle];
 

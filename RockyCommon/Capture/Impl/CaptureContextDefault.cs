@@ -103,8 +103,7 @@ namespace RockyCommon.Capture.Impl
             }
             else
             {
-                var watcherPolling = new CharacteristicWatcherPolling(timeout);
-                watcher = watcherPolling;
+                watcher = new CharacteristicWatcherPolling(timeout);
             }
 
             // An unnamed watcher gets a random GUID name so each name is distinct.
@@ -124,11 +123,11 @@ namespace RockyCommon.Capture.Impl
             {
                 // ToDictionary throws on duplicate handles, so a handle must appear only once in
                 // handlesToUpdate.
-                var d = handlesToUpdate.ToDictionary(h => h.Handle);
+                var handleToHandleContext = handlesToUpdate.ToDictionary(h => h.Handle);
 
                 lock (_watcherCaptureContexts)
                     _watcherCaptureContexts.Add(
-                        watcher, new CaptureDataContext() { HandleToHandleContext = d, Callback = captureCallback });
+                        watcher, new CaptureDataContext() { HandleToHandleContext = handleToHandleContext, Callback = captureCallback });
 
                 var addResult = await watcher.Watch(charsToWatch);
 
@@ -262,7 +261,7 @@ namespace RockyCommon.Capture.Impl
             }
             catch (TaskCanceledException ex)
             {
-                // Cancellation is reported as TIMEOUT rather than FAILED.
+                // Cancellation is reported as Timeout rather than Failure.
                 return new AccessResult(AccessStatus.Timeout, err: ex);
             }
             catch (Exception ex)

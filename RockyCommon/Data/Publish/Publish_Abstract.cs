@@ -91,7 +91,7 @@ namespace RockyCommon.Data.Publish
                             new XmlWriterSettings { Encoding = Encoding.UTF8, Indent = true, IndentChars = "\t" }))
                         {
                             // The serializer uses the runtime type, so a null dataset throws here
-                            // and is reported as Fail.
+                            // and is reported as Failure.
                             XmlSerializer serializer = new XmlSerializer(dataset.GetType());
                             serializer.Serialize(xmlWriter, dataset);
 
@@ -103,7 +103,7 @@ namespace RockyCommon.Data.Publish
                 }
                 catch (Exception err)
                 {
-                    // Only IO errors raise OnError; every failure is logged and returned as Fail.
+                    // Only IO errors raise OnError; every failure is logged and returned as Failure.
                     if(err is IOException)
                     {
                         OnError?.Invoke(this, new EventArgsWrapper<string>("File write error"));
@@ -126,7 +126,7 @@ namespace RockyCommon.Data.Publish
         {
             await Task.Run(() =>
             {
-            }).ConfigureAwait(false); ;
+            }).ConfigureAwait(false);
         }
 
         public async Task ResetAsync()
@@ -173,7 +173,7 @@ namespace RockyCommon.Data.Publish
             catch (Exception err)
             {
                 // Rethrowing this way resets the stack trace. The exception reaches PublishAsync,
-                // which reports the whole publish as Fail.
+                // which reports the whole publish as Failure.
                 throw err;
             }
         }

@@ -24,7 +24,7 @@ namespace RockyCommon.Data.Publish
 
         /// <summary>
         /// This override skips creating the directory and removing old files, so a missing
-        /// directory fails with an exception turned into a Fail result.
+        /// directory fails with an exception turned into a Failure result.
         /// </summary>
         public override async Task<AccessResult> PublishAsync(object dataset)
         {

@@ -163,7 +163,7 @@ namespace RockyCommon.Data.Publish
             try
             {
                 // Stamps the current sequence GUID before the measurement is stored. A null
-                // argument throws here and is returned as FAILED.
+                // argument throws here and is returned as Failure.
                 measurementResult.SequenceGuid = _guid;
 
                 using (await _lock.LockAsync().ConfigureAwait(false))
