@@ -113,7 +113,7 @@ namespace UpdateCommon.Impl
                     {
                         log.Info("Setting UCP to indicate.");
 
-                        return (await updateControlPointChar.SetClientCharacteristicConfigurationAsync(ClientCharacteristicConfiguration.INDICATE));
+                        return await updateControlPointChar.SetClientCharacteristicConfigurationAsync(ClientCharacteristicConfiguration.INDICATE);
                     })
 
                     //prepare device for update
@@ -139,9 +139,8 @@ namespace UpdateCommon.Impl
                         log.Info("Ack received.");
                         log.Info("Senging binary");
 
-                        int command = OTA_UPLOAD;
                         UInt32 notificationArg = Convert.ToUInt32(_binary.Length);
-                        var commandPayload = GetCommandPayload((byte)command, notificationArg);
+                        var commandPayload = GetCommandPayload(OTA_UPLOAD, notificationArg);
                         _waitForAckTCS = new TaskCompletionSource<byte>();
                         return await updateControlPointChar.WriteAsync(commandPayload.AsBuffer()).ConfigureAwait(false);
                     })
@@ -247,8 +246,7 @@ namespace UpdateCommon.Impl
         private static byte[] GetCommandPayload(byte command, UInt32 arg)
         {
             byte[] result = new byte[] { command, 0, 0, 0, 0 };
-            UInt32 notificationArg = Convert.ToUInt32(arg);
-            BitConverter.GetBytes(notificationArg).CopyTo(result, 1);
+            BitConverter.GetBytes(arg).CopyTo(result, 1);
             return result;
         }
 

@@ -60,8 +60,6 @@ namespace UpdateCommon.Impl
                     tempInstallerPath = Path.Combine(_tempFolder, "update.exe");
                 }
 
-                var processId = Process.GetCurrentProcess().Id;
-
                 using (var installerSha = SHA256.Create())
                 {
                     // With no installer scheduled there is nothing to write or run.
@@ -70,14 +68,14 @@ namespace UpdateCommon.Impl
                         var sha = BitConverter.ToString(installerSha.ComputeHash(_installerCode));
                         File.WriteAllBytes(tempInstallerPath, _installerCode);
 
-                        var currentExe = Process.GetCurrentProcess().Id;
-                        var updateContext = AppPath ?? Assembly.GetExecutingAssembly().Location;
+                        var processId = Process.GetCurrentProcess().Id;
+                        var appPath = AppPath ?? Assembly.GetExecutingAssembly().Location;
                         var assembly =
                             Assembly.Load(new AssemblyName {Name = "RestartSync"});
-                        var sample = new ProcessStartInfo();
-                        sample.FileName = $"{assembly.Location}";
-                        sample.Arguments = RestartSyncArguments(currentExe, updateContext, tempInstallerPath, sha);
-                        Process.Start(sample);
+                        var startInfo = new ProcessStartInfo();
+                        startInfo.FileName = assembly.Location;
+                        startInfo.Arguments = RestartSyncArguments(processId, appPath, tempInstallerPath, sha);
+                        Process.Start(startInfo);
                     }
                     await OnUpdateFinished(this).ConfigureAwait(false);
                     return AccessResult<object>.Success(null);

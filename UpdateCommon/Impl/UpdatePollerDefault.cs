@@ -59,10 +59,10 @@ namespace UpdateCommon.Impl
 
                 foreach (var versionInfo in _configuration.CurrentVersions)
                 {
-                    IUpdateCheckerController updateContext =
+                    IUpdateCheckerController updateChecker =
                         new RockyUpdateChecker(_configuration, versionInfo,
                             _configuration.ComparatorMappings[versionInfo.ProductId]);
-                    var result = await updateContext.CheckForUpdateAsync().ConfigureAwait(false);
+                    var result = await updateChecker.CheckForUpdateAsync().ConfigureAwait(false);
 
                     if (result.Status == ValviTra.Event.AccessStatus.Success && result.Result != null)
                     {
