@@ -75,10 +75,10 @@ namespace SyveRio
             bool mutexInstaller = false;
             // mutexInstaller is true only if this call created the installer mutex, that is, no
             // other process holds it open.
-            using (Mutex m = new Mutex(false, @"Global\SyveRioInstallerMutex", out mutexInstaller))
+            using (Mutex installerMutex = new Mutex(false, @"Global\SyveRioInstallerMutex", out mutexInstaller))
             {
                 bool mutexApp = false;
-                using (Mutex m2 = new Mutex(false, @"Global\SyveRioMutex", out mutexApp, mutexSecurity))
+                using (Mutex appMutex = new Mutex(false, @"Global\SyveRioMutex", out mutexApp, mutexSecurity))
                 {
                     // Only start the UI if this process created the app mutex and either created
                     // the installer mutex or was given the first-pass argument.

@@ -118,7 +118,7 @@ namespace SyveRio.ViewModel
         private bool _updatePollingStarted;
         private CancellationTokenSource _updateCts;
 
-        private readonly UpdateCommon.Impl.UpdatePollerDefault _updateContext;
+        private readonly UpdateCommon.Impl.UpdatePollerDefault _updatePoller;
 
         private VersionInfo[] currentVersions = new[]
         {
@@ -608,8 +608,8 @@ namespace SyveRio.ViewModel
                     }
                 };
 
-                _updateContext = new UpdatePollerDefault(_updateConfiguration);
-                _updateContext.OnUpdateDetected += UpdateContext_OnUpdateDetected;
+                _updatePoller = new UpdatePollerDefault(_updateConfiguration);
+                _updatePoller.OnUpdateDetected += UpdatePoller_OnUpdateDetected;
 
                 // Marks the client as not yet ready from the start, so the first readiness change
                 // has a state to leave.
@@ -629,9 +629,9 @@ namespace SyveRio.ViewModel
         {
             await Task.Run(() =>
             {
-                var buff = BufferUtility.ReadString(args.Args);
+                var modelNumber = BufferUtility.ReadString(args.Args);
 
-                log.Info($"Model Number: {buff}");
+                log.Info($"Model Number: {modelNumber}");
             });
         }
 
@@ -771,17 +771,17 @@ namespace SyveRio.ViewModel
 
         private void Handler_DataOutputPath_Select()
         {
-            using (var folderBrowserDialog1 = new FolderBrowserDialog())
+            using (var folderBrowserDialog = new FolderBrowserDialog())
             {
-                if (folderBrowserDialog1.ShowDialog() == DialogResult.OK)
+                if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
                 {
                     // The chosen folder is persisted, shown in the UI, and passed to the
                     // publisher, so that new results go there without a restart.
                     var writer = new RockyConfigurationWriter(_userSettingsLoader, _userSettingsPath);
-                    writer.WriteSetting(nameof(_rockyConfiguration.UserSettings.DataFolder), folderBrowserDialog1.SelectedPath);
+                    writer.WriteSetting(nameof(_rockyConfiguration.UserSettings.DataFolder), folderBrowserDialog.SelectedPath);
 
-                    DataOutputPath = folderBrowserDialog1.SelectedPath;
-                    _rockyContext.PublishContext.FileDirectory = folderBrowserDialog1.SelectedPath;
+                    DataOutputPath = folderBrowserDialog.SelectedPath;
+                    _rockyContext.PublishContext.FileDirectory = folderBrowserDialog.SelectedPath;
                 }
             }
         }
@@ -993,14 +993,14 @@ namespace SyveRio.ViewModel
             _Task_Ble_Discover = _rockyContext.BeginDiscoverAsync(Handle_DeviceDetected, cancel: _CancellationSource_Discover.Token);
         }
 
-        private async void Handle_DeviceDetected(BLEDeviceInfo obj)
+        private async void Handle_DeviceDetected(BLEDeviceInfo device)
         {
             // Only devices whose advertised name starts with "TonoVera" are listed. Adding them
             // runs on the dispatcher because Devices is bound to the UI.
-            if (obj.DeviceName.StartsWith("TonoVera"))
+            if (device.DeviceName.StartsWith("TonoVera"))
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    Handle_DeviceAdd(obj);
+                    Handle_DeviceAdd(device);
                 });
         }
 
@@ -1157,7 +1157,7 @@ namespace SyveRio.ViewModel
         /// fetched, downloaded and applied in turn. After each successfully fetched product, the
         /// main window is closed.
         /// </summary>
-        private async void UpdateContext_OnUpdateDetected(object sender, List<VersionComparison> e)
+        private async void UpdatePoller_OnUpdateDetected(object sender, List<VersionComparison> e)
         {
             try
             {
@@ -1165,9 +1165,9 @@ namespace SyveRio.ViewModel
 
                 if (!UpdateDetected)
                 {
-                    // If _updateContext is null, the null-conditional gives a null Task and
+                    // If _updatePoller is null, the null-conditional gives a null Task and
                     // awaiting it throws.
-                    await _updateContext?.CancelAsync();
+                    await _updatePoller?.CancelAsync();
 
                     UpdateDetected = true;
 
@@ -1216,7 +1216,7 @@ namespace SyveRio.ViewModel
                                     _updateCts = new CancellationTokenSource();
                                     Application.Current.Dispatcher.Invoke(Cmd_Update_Cancel.RaiseCanExecuteChanged);
 
-                                    (await applyUpdate.ApplyUpdate(_updateCts.Token)).ToString();
+                                    await applyUpdate.ApplyUpdate(_updateCts.Token);
                                 }
                                 else
                                 {
@@ -1242,7 +1242,7 @@ namespace SyveRio.ViewModel
                                     _updateCts = new CancellationTokenSource();
                                     Application.Current.Dispatcher.Invoke(Cmd_Update_Cancel.RaiseCanExecuteChanged);
 
-                                    (await applyUpdate.ApplyUpdate(_updateCts.Token)).ToString();
+                                    await applyUpdate.ApplyUpdate(_updateCts.Token);
                                 }
                                 else
                                 {
@@ -1267,8 +1267,8 @@ namespace SyveRio.ViewModel
             {
                 // The polling interval is set before polling starts. Polling starts at most once
                 // per session.
-                _updateContext.PollingInterval = 10000;
-                await _updateContext.PollForUpdates();
+                _updatePoller.PollingInterval = 10000;
+                await _updatePoller.PollForUpdates();
 
                 _updatePollingStarted = true;
             }
