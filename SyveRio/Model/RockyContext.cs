@@ -198,7 +198,7 @@ namespace SyveRio.Model
 
         /// <summary>
         /// patientId is not passed on, so the committed sequence does not depend on it. Commit
-        /// failures come back as Problem rather than being thrown.
+        /// failures come back as Failure rather than being thrown.
         /// </summary>
         public async Task<AccessResult> PublishAsync(string patientId)
         {
@@ -242,7 +242,7 @@ namespace SyveRio.Model
         {
             using (await _setupLocker.LockAsync().ConfigureAwait(false))
             {
-                // After cleanup, readiness changes are refused with a Problem result and not
+                // After cleanup, readiness changes are refused with a Failure result and not
                 // passed to the control context.
                 if (await _stateContext
                     .HasAsync(CleanedUp))
@@ -633,8 +633,8 @@ namespace SyveRio.Model
         {
             // The delegate is copied once so that an unsubscribe between the check and the call
             // cannot cause a null call.
-            var h = OnPairResult;
-            if (h != null) await h(this, args).ConfigureAwait(false);
+            var handler = OnPairResult;
+            if (handler != null) await handler(this, args).ConfigureAwait(false);
         }
 
         private async Task<AccessResult> SetupInternalAsync(
@@ -683,9 +683,8 @@ namespace SyveRio.Model
                 log.Error(e);
             }
             // An exception anywhere in the chain, including one from taking the lock, is turned
-            // into a Problem result. That means Validate will retry it, not let it rise to the
+            // into a Failure result. That means Validate will retry it, not let it rise to the
             // caller.
-            var name = deviceInfo.DeviceName;
             return overallResult;
         }
 
@@ -693,7 +692,7 @@ namespace SyveRio.Model
         {
             var batteryInfoKey = RockyHandleType.BatteryInformation.GetName();
             // Only the first configuration entry of the battery type is used. If no entry exists,
-            // setup fails with Problem, which makes Validate retry.
+            // setup fails with Failure, which makes Validate retry.
             var handleConfigurations = _configuration.DeviceSettings.HandleConfigurations.Where(hc => hc.HandleType == batteryInfoKey);
             if (handleConfigurations.Any())
             {
@@ -805,7 +804,7 @@ namespace SyveRio.Model
                 return accessResult;
             }
             LogUtility.LogDebug(log, "Setup not successful.  Trying again...");
-            // Only a Problem result records FailureMessage and LastError. Any other non-success,
+            // Only a Failure result records FailureMessage and LastError. Any other non-success,
             // non-canceled status is taken as a timeout, which sets _setupTimedOut and keeps the
             // previous error values.
             if (accessResult.Status == AccessStatus.Failure)

@@ -74,7 +74,7 @@ namespace SyveRio.Model.Data.Publish
         {
             _publish_EMR = new Publish_EMR(dataFolder_EMR, deviceModel, true);
             // Full copies use the model name plus "_Full" as file name and a thirty-day flush
-            // time, which CleanupFiles presumably uses to prune older files.
+            // time, which CleanupFiles uses to prune older files.
             _publish_Garvanor = new Publish_Garvanor(dataFolder_Garvanor, deviceModel + "_Full", new TimeSpan(30, 0, 0, 0));
 
             // Only EMR errors are relayed; errors raised by the full-data publisher are not
