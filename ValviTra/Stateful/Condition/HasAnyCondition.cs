@@ -10,19 +10,19 @@ namespace ValviTra.Stateful.Condition
     [DebuggerDisplay("{PrettyText}")]
     public class HasAnyCondition : Condition
     {
-        private readonly IStateInfo[] _StatesToMonitor;
+        private readonly IStateInfo[] _statesToMonitor;
 
-        public HasAnyCondition(params IStateInfo[] StatesToMonitor
+        public HasAnyCondition(params IStateInfo[] statesToMonitor
         )
         {
-            _StatesToMonitor = StatesToMonitor;
+            _statesToMonitor = statesToMonitor;
         }
 
         public override IEnumerable<IStateInfo> MonitoredStates
         {
             get
             {
-                return _StatesToMonitor;
+                return _statesToMonitor;
             }
         }
 
@@ -32,10 +32,10 @@ namespace ValviTra.Stateful.Condition
             {
                 var sb = new StringBuilder();
                 sb.Append("HasAny( ");
-                for (int i = 0; i < _StatesToMonitor.Length; i++)
+                for (int i = 0; i < _statesToMonitor.Length; i++)
                 {
-                    sb.Append(_StatesToMonitor[i].Name);
-                    if (i < (_StatesToMonitor.Length - 1))
+                    sb.Append(_statesToMonitor[i].Name);
+                    if (i < (_statesToMonitor.Length - 1))
                     {
                         sb.Append(", ");
                     }
@@ -53,12 +53,12 @@ namespace ValviTra.Stateful.Condition
                 sb.Append("HasAny( ");
                 // Shows only entered states, with the same trailing-comma behaviour as
                 // HasAllCondition.
-                for (int i = 0; i < _StatesToMonitor.Length; i++)
+                for (int i = 0; i < _statesToMonitor.Length; i++)
                 {
-                    if (_StatesToMonitor[i].CurStatus == StateStatus.Entered)
+                    if (_statesToMonitor[i].CurStatus == StateStatus.Entered)
                     {
-                        sb.Append(_StatesToMonitor[i].Name);
-                        if (i < (_StatesToMonitor.Length - 1))
+                        sb.Append(_statesToMonitor[i].Name);
+                        if (i < (_statesToMonitor.Length - 1))
                         {
                             sb.Append(", ");
                         }
@@ -72,7 +72,7 @@ namespace ValviTra.Stateful.Condition
         public override async Task<bool> IsSatisfiedAsync()
         {
             // Requires a tracker; without WithStateTrackerIfNotSet this throws a null reference.
-            return await _stateTracker.HasAnyAsync(_StatesToMonitor).ConfigureAwait(false);
+            return await _stateTracker.HasAnyAsync(_statesToMonitor).ConfigureAwait(false);
         }
     }
 }

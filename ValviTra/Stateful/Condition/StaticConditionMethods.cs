@@ -70,11 +70,11 @@ namespace ValviTra.Stateful.Condition
 		public static ICondition NotC(ICondition condition)
 			=> new NotCondition(condition);
 
-		public static ICondition HasAllC(params IStateInfo[] StatesToMonitor)
-			=> new HasAllCondition(StatesToMonitor);
+		public static ICondition HasAllC(params IStateInfo[] statesToMonitor)
+			=> new HasAllCondition(statesToMonitor);
 
-		public static ICondition HasAnyC(params IStateInfo[] StatesToMonitor)
-			=> new HasAnyCondition(StatesToMonitor);
+		public static ICondition HasAnyC(params IStateInfo[] statesToMonitor)
+			=> new HasAnyCondition(statesToMonitor);
 
 		public static ICondition HasC(IStateInfo state)
 			=> new HasCondition(state);
